@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using Newtonsoft.Json;
-using SharpHook;
 using SELVILOR.Misc;
 
 namespace SELVILOR.Core;

@@ -1,5 +1,4 @@
 using Godot;
-using SELVILOR.Game;
 
 namespace SELVILOR.Core;
 

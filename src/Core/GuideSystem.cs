@@ -944,7 +944,7 @@ namespace SELVILOR.Core
 			}
 			Node node = HUD.Instance.Open("set_name", null);
 			SetName setName = node as SetName;
-			setName.Connect(SetName.SignalName.NameSet, Callable.From<string>(delegate (string name)
+			setName.Connect(UI.SetName.SignalName.NameSet, Callable.From<string>(delegate (string name)
 			{
 				GD.Print("NameSet name: " + name);
 				// The name is saved first, so the following step's talk line can substitute it.

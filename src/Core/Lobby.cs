@@ -728,7 +728,7 @@ public partial class Lobby : Node2D
     private void OnNPCMouseEnter(LobbyNPC npc)
     {
         if (emojiPanel.Visible) return;
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickType.Lobby, (int)GlobalSignals.ClickLocType.InGame);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.LobbyToggle, 1);
         _hoverNPCs.Add(npc);
     }
 
@@ -1189,7 +1189,7 @@ public partial class Lobby : Node2D
     public void OnCloseClicked()
     {
         ResetScene();
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickType.InGame, (int)GlobalSignals.ClickLocType.None);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.LobbyToggle, 0);
         GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.LobbyExited);
     }
 

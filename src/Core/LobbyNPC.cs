@@ -213,7 +213,7 @@ public partial class LobbyNPC : Node2D
         tween.Chain().TweenProperty(_spine, "scale", new Vector2(1.0f, 1.0f), 0.05f).SetEase(Tween.EaseType.Out);
 
         SetNPCState(NPCState.Dragging);
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Hand);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Drag);
     }
 
     public override void _Input(InputEvent @event)
@@ -229,7 +229,7 @@ public partial class LobbyNPC : Node2D
                 {
                     isDragging = false;
 
-                    GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Normal);
+                    GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
                     GlobalPosition = lastDragValidEggoPos;
                     SetNPCState(NPCState.Idle);
                 }

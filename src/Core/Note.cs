@@ -1,5 +1,4 @@
 using Godot;
-using SELVILOR.Daemon;
 using SELVILOR.UI;
 
 namespace SELVILOR.Core;

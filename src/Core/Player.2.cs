@@ -3,9 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SELVILOR.Effect;
-using SELVILOR.Event;
 using SELVILOR.Misc;
 using SELVILOR.World;
+using static SELVILOR.Core.World;
 
 namespace SELVILOR.Core
 {
@@ -226,7 +226,7 @@ namespace SELVILOR.Core
 				if (!mouseEvent.Pressed && _isDragging)
 				{
 					_isDragging = false;
-					GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorController.CursorType.Default);
+					GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
 					if (_curSpine.IsState("yaohuang"))
 						SetState(PlayerState.Idle);
 					DragReleaseResetGround();
@@ -252,11 +252,11 @@ namespace SELVILOR.Core
 			bool showInfo = _mouseEnterShowInfo || showInfoByHideTime;
 			if (!_playerInfo.Visible && showInfo)
 			{
-				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickArea.PlayerMsg, (int)ClickAreaCtrl.ClickType.Enter);
+				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.PlayerInfoToggle, 1);
 			}
 			else if (_playerInfo.Visible && !showInfo)
 			{
-				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickArea.PlayerMsg, (int)ClickAreaCtrl.ClickType.Exit);
+				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.PlayerInfoToggle, 0);
 			}
 			_playerInfo.Visible = showInfo;
 			// Dragging counts only after the button has been held 0.15 s; a shorter press falls
@@ -268,14 +268,14 @@ namespace SELVILOR.Core
 				if (IsToiletBrushingQueried?.Invoke() == true)
 				{
 					_isDragging = false;
-					GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorController.CursorType.Default);
+					GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
 					if (_curSpine.IsState("yaohuang"))
 						SetState(PlayerState.Idle);
 					DragReleaseResetGround();
 					return;
 				}
 				_playerInfo.Visible = false;
-				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorController.CursorType.Hold);
+				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Drag);
 				var newMousePos = GetViewport().GetMousePosition();
 				var mouseGap = newMousePos - _dragStartMousePosition;
 				var newPlayerPos = _dragStartPosition + mouseGap;
@@ -874,7 +874,7 @@ namespace SELVILOR.Core
 				return;
 			}
 			// 限制成年时的状态
-			if (CurPhase == PlayerPhase.Adult && (CurState == PlayerState.Sleep || CurState==PlayerState.Teleport || CurState == PlayerState.EnjoyFurniture))
+			if (CurPhase == PlayerPhase.Adult && (CurState == PlayerState.Sleep || CurState==PlayerState.Teleport || CurState == PlayerState.Happy))
 			{
 				// 当处于新状态时，不继续处理动作
 				return;

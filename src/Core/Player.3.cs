@@ -1,5 +1,3 @@
-using Game.Src.Factories;
-using Game.Src.Parsers;
 using Godot;
 using Godot.Collections;
 using Newtonsoft.Json;

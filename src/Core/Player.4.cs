@@ -422,7 +422,7 @@ public partial class Player : Node2D
                 if (CurState is PlayerState.Pick or PlayerState.Throw)
                 {
                     GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged,
-                        (int)ClickableArea.Type.AdultAnomaly, (int)ClickableArea.State.Gathered);
+                        (int)Main.ClickAreaChangeType.PickOrThrowToggle, 1);
                 }
 
                 // Removing the handlers here pairs with the += at 510 and 511, so each state entry
@@ -536,7 +536,7 @@ public partial class Player : Node2D
                 if (CurState is PlayerState.Pick or PlayerState.Throw)
                 {
                     GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged,
-                        (int)ClickableArea.Type.AdultAnomaly, (int)ClickableArea.State.Idle);
+                        (int)Main.ClickAreaChangeType.PickOrThrowToggle, 0);
                 }
 
                 // Re-entering the same wild state keeps the running animation rather than

@@ -425,18 +425,18 @@ namespace SELVILOR.Core
             if (_paused)
                 return;
             _mouseEnterShowInfo = true;
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)SELVILOR.Misc.CursorFocusType.Egg, (int)SELVILOR.Misc.ClickAreaState.Enter);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.PlayerInfoToggle, 1);
             if (CurPhase == PlayerPhase.Egg)
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.ToolHatch);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.EggHammer);
             else
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Touch);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.FondleHover);
         }
 
         public void OnMouseExitPlayer()
         {
             _mouseEnterShowInfo = false;
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)SELVILOR.Misc.CursorFocusType.Egg, (int)SELVILOR.Misc.ClickAreaState.Exit);
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Normal);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.PlayerInfoToggle, 0);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace SELVILOR.Core
                         tween.TweenProperty(_curSpine, "scale", targetScale * 0.9f, 0.05f).SetEase(Tween.EaseType.Out);
                         tween.Chain().TweenProperty(_curSpine, "scale", targetScale, 0.05f).SetEase(Tween.EaseType.Out);
 
-                        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.TouchPressed);
+                        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.FondleDown);
 
                         if (CurPhase != PlayerPhase.Egg && _paused == false && IsInWild == false) {
                             var curSaveMoney = CurrentSaveMoney;
@@ -525,7 +525,7 @@ namespace SELVILOR.Core
                             // A touch demand is met by a click, which adds 10 to Happy before the
                             // savings are paid out.
                             if (CurrentDemand != null && CurrentDemand.type == EggoDemondType.Touch) {
-                                DemandDisappear();
+                                DemandDisappear(true);
                                 Happy += 10f;
                             }
                             CollectSaveMoney();
@@ -535,7 +535,7 @@ namespace SELVILOR.Core
                 } else {
                     if (_isDragging) {
                         _isDragging = false;
-                        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Normal);
+                        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
                         // The drag state is only reset if the spine is still in the drag clip.
                         if (_curSpine.IsState("yaohuang"))
                             SetState(PlayerState.Idle);
@@ -701,7 +701,7 @@ namespace SELVILOR.Core
                 Age = 18;
                 GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.PlayerAgeChanged, Age);
                 SetState(PlayerState.Idle);
-                SetSkinPartHome();
+                SetSkinPartHome(!IsInWild);
                 await ToSignal(ge, Growup.SignalName.EffectEnded);
                 await ToSignal(GetTree().CreateTimer(1f), SceneTreeTimer.SignalName.Timeout);
                 // Stomach and health are filled only after the effect and a further second.

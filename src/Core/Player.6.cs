@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Godot;
 using SELVILOR.Misc;
-using World;
+using static SELVILOR.Core.World;
 
 
 namespace SELVILOR.Core;

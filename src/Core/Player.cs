@@ -4,11 +4,9 @@ using System.Diagnostics;
 using System.Linq;
 using Godot;
 using Godot.Collections;
-using SELVILOR.Character;
 using SELVILOR.Effect;
 using SELVILOR.Misc;
 using SELVILOR.UI;
-using SELVILOR.UI.DreamyScene;
 using SELVILOR.World;
 using Vector2 = Godot.Vector2;
 
@@ -166,7 +164,6 @@ namespace SELVILOR.Core
         private bool _isEggoHungrySfxPlayed;
         private bool _isEggoWalkPlayed;
         private bool _isEggoWalkBagPlayed;
-        private bool _isEggoDragingPlayed;
         private bool _isYunDaoZhuanChang;
         public bool IsAtHomeAfterTeleport;
         private bool _isInWild;
@@ -661,7 +658,7 @@ namespace SELVILOR.Core
             if (GameData.Instance.TryGetGameItem(itemId, out var demondItem))
             {
                 // Unknown or empty subcategories fall back to the living room.
-                SELVILOR.World.HomeState targetHomeState = demondItem.subCategory switch
+                SELVILOR.Core.World.HomeState targetHomeState = demondItem.subCategory switch
                 {
                     "livingroom" => World.HomeState.LivingRoom,
                     "bedroom" => World.HomeState.Bedroom,

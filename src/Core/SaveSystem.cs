@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 using SELVILOR;
 using SELVILOR.Misc;
 using SELVILOR.UI;
-using SELVILOR.UI.FamilyGeneration;
+using static SELVILOR.UI.FamilyGeneration;
 using FileAccess = Godot.FileAccess;
 
 

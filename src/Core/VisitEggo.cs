@@ -203,7 +203,7 @@ public partial class VisitEggo : Node2D
                 if (isDragging)
                 {
                     isDragging = false;
-                    GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Arrow);
+                    GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
                     ChangeState(EggoState.Idle);
                 }
             }
@@ -229,7 +229,7 @@ public partial class VisitEggo : Node2D
         // Cancel any walk so pacing does not fight the drag for the position.
         isRandomPacing = false;
         ChangeState(EggoState.Dragging);
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)CursorType.Closedhand);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Drag);
     }
 
     public override void _Process(double delta)

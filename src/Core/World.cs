@@ -309,7 +309,7 @@ public partial class World : Node2D
                 var setScreen = HUD.Instance.Open("set_name") as SetName;
                 // Naming happens only for a first-generation egg hatching. The world stays paused
                 // until a name is set, and then the save is written.
-                setScreen.Connect(SetName.SignalName.NameSet, Callable.From<string>((name) =>
+                setScreen.Connect(UI.SetName.SignalName.NameSet, Callable.From<string>((name) =>
                 {
                     Pause(false);
                     GD.Print($"NameSet name: {name}");

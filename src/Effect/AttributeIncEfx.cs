@@ -1,5 +1,5 @@
 using Godot;
-using SELVILOR.Core.Player;
+using static SELVILOR.Core.Player;
 using SELVILOR.Misc;
 
 namespace SELVILOR.Effect

@@ -1,6 +1,6 @@
 using Godot;
 using System;
-using SELVILOR.Core.Player;
+using static SELVILOR.Core.Player;
 
 namespace SELVILOR.Effect
 {

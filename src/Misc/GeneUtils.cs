@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
 using System.Runtime.CompilerServices;
 using SELVILOR.Core;
 

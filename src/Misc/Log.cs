@@ -1,3 +1,5 @@
+using Godot;
+
 namespace SELVILOR.Misc;
 
 public class Log

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+
 namespace SELVILOR.Misc;
 
 public static class MathUtils

@@ -1,3 +1,9 @@
+using System;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+
 namespace SELVILOR.Misc;
 
 public static class NodeExt

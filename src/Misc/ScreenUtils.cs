@@ -1,4 +1,6 @@
+using System;
 using System.Runtime.InteropServices;
+using Godot;
 
 namespace SELVILOR.Misc;
 

@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+
 namespace SELVILOR.Misc;
 
 public static class StringExt
@@ -40,7 +43,7 @@ public static class StringExt
     /// high byte is nonzero, so ASCII counts 1 and CJK counts 2. The result is cut to about
     /// LimitSize width.
     /// </summary>
-    public static string GetSubStringByLength(string Text, int LimitSize)
+    public static string GetSubStringByLength(this string Text, int LimitSize)
     {
         var buffer = System.Text.Encoding.Unicode.GetBytes(Text);
 
@@ -69,7 +72,7 @@ public static class StringExt
         return System.Text.Encoding.Unicode.GetString(buffer, 0, i);
     }
     
-    public static string GetTimeString(float time)
+    public static string GetTimeString(this float time)
     {
         var span = TimeSpan.FromSeconds(time);
         // The "hh" format drops whole days, so 90000 seconds prints as 01:00:00.

@@ -99,22 +99,22 @@ public partial class MultiPlayerGameplayMarriageLobby : MultiplayerGameplay
 		marriageHistory.Clear();
 
 		string strSkin = Player.Instance.AdultSkin.ToString();
-		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoSkin", strSkin, changeLobbyState: false);
+		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoSkin", strSkin, base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoName", SaveSystem.Instance.CurSave.Name,
-			changeLobbyState: true);
+			base64Encode: true);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoGene", SaveSystem.Instance.CurSave.Gene,
-			changeLobbyState: false);
+			base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "introduction", Tr("LobbyNPCIntroduction1"),
-			changeLobbyState: true);
+			base64Encode: true);
 		// 设置属性
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoStrength",
-			Player.Instance.Strength.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Strength.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoIntelligence",
-			Player.Instance.Intelligence.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Intelligence.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoCharm",
-			Player.Instance.Charm.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Charm.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoFortune",
-			Player.Instance.Fortune.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Fortune.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.LobbyEntered); // 通知大厅已进入
 		Lobby.Instance.LoadOnlineLobby(); // 加载在线大厅内容
@@ -127,22 +127,22 @@ public partial class MultiPlayerGameplayMarriageLobby : MultiplayerGameplay
 		string strSkin = Player.Instance.AdultSkin.ToString();
 		GD.Print($"LobbySystem.OnLobbyCreated lobbyId: {lobbyId}, eggoSkin: {strSkin}");
 
-		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoSkin", strSkin, changeLobbyState: false);
+		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoSkin", strSkin, base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoName", SaveSystem.Instance.CurSave.Name,
-			changeLobbyState: true);
+			base64Encode: true);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoGene", SaveSystem.Instance.CurSave.Gene,
-			changeLobbyState: false);
+			base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "introduction", Tr("LobbyNPCIntroduction1"),
-			changeLobbyState: true);
+			base64Encode: true);
 		// 刚创建大厅先设置一次属性数据
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoStrength",
-			Player.Instance.Strength.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Strength.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoIntelligence",
-			Player.Instance.Intelligence.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Intelligence.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoCharm",
-			Player.Instance.Charm.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Charm.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 		SteamManager.Instance.SetLobbyMemberData(lobbyId, "eggoFortune",
-			Player.Instance.Fortune.ToString(CultureInfo.InvariantCulture), changeLobbyState: false);
+			Player.Instance.Fortune.ToString(CultureInfo.InvariantCulture), base64Encode: false);
 	}
 
 	// 处理大厅成员变更
@@ -187,7 +187,7 @@ public partial class MultiPlayerGameplayMarriageLobby : MultiplayerGameplay
 		skin.SetAdultPartId(partType, item.id);
 		string newSkin = skin.ToString(); // 获取更换后的皮肤数据
 
-		SteamManager.Instance.SetLobbyMemberData(currentLobbyId, "eggoSkin", newSkin, changeLobbyState: false);
+		SteamManager.Instance.SetLobbyMemberData(currentLobbyId, "eggoSkin", newSkin, base64Encode: false);
 		Lobby.Instance.PlayerChangeSkin(mySteamId, newSkin); // 本地NPC更换
 
 		BoardcastMessageInLobby(new LobbyMessagePayload { action = "skin", eggoSkin = newSkin }); // 广播皮肤变更
@@ -197,7 +197,7 @@ public partial class MultiPlayerGameplayMarriageLobby : MultiplayerGameplay
 	// 更改玩家介绍（广播用户选择的介绍文本）
 	public void ChangePlayerIntroduction(string intro)
 	{
-		SteamManager.Instance.SetLobbyMemberData(currentLobbyId, "introduction", intro, changeLobbyState: true);
+		SteamManager.Instance.SetLobbyMemberData(currentLobbyId, "introduction", intro, base64Encode: true);
 		Lobby.Instance.PlayerChangeIntroduction(mySteamId, intro);
 		BoardcastMessageInLobby(new LobbyMessagePayload { action = "intro", introduction = intro });
 	}

@@ -7,7 +7,7 @@ using SELVILOR.Core;
 using SELVILOR.Misc;
 using SELVILOR.UI;
 using static SELVILOR.Core.SteamManager;
-using static SELVILOR.Multiplayer.MultiPlayerGameplayLobby;
+using static SELVILOR.Multiplayer.MultiPlayerGameplayMarriageLobby;
 
 namespace SELVILOR.Multiplayer;
 
@@ -86,7 +86,7 @@ public partial class MultiPlayerGameplayVisitLobby : MultiplayerGameplay
     {
         // On any non-success response nothing is published or loaded; listeners get the raw
         // response code.
-        if (response != (int)EChatRoomEnterResponse.Success)
+        if (response != (int)LobbyJoinError.Success)
         {
             GD.PrintErr($"[MultiPlayerGameplayVisitLobby] OnLobbyJoined failed to join lobby. response: {response}");
             GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.LobbyJoinError, response);
@@ -107,7 +107,7 @@ public partial class MultiPlayerGameplayVisitLobby : MultiplayerGameplay
         LobbySystem.Instance.visitLobby.LoadOnlineLobby();
         
         // Sent last, after our data is published, so peers reacting to the hello can read it.
-        BoardcastMessageInLobby(new() {action = "join_hello"});
+        BoardcastMessageInLobby(new LobbyMessagePayload {action = "join_hello"});
     }
 
     public override void OnLobbyChatUpdate(long lobbyId, long changeId, long makingChangeId, int chatState)
@@ -139,13 +139,13 @@ public partial class MultiPlayerGameplayVisitLobby : MultiplayerGameplay
             return;
         }
         eggo.SayEmoji(emojiName);
-        BoardcastMessageInLobby(new() {action = "emoji", selfId = steamId, emojiName = emojiName});
+        BoardcastMessageInLobby(new LobbyMessagePayload {action = "emoji", selfId = steamId, emojiName = emojiName});
     }
 
     public override void SendPlayerInput()
     {
         long steamId = SteamManager.Instance.GetSteamID();
-        BoardcastMessageInLobby(new() {action = "player_input", selfId = steamId});
+        BoardcastMessageInLobby(new LobbyMessagePayload {action = "player_input", selfId = steamId});
     }
 
     public override void ChangeCloth(GameItem item)
@@ -176,6 +176,6 @@ public partial class MultiPlayerGameplayVisitLobby : MultiplayerGameplay
         string skinStr = playerAdultSkin.ToString();
         SteamManager.Instance.SetLobbyMemberData(currentLobbyId, "eggoSkin", skinStr, false);
         LobbySystem.Instance.visitLobby.PlayerChangeSkin(mySteamId, skinStr);
-        BoardcastMessageInLobby(new() {action = "skin", eggoSkin = skinStr});
+        BoardcastMessageInLobby(new LobbyMessagePayload {action = "skin", eggoSkin = skinStr});
     }
 }

@@ -2,7 +2,6 @@ using Godot;
 using SELVILOR.Core;
 using Newtonsoft.Json;
 using static SELVILOR.Core.SteamManager;
-using SharpHook.Native;
 
 namespace SELVILOR.Multiplayer;
 

@@ -42,7 +42,7 @@ namespace SELVILOR.UI
 
 		void OnActionItemClicked(ActionQueueItem item)
 		{
-			SoundSystem.Instance.PlaySound("ui/UI_Drone_Press.wav", override_same_sound: false);
+			SoundSystem.Instance.PlaySound("ui/UI_Drone_Press.wav");
 			Player.Instance.CancelAction(item.index);
 		}
 	}

@@ -689,19 +689,19 @@ public partial class BagWindow : WindowBase
                 // default arm, so any other furniture type throws SwitchExpressionException.
                 var newRoom = item.item.subCategory switch
                 {
-                    "livingroom" => World.HomeState.LivingRoom,
-                    "bedroom" => World.HomeState.Bedroom,
-                    "bathroom" => World.HomeState.Bathroom,
+                    "livingroom" => Core.World.HomeState.LivingRoom,
+                    "bedroom" => Core.World.HomeState.Bedroom,
+                    "bathroom" => Core.World.HomeState.Bathroom,
                     "background" => furnitureType switch
                     {
-                        "leftceiling" => World.HomeState.Bedroom,
-                        "rightceiling" => World.HomeState.Bathroom,
-                        "leftwall" => World.HomeState.Bedroom,
-                        "rightwall" => World.HomeState.Bathroom,
-                        "leftfloor" => World.HomeState.Bedroom,
-                        "rightfloor" => World.HomeState.Bathroom
+                        "leftceiling" => Core.World.HomeState.Bedroom,
+                        "rightceiling" => Core.World.HomeState.Bathroom,
+                        "leftwall" => Core.World.HomeState.Bedroom,
+                        "rightwall" => Core.World.HomeState.Bathroom,
+                        "leftfloor" => Core.World.HomeState.Bedroom,
+                        "rightfloor" => Core.World.HomeState.Bathroom
                     },
-                    _ => World.HomeState.LivingRoom
+                    _ => Core.World.HomeState.LivingRoom
                 };
                 GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ShiftRoomByFurnitureChanged, (int)newRoom);
             }

@@ -304,7 +304,7 @@ public partial class GeneCollection : Control
                 view.ShowSubPanelArrow(false);
             }
 
-            view.SetData(gene);
+            view.SetData(gene, SaveSystem.Instance.CurProfile.GeneUnlocked.ContainsKey(gene.id));
             view.Connect(CollectionItem.SignalName.HoverEntered, Callable.From<CollectionItem>(OnItemHoverEntered));
             view.Connect(CollectionItem.SignalName.HoverExited, Callable.From<CollectionItem>(OnItemHoverExited));
             view.Connect(CollectionItem.SignalName.ItemClicked, Callable.From<CollectionItem>(OnItemClicked));

@@ -1,6 +1,6 @@
 using Godot;
 using SELVILOR.Core;
-using SELVILOR.Core.LobbySystem;
+using static SELVILOR.Core.LobbySystem;
 
 namespace SELVILOR.UI
 {

@@ -1,7 +1,7 @@
 using Godot;
 using System.Linq;
 using SELVILOR.Core;
-using SELVILOR.Core.LobbySystem;
+using static SELVILOR.Core.LobbySystem;
 using SELVILOR.Misc;
 
 namespace SELVILOR.UI

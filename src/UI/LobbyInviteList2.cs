@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using SELVILOR.Core;
 using SELVILOR.Misc;
-using SELVILOR.Core.LobbySystem;
+using static SELVILOR.Core.LobbySystem;
 
 namespace SELVILOR.UI
 {

@@ -194,7 +194,7 @@ public partial class MainMenu : Control
         if(quest == null)
         {
             SetDisplayMode(DisplayMode.NormalMenu);
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.MainMenu, 0);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.GuideQuestToggle, 0);
         }
         else
         {
@@ -202,15 +202,15 @@ public partial class MainMenu : Control
             // a menu is already open, it shows the second bubble alongside the buttons.
             if(_displayMode == DisplayMode.NormalMenu || _displayMode == DisplayMode.Talk)
             {
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.MainMenu, 1);
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.DroneButton, 1);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.GuideQuestToggle, 1);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.DroneLightToggle, 1);
                 SetDisplayMode(DisplayMode.SingleGuide);
                 _selection.Visible = false;                
             }
             else
             {
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.MainMenu, 2);
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.DroneButton, 2);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.GuideQuestToggle, 2);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.DroneLightToggle, 2);
                 SetDisplayMode(DisplayMode.SecondGuide);
                 _selection.Visible = true;
             }
@@ -267,7 +267,7 @@ public partial class MainMenu : Control
     public void ShowTalk(string text)
     {
         SetDisplayMode(DisplayMode.Talk);
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.DroneButton, 1);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.DroneLightToggle, 1);
         _droneLight.Visible = true;
 
         _droneSprite.SetAnimation("atk1", true, 2);
@@ -454,8 +454,8 @@ public partial class MainMenu : Control
             if (Time.GetUnixTimeFromSystem() >= _maxFallEndTime)
             {
                 _curChestState = ChestState.Normal;
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.ChestLocation, _chests.Count == 0 ? 530 : Mathf.FloorToInt(_chests[^1].GlobalPosition.Y));
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.ChestCanOpen, 0);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.ChestHeight, _chests.Count == 0 ? 530 : Mathf.FloorToInt(_chests[^1].GlobalPosition.Y));
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.ChestOpenedToggle, 0);
 
             }
         }
@@ -493,7 +493,7 @@ public partial class MainMenu : Control
         chest.ForcedItemId = itemId;
         _chests.Add(chest);
 
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.ChestLocation, Mathf.FloorToInt(chest.GlobalPosition.Y));
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.ChestHeight, Mathf.FloorToInt(chest.GlobalPosition.Y));
 
         if (_curChestState == ChestState.Fall)
         {
@@ -550,7 +550,7 @@ public partial class MainMenu : Control
         var index = _chests.IndexOf(chest);
 
         _curChestState = ChestState.Open;
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.ChestCanOpen, 1);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.ChestOpenedToggle, 1);
     
     }
 
@@ -654,12 +654,12 @@ public partial class MainMenu : Control
         if(toggledOn) {
             if(_currentQuest != null)
             {
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.MainMenu, 2);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.GuideQuestToggle, 2);
                 SetDisplayMode(DisplayMode.SecondGuide);
             }
             else
             {
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.MainMenu, 1);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.GuideQuestToggle, 1);
                 SetDisplayMode(DisplayMode.NormalMenu);
             }
             // This must follow SetDisplayMode, which sets the arrow visibility first.
@@ -673,14 +673,14 @@ public partial class MainMenu : Control
             GD.Print($"OnDronePressed: _currentQuest: {_currentQuest}");
             if(_currentQuest != null)
             {
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.MainMenu, 1);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.GuideQuestToggle, 1);
                 SetDisplayMode(DisplayMode.SingleGuide);
                 _droneLight.Visible = true;
             }
             else
             {
                 _droneLight.Visible = false;
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)GlobalSignals.ClickableArea.DroneButton, 0);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ClickAreaChanged, (int)Main.ClickAreaChangeType.DroneLightToggle, 0);
             }
             
             // Clears track 2, where "atk1" loops while the menu is open.
@@ -760,7 +760,7 @@ public partial class MainMenu : Control
             GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ShowTextTips, Tr("BabyEggoCannotGoToLobby"));
             return;
         }
-        if (Player.Instance.CurPhase == Player.PlayerPhase.Infant ||  Player.Instance.CurPhase == Player.PlayerPhase.Baby || Player.Instance.CurPhase == Player.PlayerPhase.Youth)
+        if (Player.Instance.CurPhase == Player.PlayerPhase.Egg ||  Player.Instance.CurPhase == Player.PlayerPhase.Baby || Player.Instance.CurPhase == Player.PlayerPhase.Youth)
         {
             GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ShowTextTips, Tr("BabyEggoCannotGoToLobby"));
         }
@@ -797,7 +797,7 @@ public partial class MainMenu : Control
             return;
         
         SoundSystem.Instance.PlaySound("ui/UI_Drone_Button_Press.wav");
-        if (Player.Instance.CurPhase == Player.PlayerPhase.Infant ||  Player.Instance.CurPhase == Player.PlayerPhase.Baby || Player.Instance.CurPhase == Player.PlayerPhase.Youth)
+        if (Player.Instance.CurPhase == Player.PlayerPhase.Egg ||  Player.Instance.CurPhase == Player.PlayerPhase.Baby || Player.Instance.CurPhase == Player.PlayerPhase.Youth)
         {
             GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.ShowTextTips, Tr("BabyEggoCannotGoToLobby"));
         }

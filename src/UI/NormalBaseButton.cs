@@ -23,7 +23,7 @@ public partial class NormalBaseButton:Button
 	public void OnButtonDown()
 	{
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-			(int)WinAPI.CursorType.NomalClick);
+			(int)ECursorType.ClickDown);
 	}
 
 	/// <summary>
@@ -35,12 +35,12 @@ public partial class NormalBaseButton:Button
 		if (isEnter)
 		{
 			GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-				(int)WinAPI.CursorType.CanClick);
+				(int)ECursorType.ClickHover);
 		}
 		else
 		{
 			GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-				(int)WinAPI.CursorType.Idle);
+				(int)ECursorType.Arrow);
 		}
 	}
 
@@ -48,7 +48,7 @@ public partial class NormalBaseButton:Button
 	{
 		isEnter = true;
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-			(int)WinAPI.CursorType.CanClick);
+			(int)ECursorType.ClickHover);
 	}
 	
 	private void OnMouseExit()
@@ -56,7 +56,7 @@ public partial class NormalBaseButton:Button
 		isEnter = false;
 
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-			(int)WinAPI.CursorType.Idle);
+			(int)ECursorType.Arrow);
 	}
 
 }

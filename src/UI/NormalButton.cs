@@ -1,6 +1,5 @@
 using Godot;
 using SELVILOR.Core;
-using SELVILOR.Data;
 
 namespace SELVILOR.UI;
 [GlobalClass]
@@ -59,7 +58,7 @@ public partial class NormalButton : TextureButton
 		}
 		
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-			(int)WinAPI.CursorType.NomalClick);
+			(int)ECursorType.ClickDown);
 	}
 
 	public void OnButtonUp()
@@ -73,12 +72,12 @@ public partial class NormalButton : TextureButton
 		if (isEnter)
 		{
 			GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-				(int)WinAPI.CursorType.CanClick);
+				(int)ECursorType.ClickHover);
 		}
 		else
 		{
 			GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-				(int)WinAPI.CursorType.Idle);
+				(int)ECursorType.Arrow);
 		}
 	}
 
@@ -98,7 +97,7 @@ public partial class NormalButton : TextureButton
 		
 		isEnter = true;
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-			(int)WinAPI.CursorType.CanClick);
+			(int)ECursorType.ClickHover);
 	}
 	
 	private void OnMouseExit()
@@ -116,6 +115,6 @@ public partial class NormalButton : TextureButton
 		
 		isEnter = false;
 		GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-			(int)WinAPI.CursorType.Idle);
+			(int)ECursorType.Arrow);
 	}
 }

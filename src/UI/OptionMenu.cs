@@ -1,5 +1,5 @@
 using Godot;
-using SELVILOR.Core.LobbySystem;
+using static SELVILOR.Core.LobbySystem;
 
 namespace SELVILOR.UI;
 

@@ -109,7 +109,7 @@ namespace SELVILOR.UI
 		/// Adds n to the node and every ancestor, so each parent badge moves with its leaf. Paths
 		/// not starting with "root" are ignored.
 		/// </summary>
-		public void AddRedPointNumber(string path, int n)
+		public void AddRedPointNumber(string path, int n = 1)
 		{
 			var names = path.Split('/');
 			if (names[0] != "root")

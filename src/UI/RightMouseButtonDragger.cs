@@ -42,7 +42,7 @@ public partial class RightMouseButtonDragger : Panel
                         // Drag only starts while hovering, but release is handled anywhere, so a
                         // drag ends even if the cursor leaves the panel.
                         GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.DragWindowBegan);
-                        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)Cursor.CursorType.Drag);
+                        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Drag);
                     }
                 }
             }
@@ -53,7 +53,7 @@ public partial class RightMouseButtonDragger : Panel
                 _isDragging = false;
                 // Every right-button release resets the cursor and saves the window position,
                 // including releases that ended no drag.
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)Cursor.CursorType.Default);
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
 
                 var curProfile = SaveSystem.Instance.CurProfile;
                 curProfile.WindowPosition = DisplayServer.WindowGetPosition();

@@ -1,6 +1,5 @@
 using Godot;
 using System;
-using SELVILOR.Config;
 using SELVILOR.Core;
 
 namespace SELVILOR.UI;

@@ -5,7 +5,7 @@ using System.Reflection.Metadata.Ecma335;
 using SELVILOR.Core;
 using SELVILOR.Misc;
 using SELVILOR.UI;
-using static HUD;
+using static SELVILOR.UI.HUD;
 using static SELVILOR.Core.SaveSystem;
 
 namespace SELVILOR.UI
@@ -673,7 +673,7 @@ namespace SELVILOR.UI
             SoundSystem.Instance.PlaySound("ui/UI_Drone_Button_Press.wav");
             // Sends the close-request notification through the tree first, so nodes that react to
             // a window close run before Quit, which does not send it.
-            GetTree().Root.PropagateNotification(NotificationWMCloseRequest);
+            GetTree().Root.PropagateNotification((int)NotificationWMCloseRequest);
             GetTree().Quit();
         }
 

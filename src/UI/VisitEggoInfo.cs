@@ -2,7 +2,7 @@ using Godot;
 using SELVILOR.Core;
 using SELVILOR.Misc;
 using SELVILOR.UI;
-using SELVILOR.Core.LobbySystem;
+using static SELVILOR.Core.LobbySystem;
 
 namespace SELVILOR.UI
 {

@@ -1,4 +1,3 @@
-using ContrastWallpaper.Scripts.Core.SkinSystem.Dialogue;
 using Godot;
 using SELVILOR.Core;
 
@@ -30,14 +29,14 @@ public partial class WindowDragger : Control
 
                     _dragging = true;
                     GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-                        (int)CursorType.MOVE);
+                        (int)ECursorType.Move);
                 }
             }
             else if (!mouseEvent.Pressed && _dragging) //拖拽结束
             {
                 _dragging = false;
                 GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,
-                    (int)CursorType.ARROW);
+                    (int)ECursorType.Arrow);
             }
         }
 

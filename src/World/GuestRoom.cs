@@ -124,8 +124,8 @@ public partial class GuestRoom : Node2D
         }
         
         // The guest arrives only once the cooldown has passed since the last task ended, and only
-        // in the Youth, YouthOld or Adult phase; Baby never triggers a visit here.
-        if (!GuestTaskData.IsGuestVisited && Time.GetUnixTimeFromSystem() - _taskEndTime >= _guestVisitedCooldown && _player.CurPhase is Player.PlayerPhase.Youth or Player.PlayerPhase.YouthOld or Player.PlayerPhase.Adult)
+        // in the Youth, Old or Adult phase; Baby never triggers a visit here.
+        if (!GuestTaskData.IsGuestVisited && Time.GetUnixTimeFromSystem() - _taskEndTime >= _guestVisitedCooldown && _player.CurPhase is Player.PlayerPhase.Youth or Player.PlayerPhase.Old or Player.PlayerPhase.Adult)
         {
             GuestTaskData.IsGuestVisited = true;
             IsWorldNotified = false;

@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using SELVILOR.World;
-using SELVILOR.Player;
 using SELVILOR.Misc;
 using System.Threading.Tasks;
-using SELVILOR.Core.Audio;
-using SELVILOR.Core.World;
-using SELVILOR.Core.Player;
+using static SELVILOR.Core.World;
+using static SELVILOR.Core.Player;
 using SELVILOR.Core;
 using SELVILOR.Effect;
-using SELVILOR.Core.UI;
 
 namespace SELVILOR.World;
 

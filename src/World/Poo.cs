@@ -41,7 +41,7 @@ public partial class Poo : Area2D
         //设置border白色边
         material.SetShaderParameter("outline_color", new Color(Colors.White, 1));
         //设置光标
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)CursorType.Touch);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)ECursorType.FondleHover);
     }
 
     public void OnMouseExit()
@@ -50,7 +50,7 @@ public partial class Poo : Area2D
         //设置透明
         material.SetShaderParameter("outline_color", new Color(Colors.White,0));
         //设置光标
-        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)CursorType.Arrow);
+        GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)ECursorType.Arrow);
     }
 
     async void CollectPoo()
@@ -64,7 +64,7 @@ public partial class Poo : Area2D
             // freed.
             await Task.Delay(500);
             //设置光标
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)CursorType.Arrow);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)ECursorType.Arrow);
             GenerateDropCoin(10);
             SoundSystem.Instance.PlaySound("player/Act_Shovel_Shit.wav");
             // QueueFree only frees the node at the end of the frame, so the signal and stat calls

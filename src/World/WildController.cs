@@ -725,7 +725,7 @@ public partial class WildController : Node2D
         _wildItems.Enqueue(resultItem);
         Log.Debug($"[WildController] Pick category: {category} resultItem.id: {resultItem.id}");
         // Chests use the Pick state and junk uses Pick2.
-        return category == "chest" ? SELVILOR.Core.Player.PlayerState.Pick : SELVILOR.Core.Player.PlayerState.Pick2;
+        return category == "chest" ? SELVILOR.Core.Player.PlayerState.Pick : SELVILOR.Core.Player.PlayerState.Throw;
     }
 
     private string ListToString(GameItem[] array)

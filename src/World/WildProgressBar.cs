@@ -114,7 +114,7 @@ public partial class WildProgressBar : Control
         }
     }
 
-    public void StartBar(int barIdx, bool isInProgress, float stageDuration)
+    public void StartBar(int barIdx, bool isInProgress = false, float stageDuration = 0)
     {
         _iconIndex = barIdx;
         _isInProgress = isInProgress;

@@ -1,0 +1,12 @@
+namespace System.Runtime.CompilerServices;
+
+[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+internal sealed class IgnoresAccessChecksToAttribute : Attribute
+{
+	public IgnoresAccessChecksToAttribute(string assemblyName)
+	{
+		AssemblyName = assemblyName;
+	}
+
+	public string AssemblyName { get; }
+}
