@@ -128,10 +128,10 @@ public partial class FileAccess : RefCounted
 		_stream?.Dispose();
 	}
 
-	public new void Dispose()
+	protected override void Dispose(bool disposing)
 	{
 		Close();
-		base.Dispose();
+		base.Dispose(disposing);
 	}
 }
 
