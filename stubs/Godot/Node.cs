@@ -462,6 +462,8 @@ public partial class Node : GodotObject
 		copy._name = Name;
 		copy._isBlank = _isBlank;
 		PropertyAccess.CopyState(this, copy);
+		// A copy is a new node: it gets its own exports and its own _ready.
+		copy._readyCalled = copy._exportsFilled = copy._queuedForDeletion = false;
 		foreach (var child in _children.Where(c => !_internalChildren.Contains(c)))
 			copy.AddChild(child.Duplicate(flags));
 		return copy;
