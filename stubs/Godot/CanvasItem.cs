@@ -319,10 +319,17 @@ public partial class Polygon2D : Node2D
 	public new class SignalName : Node2D.SignalName { }
 
 	/// <summary>Blank polygons are an 8-point outline, as the game's click areas have.</summary>
-	public Vector2[] Polygon { get; set; } =
+	private Vector2[] _polygon =
 	{
 		new(0, 0), new(0, 100), new(100, 100), new(100, 200), new(200, 200), new(200, 300), new(0, 300), new(0, 400),
 	};
+
+	/// <summary>A packed array, as in the engine: reading and writing it copies.</summary>
+	public Vector2[] Polygon
+	{
+		get => (Vector2[])_polygon.Clone();
+		set => _polygon = (Vector2[])value.Clone();
+	}
 
 	public Vector2 Offset { get; set; }
 	public Color Color { get; set; } = Colors.White;
