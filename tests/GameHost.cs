@@ -82,8 +82,12 @@ public sealed class GameHost : IDisposable
 	/// <summary>Closes the game as the engine does at exit, keeping the user folder for a later boot.</summary>
 	public void Close()
 	{
-		if (SceneTree.Current == Tree)
-			Tree.Finish();
+		if (SceneTree.Current != Tree)
+			return;
+		// The player closes the window: the engine sends the close request through the tree first.
+		if (!Tree.QuitRequested)
+			Tree.Root.PropagateNotification((int)Node.NotificationWMCloseRequest);
+		Tree.Finish();
 	}
 
 	public void Dispose()
