@@ -790,7 +790,7 @@ public partial class SaveSystem : Node
         else if (CurProfile.RecentSaveIdx >= saveIdx)
         {
             //索引减小
-            CurProfile.RecentSaveIdx -= 1;
+            CurProfile.RecentSaveIdx = Math.Max(CurProfile.RecentSaveIdx - 1, 0);
             SaveCurrentProfile();
             LoadCurSave();
         }
