@@ -340,7 +340,7 @@ namespace SELVILOR.UI
 
         public void ShowOrHideAllWindow(bool isShow)
         {
-            for (var i = 0; i < _viewCache.Count; i++)
+            for (var i = _viewCache.Count - 1; i >= 0; i--)
             {
                 GD.Print(_viewCache[i].Name + " " + _viewCache[i].GetType());
                 var bossKeyType = SaveSystem.Instance.CurProfile.BossKeyType;
