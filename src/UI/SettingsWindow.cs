@@ -105,7 +105,7 @@ namespace SELVILOR.UI
                     1 => "zh_TW",
                     2 => "en_US",
                     3 => "ja",
-                    4 => "ko_KR",
+                    4 => "ko",
                     5 => "fr_FR",
                     6 => "it_IT",
                     7 => "de_DE",
