@@ -1,0 +1,85 @@
+using System.IO;
+using System.Linq;
+using Godot;
+using SELVILOR.Core;
+using SELVILOR.UI;
+using Xunit;
+
+namespace Game.Tests;
+
+/// <summary>Rules, branches and refusals the program jobs rest on.</summary>
+public class ProgramRulesTests
+{
+	[Fact]
+	public void P3_SaveWindowRefusesLoadingBeforeTheGuideStepAndUnlockingWithoutMoney()
+	{
+		using var host = ProgramTests.BootToMenu();
+		var tips = new System.Collections.Generic.List<string>();
+		GlobalSignals.Instance.ShowTextTips += tips.Add;
+		var first = SaveSystem.Instance.CurSave;
+		SaveSystem.Instance.CreateNewSave();
+		var window = (SaveWindow)HUD.Instance.Open("save_window");
+		host.Frames(1);
+
+		window.Call(SaveWindow.MethodName.OnCellClick, 0, true);
+		window.Call(SaveWindow.MethodName.OnBtnLoadSaveClick);
+		Assert.NotSame(first, SaveSystem.Instance.CurSave);
+		Assert.Equal("PriorityFinishGuideTips", tips.Last());
+
+		SaveSystem.Instance.Money = 499;
+		window.Call(SaveWindow.MethodName.OnCellClick, 5, false);
+		Assert.Equal(5, SaveSystem.Instance.CurProfile.UnlockedSaveCount);
+		Assert.Equal(499, SaveSystem.Instance.Money);
+		Assert.Equal("NotEnoughMoneyTips", tips.Last());
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void P3_DeletingTheCurrentFirstSaveLoadsTheOneAfterIt()
+	{
+		using var host = ProgramTests.BootToMenu();
+		SaveSystem.Instance.CreateNewSave();
+		var second = SaveSystem.Instance.CurSave;
+		SaveSystem.Instance.SwitchSave(0);
+		var window = (SaveWindow)HUD.Instance.Open("save_window");
+		host.Frames(1);
+
+		window.Call(SaveWindow.MethodName.OnCellClick, 0, true);
+		window.Call(SaveWindow.MethodName.OnBtnDeleteClick);
+		window.Call(SaveWindow.MethodName.OnBtnConfirmOKClick);
+		Assert.Same(second, SaveSystem.Instance.CurSave);
+		host.Run(11);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Theory]
+	[InlineData(4, "ko", "ko")]
+	[InlineData(5, "fr_FR", "base")]
+	public void P4_LanguageSetsTheLocaleAndItsFontTheme(int value, string locale, string theme)
+	{
+		using var host = ProgramTests.BootToMenu();
+		var settings = (SettingsWindow)HUD.Instance.Open("settings_window");
+		host.Frames(1);
+
+		settings.LanguageSelect.Value = value;
+		Assert.Equal(locale, TranslationServer.GetLocale());
+		Assert.Equal($"res://themes/theme_{theme}.tres", host.Tree.Root.Theme.ResourcePath);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void P5_HideAllClosesEveryOpenWindow()
+	{
+		using var host = ProgramTests.BootToMenu();
+		SaveSystem.Instance.CurProfile.BossKeyType = HUD.BossKeyType.HideAll;
+		HUD.Instance.Open("save_window");
+		HUD.Instance.Open("settings_window");
+		host.Frames(1);
+		Assert.True(HUD.Instance.IsOpen("save_window"));
+
+		HUD.Instance.HideGame();
+		Assert.False(HUD.Instance.IsOpen("settings_window"));
+		Assert.False(HUD.Instance.IsOpen("save_window"));
+		Assert.Empty(host.Tree.Errors);
+	}
+}
