@@ -193,7 +193,8 @@ public class ProgramTests
 	[Fact]
 	public void P5_BossKeyHidesTheGameAndTheNoteKeepsItsText()
 	{
-		using var host = BootToMenu();
+		var host = BootToMenu();
+		HideOverlays(host);
 		var world = host.Main.World;
 		var bossKey = host.Main.GetNode<Node2D>("BossKey");
 		var ctrlF1 = new InputEventKey { Keycode = Key.F1, Pressed = true, CtrlPressed = true };
@@ -225,12 +226,12 @@ public class ProgramTests
 		note.Get("txtEdit").As<TextEdit>().InsertTextAtCaret("buy milk");
 		note.OnBtnCloseClick();
 		Assert.False(note.Visible);
-		SaveSystem.Instance.SaveCurSave();
+		Assert.Empty(host.Tree.Errors);
 		host.Close();
 
 		using var next = BootToMenu(host.UserDir);
 		Assert.Equal("buy milk", SaveSystem.Instance.GetNoteString(1));
-		Assert.Empty(host.Tree.Errors);
+		Assert.Empty(next.Tree.Errors);
 	}
 
 	[Fact]
@@ -274,6 +275,7 @@ public class ProgramTests
 
 		using var next = GameHost.Boot(host.UserDir);
 		Assert.Equal(mainStart - new Vector2I(100, 50), DisplayServer.WindowGetPosition());
+		Assert.Empty(next.Tree.Errors);
 	}
 
 	[Fact]
@@ -384,6 +386,7 @@ public class ProgramTests
 
 		using var next = BootToMenu(host.UserDir);
 		Assert.Equal("**Bob", SaveSystem.Instance.CurSave.Name);
+		Assert.Empty(next.Tree.Errors);
 	}
 
 	[Fact]
