@@ -389,6 +389,8 @@ public partial class Node : GodotObject
 
 	private bool _isBlank;
 
+	internal bool IsBlank => _isBlank;
+
 	internal static Node CreateBlank(Type type, string name)
 	{
 		if (type.IsAbstract || !type.IsSubclassOf(typeof(Node)) && type != typeof(Node))

@@ -123,6 +123,9 @@ internal static class Placeholders
 			}
 			var blank = Node.CreateBlank(type, name.TrimStart('_'));
 			owner.AddChild(blank, false, Node.InternalMode.Back);
+			// Outside the tree (a scene being instantiated) the nested node's members are set now too.
+			if (!blank.IsInsideTree())
+				FillExports(blank);
 			value = blank;
 			return true;
 		}
