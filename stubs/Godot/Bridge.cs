@@ -79,7 +79,8 @@ public static class ManagedCallbacks
 public static class ScriptManagerBridge
 {
 	private static readonly Dictionary<string, Type> ScriptsByPath = new();
-	private static readonly Dictionary<string, Type> ScriptsByName = new();
+	// Scene file names give class names without their capitals ("gm_window" for GMWindow).
+	private static readonly Dictionary<string, Type> ScriptsByName = new(StringComparer.OrdinalIgnoreCase);
 
 	/// <summary>Registers the script classes that the assembly lists in AssemblyHasScripts.</summary>
 	public static void LookupScriptsInAssembly(Assembly assembly)
