@@ -128,10 +128,11 @@ public partial class FileAccess : RefCounted
 		_stream?.Dispose();
 	}
 
-	public new void Dispose()
+	// A "using" of the file ends here, through GodotObject.Dispose.
+	protected override void Dispose(bool disposing)
 	{
 		Close();
-		base.Dispose();
+		base.Dispose(disposing);
 	}
 }
 

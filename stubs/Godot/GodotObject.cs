@@ -81,7 +81,12 @@ public partial class GodotObject : IDisposable
 
 	public void Dispose()
 	{
+		Dispose(true);
 		GC.SuppressFinalize(this);
+	}
+
+	protected virtual void Dispose(bool disposing)
+	{
 	}
 
 	public Error Connect(StringName signal, Callable callable, uint flags = 0)
