@@ -616,7 +616,9 @@ public partial class GameData : Node
 
     public static bool IsItemUnlockedViaTask(GameItem gameItem)
     {
-        return true;
+        // Items without a task entry need no task.
+        var progress = GetItemUnlockInfo(gameItem).Value;
+        return progress == null || progress.IsUnlocked;
     }
 
     /// <summary>

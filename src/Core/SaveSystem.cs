@@ -492,6 +492,9 @@ public partial class SaveSystem : Node
 
     public void AddClothesUnlockNum(int index, int value)
     {
+        // index is the ShopTaskUnlocked key (2 to 8); progress stops at its maximum.
+        if (CurProfile.ShopTaskUnlocked.TryGetValue(index, out var progress))
+            progress.CurUnlockNum = Math.Min(progress.CurUnlockNum + value, progress.MaxUnlockNum);
     }
 
     /// <summary>
