@@ -56,12 +56,12 @@ namespace SELVILOR.UI
             Main main = GetTree().Root.GetNode<Main>(nameof(Main));
             Core.World world = main.World;
             world.Pause(true);
-            // Resumes the world and signals the change whenever the window leaves the tree,
-            // however it gets closed.
+            // Resumes the world and redraws the home from the saved layout whenever the window
+            // leaves the tree, however it gets closed.
             TreeExiting += () =>
             {
                 world.Pause(false);
-                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.HomeDecorationChanged);
+                world.GetNode<HomeController>("FrameMask/HomeRoot").InitHomeDecoration();
             };
 
             //Instantiate decoration items from save file
