@@ -102,7 +102,7 @@ public partial class Chest : NormalBaseButton
                     var noteProb = 0.1f;
                     var toyProb = 0.04f;
                     var coinBagProb = 1 - drawingProb - noteProb - toyProb;
-                    var index = MathUtils.RandomIndexViaWeight(new[] { drawingProb, coinBagProb, noteProb, toyProb });
+                    var index = MathUtils.RandomIndexViaWeight(new[] { drawingProb, coinBagProb, toyProb, noteProb });
                     string category = index switch
                     {
                         0 => "drawing",
