@@ -614,48 +614,16 @@ public partial class BagWindow : WindowBase
     }
 
     /// <summary>
-    /// Confirms every drawing in the grid at once. Unlike the single-item path, it charges no
-    /// money, calls no CollectItem and has no egg check.
+    /// Confirms every drawing in the grid at once, each the way a single one is confirmed. The
+    /// views are listed first, because collecting an item rebuilds the grid.
     /// </summary>
     private void OnAllDrawingConfirmed()
     {
         var children = _tabContainers[3].FindChild("GridContainer", true, true)
-            .IterateChildren<ShopItem>();
+            .IterateChildren<ShopItem>().ToList();
         foreach (var view in children)
         {
-            // An id missing from the bag is logged, and the loop still goes on with its other
-            // steps.
-            if (!SaveSystem.Instance.Bag.Remove(view.item.id))
-            {
-                GD.PushError("BagWindow DrawingTab, view id does not exist in bag.");
-            }
-
-            if (view.item.category == "coupon")
-            {
-                SaveSystem.Instance.CurProfile.Unlocked.TryAdd(view.item.id / 10, true);
-                SaveSystem.Instance.AddConsumable(view.item.id / 10, 1);
-            }
-
-            // red point
-            RedPointSystem.Instance.AddRedPointNumber($"root/bag/drawing/{view.item.id}", -1);
-
-            // Redeemed clothes or furniture light a dot under the shop tree instead of the bag.
-            if (view.item.IsCloth())
-            {
-                // red point
-                RedPointSystem.Instance.AddRedPointNumber($"root/shop/cloth/{view.item.subCategory}/{view.item.id}", 1);
-            }
-            else if (view.item.IsFurniture())
-            {
-                // red point
-                RedPointSystem.Instance.AddRedPointNumber($"root/shop/furniture/{view.item.subCategory}/{view.item.id}", 1);
-            }
-
-            view.QueueFree();
-            // Closing the selection and emitting DrawingUsed happen once per item, so the signal
-            // fires as many times as there were drawings.
-            _selection.Close();
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.DrawingUsed);
+            OnDrawingItemConfirmed(view);
         }
     }
 
