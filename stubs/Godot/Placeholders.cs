@@ -139,7 +139,7 @@ internal static class Placeholders
 		return false;
 	}
 
-	/// <summary>An exported scene named after a script class ("_chestScene", "_itemPrefab") is rooted by it.</summary>
+	/// <summary>An exported scene named after a script class ("_chestScene", "_decorationItemPrefab") is rooted by it.</summary>
 	private static Type SceneRootByName(string member)
 	{
 		var name = member.TrimStart('_');
