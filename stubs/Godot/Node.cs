@@ -1,6 +1,6 @@
 // Part of the engine stand-in: nodes, their tree, paths and lifecycle. Children that a missing
 // scene would hold are made blank on first GetNode, and [Export] members a scene would set get
-// blank placeholders when the node first enters the tree.
+// blank placeholders when its scene is instantiated or it first enters the tree.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -389,6 +389,8 @@ public partial class Node : GodotObject
 
 	private bool _isBlank;
 
+	internal bool IsBlank => _isBlank;
+
 	internal static Node CreateBlank(Type type, string name)
 	{
 		if (type.IsAbstract || !type.IsSubclassOf(typeof(Node)) && type != typeof(Node))
@@ -416,8 +418,17 @@ public partial class Node : GodotObject
 		return replacement;
 	}
 
-	public Node FindChild(string pattern, bool recursive = true, bool owned = true) =>
-		FindChildren(pattern, "", recursive, owned).FirstOrDefault();
+	/// <summary>A plain name that a missing scene would hold is made blank, as GetNode does.</summary>
+	public Node FindChild(string pattern, bool recursive = true, bool owned = true)
+	{
+		var found = FindChildren(pattern, "", recursive, owned).FirstOrDefault();
+		if (found == null && pattern.Length > 0 && pattern.IndexOfAny(new[] { '*', '?' }) < 0)
+		{
+			found = CreateBlank(BlankIntermediateType(this), pattern);
+			AddChild(found);
+		}
+		return found;
+	}
 
 	public Collections.Array<Node> FindChildren(string pattern, string type = "", bool recursive = true, bool owned = true)
 	{

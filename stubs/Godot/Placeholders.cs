@@ -1,6 +1,7 @@
 // Part of the engine stand-in: what a missing scene would have set. A script's [Export] node,
-// resource and array members that are still empty when the node first enters the tree get blank
-// ones: nodes become internal children named after the member, resources blank resources.
+// resource and array members that are still empty when its scene is instantiated or it first
+// enters the tree get blank ones: nodes become internal children named after the member,
+// resources blank resources, a scene named after a script class is rooted by that class.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -122,14 +123,29 @@ internal static class Placeholders
 			}
 			var blank = Node.CreateBlank(type, name.TrimStart('_'));
 			owner.AddChild(blank, false, Node.InternalMode.Back);
+			// Outside the tree (a scene being instantiated) the nested node's members are set now too.
+			if (!blank.IsInsideTree())
+				FillExports(blank);
 			value = blank;
 			return true;
 		}
 		if (type.IsSubclassOf(typeof(Resource)) && !type.IsAbstract)
 		{
 			value = Activator.CreateInstance(type, true);
+			if (value is PackedScene scene)
+				scene.RootType = SceneRootByName(name);
 			return true;
 		}
 		return false;
+	}
+
+	/// <summary>An exported scene named after a script class ("_chestScene", "_decorationItemPrefab") is rooted by it.</summary>
+	private static Type SceneRootByName(string member)
+	{
+		var name = member.TrimStart('_');
+		foreach (var suffix in new[] { "Prefab", "Scene" })
+			if (name.Length > suffix.Length && name.EndsWith(suffix))
+				name = name[..^suffix.Length];
+		return name.Length == 0 ? null : Bridge.ScriptManagerBridge.FindByName(char.ToUpperInvariant(name[0]) + name[1..]);
 	}
 }
