@@ -247,7 +247,11 @@ public partial class Node : GodotObject
 	private IEnumerable<Node> VisibleChildren(bool includeInternal) =>
 		includeInternal ? _children : _children.Where(c => !_internalChildren.Contains(c));
 
-	public int GetChildCount(bool includeInternal = false) => VisibleChildren(includeInternal).Count();
+	public int GetChildCount(bool includeInternal = false)
+	{
+		FillBlankListedChildren();
+		return VisibleChildren(includeInternal).Count();
+	}
 
 	public Collections.Array<Node> GetChildren(bool includeInternal = false)
 	{
@@ -256,11 +260,22 @@ public partial class Node : GodotObject
 			_listedChildrenFilled = true;
 			Placeholders.FillListedChildren(this);
 		}
+		FillBlankListedChildren();
 		return new(VisibleChildren(includeInternal).ToList());
 	}
 
 	private bool _inReady;
 	private bool _listedChildrenFilled;
+	private static readonly Stack<Node> ReadyRunning = new();
+
+	/// <summary>A blank node whose children a script lists in its _Ready gets those its scene would hold.</summary>
+	private void FillBlankListedChildren()
+	{
+		if (!_isBlank || _listedChildrenFilled || _children.Count > 0 || ReadyRunning.Count == 0 || !ReadyRunning.Peek().IsAncestorOf(this))
+			return;
+		_listedChildrenFilled = true;
+		Placeholders.FillListedChildrenOf(ReadyRunning.Peek(), this);
+	}
 
 	public Node GetChild(int idx, bool includeInternal = false)
 	{
@@ -516,7 +531,9 @@ public partial class Node : GodotObject
 		_readyCalled = true;
 		SafeNotify((int)NotificationReady);
 		_inReady = true;
+		ReadyRunning.Push(this);
 		SceneTree.Guard(_Ready);
+		ReadyRunning.Pop();
 		_inReady = false;
 		EmitSignal(SignalName.Ready);
 	}

@@ -85,6 +85,31 @@ internal static class Placeholders
 		}
 	}
 
+	/// <summary>
+	/// A script node that, in _Ready, lists the children of a blank node below it into a List or
+	/// array of a script class that it has not set yet and holds none of: the blank node gets them.
+	/// </summary>
+	public static void FillListedChildrenOf(Node owner, Node container)
+	{
+		for (var type = owner.GetType(); type != null && type.Assembly != typeof(Node).Assembly; type = type.BaseType)
+		{
+			foreach (var field in type.GetFields(Members))
+			{
+				var fieldType = field.FieldType;
+				var element = fieldType.IsArray ? fieldType.GetElementType()
+					: fieldType.IsGenericType && fieldType.GetGenericTypeDefinition() == typeof(List<>) ? fieldType.GetGenericArguments()[0] : null;
+				if (element == null || element.Assembly == typeof(Node).Assembly || !element.IsSubclassOf(typeof(Node)) || element.IsAbstract || element == owner.GetType())
+					continue;
+				if (field.GetValue(owner) != null || owner.AllChildren.Any(c => HasOfType(c, element)))
+					continue;
+				for (int i = 1; i <= ArrayLength; i++)
+					container.AddChild(Node.CreateBlank(element, element.Name + i));
+			}
+		}
+	}
+
+	private static bool HasOfType(Node node, Type type) => type.IsInstanceOfType(node) || node.AllChildren.Any(c => HasOfType(c, type));
+
 	/// <summary>A script node exporting its own kind, directly or through others, stops the chain.</summary>
 	private static bool InOwnChain(Node owner, Type type)
 	{
