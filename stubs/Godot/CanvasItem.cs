@@ -400,7 +400,8 @@ public partial class CollisionShape2D : Node2D
 	public new class PropertyName : Node2D.PropertyName { }
 	public new class SignalName : Node2D.SignalName { }
 
-	public Shape2D Shape { get; set; }
+	/// <summary>Blank collision shapes hold a rectangle, as the game's click and hover areas have.</summary>
+	public Shape2D Shape { get; set; } = new RectangleShape2D();
 	public bool Disabled { get; set; }
 
 	public Shape2D GetShape() => Shape;
