@@ -699,11 +699,10 @@ public partial class WildController : Node2D
             // 问题在于求垃圾都是常驻 没有 rarity 概念 
             GameItem[] items;
             Log.Debug($"[WildController] Pick trash. mapId: {_currentMap.id} _curBgIdx: {_curBgIdx}");
-            // The trash table is keyed by map id and then by _curBgIdx, which includes the map
-            // offset (map index * 3 + phase), so only the entries whose keys match that value are
-            // found; other cases fall through to the rarity-1 junk filter.
+            // The trash table is keyed by map id and then by the phase within the map; a map or
+            // phase it lacks falls through to the rarity-1 junk filter.
             if (TrashPhaseConfig.TryGetValue(_currentMap.id, out var _targetPhaseDict) &&
-                _targetPhaseDict.TryGetValue(_curBgIdx, out var _phaseTrashConfig))
+                _targetPhaseDict.TryGetValue(_curBgIdx % WildPhaseCnt, out var _phaseTrashConfig))
             {
                 items = GameData.Instance.FilterGameItems(item => _phaseTrashConfig.Contains(item.id)).ToArray();
             }
@@ -724,7 +723,7 @@ public partial class WildController : Node2D
         SetItemIconInDirt(resultItem);
         _wildItems.Enqueue(resultItem);
         Log.Debug($"[WildController] Pick category: {category} resultItem.id: {resultItem.id}");
-        // Chests use the Pick state and junk uses Pick2.
+        // Chests use the Pick state and junk uses Throw.
         return category == "chest" ? SELVILOR.Core.Player.PlayerState.Pick : SELVILOR.Core.Player.PlayerState.Throw;
     }
 
