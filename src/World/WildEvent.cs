@@ -113,7 +113,7 @@ namespace SELVILOR.World {
             // The time machine leaves before any reward or encounter count is saved; cleanup then
             // runs from OnTimeMachineTeleported instead of the end of this method.
             if (_eventConfig.pic == "time_machine") {
-                _curNpc.TimeMachineTeleport(OnTimeMachineTeleported, _mapConfig.id);
+                _curNpc.TimeMachineTeleport(OnTimeMachineTeleported, _mapConfig.id - 1);
                 // Unsubscribing here keeps a later InEventStateStarted from restarting this event
                 // while the teleport plays.
                 _player.InEventStateStarted -= Start;
