@@ -363,9 +363,9 @@ public partial class GuestRoom : Node2D
 
             if (_player.CurPhase == Player.PlayerPhase.Adult)
             {
-                // For adults a special tier means a junk hand-in and a common tier means a
-                // happiness task.
-                GuestTaskData.TaskType = GuestTaskData.EventTierData.IsSpecial ? GuestTaskType.JunkRecycle : GuestTaskType.HappyCheck;
+                // For adults a special tier means a happiness task and the common tier, built
+                // above with its task item, means a junk hand-in.
+                GuestTaskData.TaskType = GuestTaskData.EventTierData.IsSpecial ? GuestTaskType.HappyCheck : GuestTaskType.JunkRecycle;
             }
             else if (EventConfig.id == 24)
             {
