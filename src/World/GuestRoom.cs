@@ -511,8 +511,14 @@ public partial class GuestRoom : Node2D
         _curNpc.QueueFree();
         GuestTaskData.IsGuestVisited = false;
         _taskEndTime = Time.GetUnixTimeFromSystem();
-        // Clearing the event makes the next SpawnGuest pick a new one.
+        // Clearing the event makes the next SpawnGuest pick a new one; the next guest's task
+        // gets its own dialogue and starts from a count of zero.
         EventConfig = null;
+        _taskDialogueCtrl?.QueueFree();
+        _taskDialogueCtrl = null;
+        _attributeCheckDialogueCtrl?.QueueFree();
+        _attributeCheckDialogueCtrl = null;
+        GuestTaskData.CurItemCount = 0;
         GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.NPCTaskFinish);
     }
     
