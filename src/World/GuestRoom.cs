@@ -363,9 +363,9 @@ public partial class GuestRoom : Node2D
 
             if (_player.CurPhase == Player.PlayerPhase.Adult)
             {
-                // For adults a special tier means a junk hand-in and a common tier means a
-                // happiness task.
-                GuestTaskData.TaskType = GuestTaskData.EventTierData.IsSpecial ? GuestTaskType.JunkRecycle : GuestTaskType.HappyCheck;
+                // For adults a special tier means a happiness task and the common tier, built
+                // above with its task item, means a junk hand-in.
+                GuestTaskData.TaskType = GuestTaskData.EventTierData.IsSpecial ? GuestTaskType.HappyCheck : GuestTaskType.JunkRecycle;
             }
             else if (EventConfig.id == 24)
             {
@@ -511,8 +511,14 @@ public partial class GuestRoom : Node2D
         _curNpc.QueueFree();
         GuestTaskData.IsGuestVisited = false;
         _taskEndTime = Time.GetUnixTimeFromSystem();
-        // Clearing the event makes the next SpawnGuest pick a new one.
+        // Clearing the event makes the next SpawnGuest pick a new one; the next guest's task
+        // gets its own dialogue and starts from a count of zero.
         EventConfig = null;
+        _taskDialogueCtrl?.QueueFree();
+        _taskDialogueCtrl = null;
+        _attributeCheckDialogueCtrl?.QueueFree();
+        _attributeCheckDialogueCtrl = null;
+        GuestTaskData.CurItemCount = 0;
         GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.NPCTaskFinish);
     }
     
