@@ -1,10 +1,12 @@
 // Part of the engine stand-in: what a missing scene would have set. A script's [Export] node,
-// resource and array members that are still empty when the node first enters the tree get blank
-// ones: nodes become internal children named after the member, resources blank resources.
+// resource and array members that are still empty when its scene is instantiated, or when the
+// node first enters the tree, get blank ones: nodes become internal children named after the
+// member, resources blank resources.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace Godot;
 
@@ -15,21 +17,49 @@ internal static class Placeholders
 
 	private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-	public static void FillExports(Node node)
+	/// <summary>Blank script-class nodes given when a scene was instantiated, before its ancestors were known.</summary>
+	private static readonly ConditionalWeakTable<Node, HashSet<Node>> EarlyBlanks = new();
+
+	/// <summary>
+	/// A scene's exported members are set when it is instantiated, so the script can use them
+	/// before the node enters the tree. A blank made then for a script class is swapped for an
+	/// ancestor of that class when the node enters the tree under one.
+	/// </summary>
+	public static void FillExports(Node node, bool instantiating = false)
 	{
 		for (var type = node.GetType(); type != null && type.Assembly != typeof(Node).Assembly; type = type.BaseType)
 		{
 			foreach (var field in type.GetFields(Members).Where(f => f.IsDefined(typeof(ExportAttribute))))
 			{
-				if (field.GetValue(node) == null && TryMake(node, field.FieldType, field.Name, out var value))
+				if (Fill(node, field.FieldType, field.Name, field.GetValue(node), instantiating, out var value))
 					field.SetValue(node, value);
 			}
 			foreach (var property in type.GetProperties(Members).Where(p => p.IsDefined(typeof(ExportAttribute)) && p.CanRead && p.CanWrite))
 			{
-				if (property.GetIndexParameters().Length == 0 && property.GetValue(node) == null && TryMake(node, property.PropertyType, property.Name, out var value))
+				if (property.GetIndexParameters().Length == 0 && Fill(node, property.PropertyType, property.Name, property.GetValue(node), instantiating, out var value))
 					property.SetValue(node, value);
 			}
 		}
+	}
+
+	private static bool Fill(Node owner, Type type, string name, object current, bool instantiating, out object value)
+	{
+		if (current == null)
+		{
+			if (!TryMake(owner, type, name, out value))
+				return false;
+			if (instantiating && value is Node made && made.GetType().Assembly != typeof(Node).Assembly)
+				EarlyBlanks.GetOrCreateValue(owner).Add(made);
+			return true;
+		}
+		value = null;
+		if (instantiating || current is not Node blank || !EarlyBlanks.TryGetValue(owner, out var early) || !early.Remove(blank))
+			return false;
+		value = InOwnChain(owner, type) ? Ancestor(owner, type) : null;
+		if (value == null)
+			return false;
+		blank.FreeNow();
+		return true;
 	}
 
 	private static Node Ancestor(Node owner, Type type)

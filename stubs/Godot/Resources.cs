@@ -174,6 +174,7 @@ public partial class PackedScene : Resource
 			type = typeof(Node);
 		var node = (Node)Activator.CreateInstance(type, true);
 		node.Name = type.Name;
+		Placeholders.FillExports(node, instantiating: true);
 		return node;
 	}
 }
