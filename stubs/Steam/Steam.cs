@@ -332,11 +332,11 @@ public partial class Steam : GodotObject
 		return index >= 0 && index < list.Count ? list[index].Id : 0;
 	}
 
-	/// <summary>Empty when the user plays nothing; else id, ip, game_port, query_port, lobby.</summary>
+	/// <summary>Empty when the user plays nothing (no app, no lobby); else id, ip, game_port, query_port, lobby.</summary>
 	public GDictionary getFriendGamePlayed(long steamId)
 	{
 		var dict = new GDictionary();
-		if (!_users.TryGetValue(steamId, out var u) || u.GameAppId == 0) return dict;
+		if (!_users.TryGetValue(steamId, out var u) || u.GameAppId == 0 && u.GameLobbyId == 0) return dict;
 		dict["id"] = u.GameAppId;
 		dict["ip"] = "0.0.0.0";
 		dict["game_port"] = 0;
@@ -507,7 +507,7 @@ public partial class Steam : GodotObject
 	// Test-facing helpers (PascalCase; the game never calls these)
 	// =====================================================================================
 
-	/// <summary>Adds an immediate friend; gameAppId/lobbyId make getFriendGamePlayed report a game.</summary>
+	/// <summary>Adds an immediate friend; gameAppId or lobbyId makes getFriendGamePlayed report a game.</summary>
 	public void AddFriend(long steamId, string name, int personaState = PersonaOnline, long gameAppId = 0, long lobbyId = 0)
 	{
 		var u = GetOrAddUser(steamId);
