@@ -218,7 +218,10 @@ public interface IAwaitable<out TResult>
 	IAwaiter<TResult> GetAwaiter();
 }
 
-/// <summary>Completes when the source emits the signal; the awaiting code resumes right there.</summary>
+/// <summary>
+/// Completes when the source emits the signal; the awaiting code resumes right there. With no
+/// source (a node's GetTree() outside the tree) the engine reports an error and it never completes.
+/// </summary>
 public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
 {
 	private Action _continuation;
@@ -226,6 +229,11 @@ public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
 
 	public SignalAwaiter(GodotObject source, StringName signal, GodotObject target)
 	{
+		if (source == null)
+		{
+			GD.PushError($"Parameter \"p_source\" is null (awaiting signal '{signal}').");
+			return;
+		}
 		Func<Variant[], Variant> onSignal = args =>
 		{
 			Complete(args);

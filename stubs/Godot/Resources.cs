@@ -161,6 +161,9 @@ public partial class PackedScene : Resource
 	/// <summary>The script class whose node roots this scene, when one is known.</summary>
 	internal Type RootType;
 
+	/// <summary>Makes the root of a scene a test has added (StandIn.AddScene).</summary>
+	internal Func<Node> MakeRoot;
+
 	public bool CanInstantiate() => true;
 
 	public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Make(typeof(Node));
@@ -169,6 +172,13 @@ public partial class PackedScene : Resource
 
 	private Node Make(Type asked)
 	{
+		if (MakeRoot != null)
+		{
+			var root = MakeRoot();
+			root.Name = ResourceLoader.SceneRootName(ResourcePath);
+			Placeholders.FillExports(root, instantiating: true);
+			return root;
+		}
 		var type = RootType != null && asked.IsAssignableFrom(RootType) ? RootType : asked;
 		if (type.IsAbstract)
 			type = typeof(Node);
@@ -192,6 +202,7 @@ public static class ResourceLoader
 	}
 
 	private static readonly Dictionary<string, Resource> Cache = new();
+	internal static readonly Dictionary<string, Func<Node>> AddedScenes = new();
 	private static readonly Dictionary<string, int> Requested = new();
 
 	private static readonly string[] BlankKinds = { ".png", ".jpg", ".jpeg", ".webp", ".svg", ".wav", ".ogg", ".mp3", ".tres", ".res", ".theme", ".gdshader", ".shader", ".ttf", ".otf", ".atlas", ".skel", ".json" };
@@ -201,7 +212,7 @@ public static class ResourceLoader
 		if (ProjectSettings.FileExists(path))
 			return true;
 		if (path.EndsWith(".tscn") || path.EndsWith(".scn"))
-			return SceneRootType(path) != null;
+			return AddedScenes.ContainsKey(path) || SceneRootType(path) != null;
 		return BlankKinds.Any(path.EndsWith);
 	}
 
@@ -226,7 +237,7 @@ public static class ResourceLoader
 		if (path.EndsWith(".tscn") || path.EndsWith(".scn"))
 		{
 			var rootType = SceneRootType(path);
-			return new PackedScene { ResourcePath = path, RootType = rootType };
+			return new PackedScene { ResourcePath = path, RootType = rootType, MakeRoot = AddedScenes.GetValueOrDefault(path) };
 		}
 		if (path.EndsWith(".cs"))
 			return new CSharpScript(path);
@@ -253,11 +264,20 @@ public static class ResourceLoader
 	}
 
 	/// <summary>The scene "res://x/y_z.tscn" is rooted by the script class named YZ, if there is one.</summary>
-	internal static Type SceneRootType(string path)
+	internal static Type SceneRootType(string path) => Bridge.ScriptManagerBridge.FindByName(SceneRootName(path));
+
+	/// <summary>"res://x/y_z.tscn" gives "YZ".</summary>
+	internal static string SceneRootName(string path)
 	{
 		var file = System.IO.Path.GetFileNameWithoutExtension(path);
-		var className = string.Concat(file.Split('_', StringSplitOptions.RemoveEmptyEntries).Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
-		return Bridge.ScriptManagerBridge.FindByName(className);
+		return string.Concat(file.Split('_', StringSplitOptions.RemoveEmptyEntries).Select(w => char.ToUpperInvariant(w[0]) + w[1..]));
+	}
+
+	/// <summary>A scene missing from the project, as a test supplies it: its root node, exports set.</summary>
+	internal static void AddScene(string path, Func<Node> makeRoot)
+	{
+		AddedScenes[path] = makeRoot;
+		Cache.Remove(path);
 	}
 
 	public static Error LoadThreadedRequest(string path, string typeHint = "", bool useSubThreads = false, CacheMode cacheMode = CacheMode.Reuse)

@@ -19,6 +19,7 @@ public static class StandIn
 		Directory.CreateDirectory(OS.UserDir);
 		OS.CmdlineArgs = cmdlineArgs ?? System.Array.Empty<string>();
 		OS.Opened.Clear();
+		ResourceLoader.AddedScenes.Clear();
 		Input.Reset();
 		Engine.TimeScale = 1;
 		var layout = ProjectSettings.GetSetting("audio/buses/default_bus_layout", "res://default_bus_layout.tres").AsString();
@@ -37,6 +38,13 @@ public static class StandIn
 		var type = Bridge.ScriptManagerBridge.FindByPath(path) ?? throw new FileNotFoundException("No script class at " + path);
 		return (Node)Activator.CreateInstance(type, true);
 	}
+
+	/// <summary>
+	/// Supplies a scene the project lacks whose root is not named after its script class (for
+	/// example a script reused with other exported values): instantiating it calls makeRoot.
+	/// Scenes added this way last until the next Boot.
+	/// </summary>
+	public static void AddScene(string path, Func<Node> makeRoot) => ResourceLoader.AddScene(path, makeRoot);
 
 	/// <summary>Runs frames until the given game time has passed or the game quits.</summary>
 	public static void Run(SceneTree tree, double seconds, double frameTime = FrameTime)
