@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Godot;
 
-public partial class FileAccess : RefCounted
+public partial class FileAccess : RefCounted, IDisposable
 {
 	[Flags]
 	public enum ModeFlags : long
@@ -128,6 +128,7 @@ public partial class FileAccess : RefCounted
 		_stream?.Dispose();
 	}
 
+	/// <summary>Closes the file; `using` reaches this (the class implements IDisposable itself), as freeing the engine's file object closes it.</summary>
 	public new void Dispose()
 	{
 		Close();
