@@ -49,7 +49,11 @@ internal static class Placeholders
 			if (!TryMake(owner, type, name, out value))
 				return false;
 			if (instantiating && value is Node made && made.GetType().Assembly != typeof(Node).Assembly)
+			{
+				// A script node inside a scene is itself instantiated with its exports set.
 				EarlyBlanks.GetOrCreateValue(owner).Add(made);
+				FillExports(made, instantiating: true);
+			}
 			return true;
 		}
 		value = null;
