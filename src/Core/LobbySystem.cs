@@ -44,7 +44,8 @@ namespace SELVILOR.Core
 			base._Ready();
 			Instance = this;
 
-			CheckCommandLine();
+			// The pet the check reads is loaded with the world, after the autoloads are ready.
+			GlobalSignals.Instance.GameLoaded += CheckCommandLine;
 
 			// Subscriptions are paired with the removals in _ExitTree so that a freed node gets no
 			// callbacks.
