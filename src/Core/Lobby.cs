@@ -165,6 +165,7 @@ public partial class Lobby : Node2D
             gene = selfGene,
             introduction = "",
         };
+        npcNode.playerSteamId = selfId;
         PlayerAdultSkin skin = new PlayerAdultSkin(selfSkin);
 
         npcNode.ApplySkin(skin);
