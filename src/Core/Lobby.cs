@@ -966,9 +966,7 @@ public partial class Lobby : Node2D
             SkinDict = SaveSystem.Instance.CurSave.SkinDict,
             MarriageSkinDict = npc.npcSkin.GetPartsActive()
         });
-        // saveJson is a fresh object, so this increments whatever Generation the new SaveJsonFile
-        // starts with, not the current save's value.
-        saveJson.Generation++;
+        saveJson.Generation = SaveSystem.Instance.CurSave.Generation + 1;
         saveJson.CurrentPhase = 0;
         saveJson.Gene = newGene;
         // Each stat of the child keeps the player's value when it is lower than the partner's, and
@@ -1030,7 +1028,7 @@ public partial class Lobby : Node2D
             SkinDict = SaveSystem.Instance.CurSave.SkinDict,
             MarriageSkinDict = npc.npcSkin.GetPartsActive()
         });   // 历史婚姻表
-        saveJson.Generation++;     // 自己世代++
+        saveJson.Generation = SaveSystem.Instance.CurSave.Generation + 1;     // 自己世代++
         saveJson.CurrentPhase = 0;  // 把阶段设置为婴儿期
         saveJson.Gene = newGene;
         // Same stat rule as the offline path, but both sides come from the lobby NPC infos. These
