@@ -360,11 +360,11 @@ namespace SELVILOR.UI
 			Log.Debug($"[MarriageGachaWindow] ready gene: {openArg.gene}");
 			Log.Debug($"[MarriageGachaWindow] ready skin: {openArg.skin}");
 			
-			// The owned set is rebuilt from the profile's unlocked keys every time the window
+			// The owned set is rebuilt from the profile's unlocked genes every time the window
 			// becomes ready, so draws compare against the current save rather than a previous
 			// session.
 			gacha.owned.Clear();
-			foreach (var id in SaveSystem.Instance.CurProfile.Unlocked.Keys)
+			foreach (var id in SaveSystem.Instance.CurProfile.GeneUnlocked.Keys)
 			{
 				gacha.owned.Add(id);
 			}
