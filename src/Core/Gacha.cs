@@ -219,9 +219,11 @@ public class MarriageGacha
     // Update left owned and not owned limited gene, profile and etc.
     public void DrawPostProcess(GachaResult result)
     {
-        // Item 999 is the coin reward; coins go neither into the profile nor into owned.
+        // Item 999 is the coin reward; coins are credited and go neither into the profile nor
+        // into owned.
         if (result.itemId == 999)
         {
+            SaveSystem.Instance.Money += result.itemCount;
             return;
         }
         else
