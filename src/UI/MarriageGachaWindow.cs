@@ -486,6 +486,7 @@ namespace SELVILOR.UI
 				item.SetCount(result.itemCount);
 				resultContainer.AddChild(item);
 			}
+			AchievementSystem.Instance.StatGachaGene(1);
 
 			PanelShowAnimation();
 
@@ -556,6 +557,7 @@ namespace SELVILOR.UI
 				
 				resultContainer.AddChild(item);
 			}
+			AchievementSystem.Instance.StatGachaGene(6);
 			
 			PanelShowAnimation();
 
