@@ -605,8 +605,11 @@ public partial class Steam : GodotObject
 		if (installed) _installedDlcs.Add(dlcId);
 	}
 
-	/// <summary>Queues dlc_installed(dlcId), as Steam does when an owned add-on finishes installing.</summary>
-	public void QueueDlcInstalledForTest(int dlcId) => Queue("dlc_installed", dlcId);
+	/// <summary>Queues dlc_installed(dlcId), as Steam does when an owned add-on finishes installing; nothing for one not owned.</summary>
+	public void QueueDlcInstalledForTest(int dlcId)
+	{
+		if (_ownedDlcs.Contains(dlcId)) Queue("dlc_installed", dlcId);
+	}
 
 	public void SetAchievementForTest(string name, bool achieved)
 	{
