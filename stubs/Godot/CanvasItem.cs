@@ -84,7 +84,14 @@ public partial class CanvasItem : Node
 	public int ZIndex { get; set; }
 	public bool ZAsRelative { get; set; } = true;
 	public bool TopLevel { get; set; }
-	public Material Material { get; set; }
+	private Material _material;
+
+	/// <summary>A blank node stands for a scene's node, whose material the scene sets: it has a blank shader material.</summary>
+	public Material Material
+	{
+		get => _material ??= IsBlank ? new ShaderMaterial() : null;
+		set => _material = value;
+	}
 	public bool UseParentMaterial { get; set; }
 
 	public void Show() => Visible = true;

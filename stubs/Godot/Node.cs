@@ -389,6 +389,9 @@ public partial class Node : GodotObject
 
 	private bool _isBlank;
 
+	/// <summary>Made by the stand-in for a node a scene would hold.</summary>
+	internal bool IsBlank => _isBlank;
+
 	internal static Node CreateBlank(Type type, string name)
 	{
 		if (type.IsAbstract || !type.IsSubclassOf(typeof(Node)) && type != typeof(Node))
