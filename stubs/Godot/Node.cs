@@ -419,8 +419,17 @@ public partial class Node : GodotObject
 		return replacement;
 	}
 
-	public Node FindChild(string pattern, bool recursive = true, bool owned = true) =>
-		FindChildren(pattern, "", recursive, owned).FirstOrDefault();
+	/// <summary>A plain name that a missing scene would hold is made blank, as GetNode does.</summary>
+	public Node FindChild(string pattern, bool recursive = true, bool owned = true)
+	{
+		var found = FindChildren(pattern, "", recursive, owned).FirstOrDefault();
+		if (found == null && pattern.Length > 0 && pattern.IndexOfAny(new[] { '*', '?' }) < 0)
+		{
+			found = CreateBlank(BlankIntermediateType(this), pattern);
+			AddChild(found);
+		}
+		return found;
+	}
 
 	public Collections.Array<Node> FindChildren(string pattern, string type = "", bool recursive = true, bool owned = true)
 	{
