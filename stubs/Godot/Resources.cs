@@ -174,6 +174,9 @@ public partial class PackedScene : Resource
 			type = typeof(Node);
 		var node = (Node)Activator.CreateInstance(type, true);
 		node.Name = type.Name;
+		// A scene sets its exported members when it is instantiated; those of an ancestor's class
+		// wait for the tree.
+		Placeholders.FillExports(node);
 		return node;
 	}
 }
