@@ -1,6 +1,6 @@
 // Part of the engine stand-in: nodes, their tree, paths and lifecycle. Children that a missing
 // scene would hold are made blank on first GetNode, and [Export] members a scene would set get
-// blank placeholders when the node first enters the tree.
+// blank placeholders when its scene is instantiated or it first enters the tree.
 using System;
 using System.Collections.Generic;
 using System.Linq;

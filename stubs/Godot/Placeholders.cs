@@ -1,6 +1,7 @@
 // Part of the engine stand-in: what a missing scene would have set. A script's [Export] node,
-// resource and array members that are still empty when the node first enters the tree get blank
-// ones: nodes become internal children named after the member, resources blank resources.
+// resource and array members that are still empty when its scene is instantiated or it first
+// enters the tree get blank ones: nodes become internal children named after the member,
+// resources blank resources, a scene named after a script class is rooted by that class.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -128,8 +129,20 @@ internal static class Placeholders
 		if (type.IsSubclassOf(typeof(Resource)) && !type.IsAbstract)
 		{
 			value = Activator.CreateInstance(type, true);
+			if (value is PackedScene scene)
+				scene.RootType = SceneRootByName(name);
 			return true;
 		}
 		return false;
+	}
+
+	/// <summary>An exported scene named after a script class ("_chestScene", "_itemPrefab") is rooted by it.</summary>
+	private static Type SceneRootByName(string member)
+	{
+		var name = member.TrimStart('_');
+		foreach (var suffix in new[] { "Prefab", "Scene" })
+			if (name.Length > suffix.Length && name.EndsWith(suffix))
+				name = name[..^suffix.Length];
+		return name.Length == 0 ? null : Bridge.ScriptManagerBridge.FindByName(char.ToUpperInvariant(name[0]) + name[1..]);
 	}
 }
