@@ -63,21 +63,30 @@ internal static class PropertyAccess
 		return null;
 	}
 
-	/// <summary>Reads "property" or "property:sub" (x, y, r, g, b, a).</summary>
+	/// <summary>Reads "property" or "property:sub" (x, y, r, g, b, a, or a material's shader_parameter/name).</summary>
 	public static Variant GetPath(GodotObject obj, NodePath path)
 	{
 		var parts = ((string)path).Split(':');
 		var value = Get(obj, parts[0]);
+		if (parts.Length > 1 && value.Obj is ShaderMaterial material && parts[1].StartsWith(ShaderParameter))
+			return material.GetShaderParameter(parts[1][ShaderParameter.Length..]);
 		return parts.Length > 1 ? GetSub(value, parts[1]) : value;
 	}
 
 	public static void SetPath(GodotObject obj, NodePath path, Variant value)
 	{
 		var parts = ((string)path).Split(':');
+		if (parts.Length > 1 && Get(obj, parts[0]).Obj is ShaderMaterial material && parts[1].StartsWith(ShaderParameter))
+		{
+			material.SetShaderParameter(parts[1][ShaderParameter.Length..], value);
+			return;
+		}
 		if (parts.Length > 1)
 			value = SetSub(Get(obj, parts[0]), parts[1], value.As<float>());
 		Set(obj, parts[0], value);
 	}
+
+	private const string ShaderParameter = "shader_parameter/";
 
 	private static Variant GetSub(Variant value, string sub) => (value.Obj, sub) switch
 	{
