@@ -1,6 +1,7 @@
 // Stand-in for the spine-godot module classes, which stock GodotSharp lacks. There is no
-// skeleton art here: skins are names, every animation lasts one second, tracks hold the
-// animation set on them and advance with the frame, and completing one raises AnimationCompleted.
+// skeleton art here: skins are names, every animation lasts one second unless a length is given
+// for its name (SpineAnimation.Lengths, what the art would hold), tracks hold the animation set on
+// them and advance with the frame, and completing one raises AnimationCompleted.
 using System.Collections.Generic;
 
 namespace Godot;
@@ -103,8 +104,6 @@ public partial class SpineAnimationState : RefCounted
 
 public partial class SpineTrackEntry : RefCounted
 {
-	public const float Duration = 1f;
-
 	private readonly SpineAnimation _animation;
 	private bool _loop;
 	private float _trackTime;
@@ -118,6 +117,8 @@ public partial class SpineTrackEntry : RefCounted
 		_animation = new SpineAnimation(animationName);
 		_loop = loop;
 	}
+
+	private float Duration => _animation.GetDuration();
 
 	internal bool Advance(float delta)
 	{
@@ -143,6 +144,9 @@ public partial class SpineTrackEntry : RefCounted
 
 public partial class SpineAnimation : RefCounted
 {
+	/// <summary>Animation lengths in seconds by name, as the skeleton art would give them.</summary>
+	public static readonly Dictionary<string, float> Lengths = new();
+
 	private readonly string _name;
 
 	public SpineAnimation() { }
@@ -153,6 +157,7 @@ public partial class SpineAnimation : RefCounted
 	}
 
 	public string GetName() => _name;
+	public float GetDuration() => Lengths.GetValueOrDefault(_name, 1f);
 }
 
 public partial class SpineSkeleton : RefCounted
