@@ -131,8 +131,8 @@ public partial class Player : Node2D
 
     public bool CheckEggoIsIncubate(bool showTips = false)
     {
-        // Any phase other than Baby counts as hatched and passes.
-        if (Instance.CurPhase != PlayerPhase.Baby)
+        // Any phase other than Egg counts as hatched and passes.
+        if (Instance.CurPhase != PlayerPhase.Egg)
         {
             return true;
         }

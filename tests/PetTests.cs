@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Godot;
+using SELVILOR.Core;
+using SELVILOR.Misc;
+using SELVILOR.UI;
+using Xunit;
+using static SELVILOR.Core.Player;
+
+namespace Game.Tests;
+
+/// <summary>The pet jobs E1-E11, each from the handler the player's click, a button or a timer reaches.</summary>
+public class PetTests
+{
+	[Fact]
+	public void E1_GrownEggOpensIncubatorAndSecondGenerationHatchesThroughTheEditWindow()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		SaveSystem.Instance.CurSave.Generation = 2;
+		var otherSkin = GameData.Instance.FilterGene(g => g.part == "skin_color" && !SaveSystem.Instance.CurProfile.GeneUnlocked.ContainsKey(g.id)).First();
+		SaveSystem.Instance.CurProfile.GeneUnlocked[otherSkin.id] = true;
+		var phases = new List<(int, int)>();
+		GlobalSignals.Instance.PlayerPhaseChanged += (a, b) => phases.Add((a, b));
+
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Walk, 10));
+		var incubator = (Incubator)p.Get("_incubator");
+		Assert.True(incubator.light.Visible);
+		Press(p);
+
+		var window = (EditEggoWindow)View("edit_eggo_window");
+		Assert.True((bool)p.Get("_paused"));
+		All<GeneItem>(window.itemContainer).First(i => i.gene.id == otherSkin.id).OnItemClicked();
+		window.OnNameEdited(" ");
+		window.OnConfirmClicked();
+		Assert.True(window.emptyNameTips.Visible);
+		Assert.True(HUD.Instance.IsOpen("edit_eggo_window"));
+		window.OnNameEdited("Pip");
+		window.OnConfirmClicked();
+		host.RunUntil(() => p.CurPhase == PlayerPhase.Baby, 5);
+
+		Assert.Equal(PlayerPhase.Baby, p.CurPhase);
+		Assert.Contains(((int)PlayerPhase.Egg, (int)PlayerPhase.Baby), phases);
+		Assert.False(HUD.Instance.IsOpen("edit_eggo_window"));
+		Assert.False(HUD.Instance.IsOpen("set_name"));
+		Assert.Equal("Pip", SaveSystem.Instance.CurSave.Name);
+		var parts = GeneUtils.SplitGeneParts(SaveSystem.Instance.CurSave.Gene);
+		Assert.Equal(PlayerAdultSkin.FindSkinColorById(otherSkin.id), (parts.skinColor, parts.skinColorDark));
+		Assert.Equal(0.3f * p.StomachPointMax, p.StomachPoint, 0.5f);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E1_FirstGenerationHatchesAtOnceAndAsksForAName()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		p.GrowthPoint = 100;
+		host.RunUntil(() => p.CurState == PlayerState.Walk, 5);
+		Press(p);
+		host.RunUntil(() => p.CurPhase == PlayerPhase.Baby, 5);
+
+		Assert.False(HUD.Instance.IsOpen("edit_eggo_window"));
+		var setName = (SetName)View("set_name");
+		((LineEdit)setName.Get("_nameEdit")).Text = "Momo";
+		setName.OnConfirmClicked();
+		Assert.Equal("Momo", SaveSystem.Instance.CurSave.Name);
+		Assert.False((bool)p.Get("_paused"));
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E2_BabyGrowsToYouthThenAdultAndAgesAsAnAdult()
+	{
+		using var host = BootPastGuide();
+		using var art = new Art(("zhuanchang", 2f));
+		var p = Player.Instance;
+		Hatch(host);
+		int youthSignals = 0, age = 0;
+		GlobalSignals.Instance.GrowUpToYouth += () => youthSignals++;
+		GlobalSignals.Instance.PlayerAgeChanged += a => age = a;
+
+		p.GrowthPoint = 100;
+		Assert.True(host.RunUntil(() => youthSignals == 1, 10));
+		Assert.Equal(PlayerPhase.Youth, p.CurPhase);
+		Assert.True(p.GrowthPoint < 5);
+
+		p.GrowthPoint = 100;
+		Assert.True(host.RunUntil(() => p.CurPhase == PlayerPhase.Adult && !(bool)p.Get("_paused"), 10));
+		Assert.Equal(18, age);
+		Assert.Equal(p.StomachPointMax, p.StomachPoint, 0.5f);
+		Assert.Equal(1, host.Steam.getStatInt("BRING_UP"));
+		Assert.Contains(p.IterateActionQueue(), a => a.type == EggoActionType.GoOut && a.item.id == 701);
+
+		p._agePoint = DemandExistDuration - 0.01f;
+		host.Frames(2);
+		Assert.Equal(19, p.Age);
+		Assert.Equal(19, age);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E3_FeedFromShopChargesMoneyAndFillsStomach()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		var apple = Item(110);
+		long money = SaveSystem.Instance.Money;
+		float stomach = p.StomachPoint, strength = p.Strength, happy = p.Happy;
+		int stomachMax = p.StomachPointMax;
+
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), apple.id).OnButtonPressed();
+		Assert.Equal(money - apple.price, SaveSystem.Instance.Money);
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Eat, 2));
+
+		Assert.Equal(stomachMax + apple.mealCapAdd, p.StomachPointMax);
+		Assert.Equal(stomach + apple.meal, p.StomachPoint, 0.5f);
+		Assert.Equal(strength + apple.strengthAdd, p.Strength, 0.01f);
+		Assert.Equal(happy + 5, p.Happy);
+		Assert.Equal(1, host.Steam.getStatInt("FEED"));
+		Assert.True(host.RunUntil(() => p.CurrentAction == null && p.CurState == PlayerState.Idle, 5));
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E4_PillFromShopHealsAndRaisesMaxHealth()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		var pill = Item(202);
+		long money = SaveSystem.Instance.Money;
+		float health = p.HealthPoint;
+		int healthMax = p.HealthPointMax;
+
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), pill.id).OnButtonPressed();
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Heal, 2));
+
+		Assert.Equal(money - pill.price, SaveSystem.Instance.Money);
+		Assert.Equal(healthMax + pill.healthCapAdd, p.HealthPointMax);
+		Assert.Equal(health + pill.heal, p.HealthPoint, 0.5f);
+		Assert.Equal(1, host.Steam.getStatInt("HEAL"));
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Idle, 5));
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	// ---- helpers ----
+
+	/// <summary>Lengths the skeleton art would give some animations, for one test.</summary>
+	private sealed class Art : IDisposable
+	{
+		public Art(params (string name, float seconds)[] lengths)
+		{
+			foreach (var (name, seconds) in lengths)
+				SpineAnimation.Lengths[name] = seconds;
+		}
+
+		public void Dispose() => SpineAnimation.Lengths.Clear();
+	}
+
+	/// <summary>Starts a profile whose opening guide is behind it (its step past the last one).</summary>
+	private static GameHost BootPastGuide()
+	{
+		var host = GameHost.Boot();
+		SaveSystem.Instance.CurProfile.step = 1000;
+		host.RunUntil(() => Player.Instance != null && HUD.Instance.IsOpen("main_menu"), 10);
+		return host;
+	}
+
+	/// <summary>A left press and release on the pet, as its area delivers them.</summary>
+	private static void Press(Player p)
+	{
+		foreach (var pressed in new[] { true, false })
+			p.Call(Player.MethodName.OnAreaInputEvent, p.GetViewport(), new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed }, 0);
+	}
+
+	/// <summary>A first-generation egg grown, hatched by a click and named.</summary>
+	private static void Hatch(GameHost host)
+	{
+		var p = Player.Instance;
+		p.GrowthPoint = 100;
+		host.RunUntil(() => p.CurState == PlayerState.Walk, 5);
+		Press(p);
+		host.RunUntil(() => p.CurPhase == PlayerPhase.Baby, 5);
+		((SetName)View("set_name")).OnConfirmClicked();
+		host.Frames(1);
+	}
+
+	private static GameItem Item(int id)
+	{
+		GameData.Instance.TryGetGameItem(id, out var item);
+		return item;
+	}
+
+	private static Node View(string name)
+	{
+		Assert.True(HUD.Instance.TryFindView(name, out var view), name + " is not open");
+		return view;
+	}
+
+	private static IEnumerable<T> All<T>(Node node) where T : Node
+	{
+		foreach (var child in node.GetChildren(true))
+		{
+			if (child is T t)
+				yield return t;
+			foreach (var below in All<T>(child))
+				yield return below;
+		}
+	}
+
+	private static ShopItem ShopItemOf(Node window, int id) => All<ShopItem>(window).First(i => i.item?.id == id);
+}
