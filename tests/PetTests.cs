@@ -148,6 +148,76 @@ public class PetTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
+	[Fact]
+	public void E5_ToyFromToyWindowIsPlayedAndRaisesItsAttribute()
+	{
+		using var host = BootPastGuide();
+		using var art = new Art(("zhuanchang", 2f));
+		var p = Player.Instance;
+		var tips = new List<string>();
+		GlobalSignals.Instance.ShowTextTips += tips.Add;
+		Hatch(host);
+		host.Main.World.OnToyClicked();
+		Assert.False(HUD.Instance.IsOpen("toy_window"));
+		Assert.Contains("CannotPlayToyBaby", tips);
+
+		GrowToYouth(host);
+		var windmill = Item(8012);
+		SaveSystem.Instance.AddConsumable(windmill.id, 1);
+		int played = 0;
+		GlobalSignals.Instance.PlayToy += () => played++;
+		float intelligence = p.Intelligence;
+		long money = SaveSystem.Instance.Money;
+		host.Main.World.OnToyClicked();
+		ShopItemOf(View("toy_window"), windmill.id).OnButtonPressed();
+
+		Assert.Equal(1, p.ToyPlayedCnt);
+		Assert.Equal(money, SaveSystem.Instance.Money);
+		Assert.False(SaveSystem.Instance.CurProfile.Consumables.TryGetValue(windmill.id, out var left) && left > 0);
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Play, 2));
+		Assert.True(host.RunUntil(() => p.CurState != PlayerState.Play, 10));
+		Assert.Equal(1, played);
+		Assert.Equal(intelligence + windmill.intelligenceAdd, p.Intelligence, 0.01f);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E5_BallAndBubbleToysRaiseTheirAttributes()
+	{
+		using var host = BootPastGuide();
+		using var art = new Art(("zhuanchang", 2f));
+		var p = Player.Instance;
+		Hatch(host);
+		GrowToYouth(host);
+		var (top, bubbles) = (Item(8036), Item(8027));
+		float strength = p.Strength, charm = p.Charm;
+
+		Assert.True(p.PushToyQueue(top, true));
+		Assert.True(p.PushToyQueue(bubbles, true));
+		Assert.True(host.RunUntil(() => p.CurrentAction == null && p.CurState == PlayerState.Idle, 20));
+
+		Assert.Equal(strength + top.strengthAdd, p.Strength, 0.01f);
+		Assert.Equal(charm + bubbles.charmAdd, p.Charm, 0.01f);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E5_CurtainReportsItsOpeningOnceThenLeaves()
+	{
+		using var host = BootPastGuide();
+		var curtain = new SELVILOR.Effect.Curtain();
+		host.Main.World.AddChild(curtain);
+		int opened = 0;
+		curtain.CurtainOpened += () => opened++;
+
+		curtain.PlayAnim();
+		host.Run(4);
+
+		Assert.Equal(1, opened);
+		Assert.False(GodotObject.IsInstanceValid(curtain));
+		Assert.Empty(host.Tree.Errors);
+	}
+
 	// ---- helpers ----
 
 	/// <summary>Lengths the skeleton art would give some animations, for one test.</summary>
@@ -188,6 +258,14 @@ public class PetTests
 		host.RunUntil(() => p.CurPhase == PlayerPhase.Baby, 5);
 		((SetName)View("set_name")).OnConfirmClicked();
 		host.Frames(1);
+	}
+
+	/// <summary>A hatched baby grown on into a youth.</summary>
+	private static void GrowToYouth(GameHost host)
+	{
+		var p = Player.Instance;
+		p.GrowthPoint = 100;
+		Assert.True(host.RunUntil(() => p.CurPhase == PlayerPhase.Youth && !(bool)p.Get("_paused"), 10));
 	}
 
 	private static GameItem Item(int id)

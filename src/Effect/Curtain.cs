@@ -14,6 +14,7 @@ public partial class Curtain : Node2D
         if (_spine.IsState("doudong") && _spine.IsAnimationEnd())
         {
             CurtainOpened?.Invoke();
+            _spine.SetAnimation("out", false);
         }
 
         if (_spine.IsState("out") && _spine.IsAnimationEnd())
@@ -23,13 +24,12 @@ public partial class Curtain : Node2D
     }
 
     /// <summary>
-    /// Queues appear, doudong, then out; _Process reports the opening after doudong and frees the
-    /// node after out.
+    /// Queues appear, then doudong once; _Process reports the opening when doudong ends, plays out
+    /// and frees the node after out.
     /// </summary>
     public void PlayAnim()
     {
         _spine.SetAnimation("appear", false);
-        _spine.AddAnimation("doudong");
-        _spine.AddAnimation("out");
+        _spine.AddAnimation("doudong", 0, false);
     }
 }
