@@ -218,6 +218,78 @@ public class PetTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
+	[Fact]
+	public void E6_TimerDemandIsMetByTheMatchingPurchaseAndOtherwiseExpires()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		if (p.CurrentDemand == null)
+			RaiseDemand(host);
+		p.Call(Player.MethodName.DemandCheckTimer);
+		var demand = p.CurrentDemand;
+		Assert.Equal(EggoDemondType.Eat, demand.type);
+		Assert.True(p.demandBubble.Visible);
+		float happy = p.Happy;
+
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), demand.demondItem.id).OnButtonPressed();
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Eat, 2));
+		Assert.Null(p.CurrentDemand);
+		Assert.Equal(happy + 10 + 5, p.Happy);
+
+		RaiseDemand(host);
+		Assert.NotNull(p.CurrentDemand);
+		Time.Skip(DemandExistDuration + 1);
+		host.Frames(1);
+		Assert.Null(p.CurrentDemand);
+		Assert.Equal(happy + 10 + 5, p.Happy);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E6_YouthAsksForFurnitureAndTouchAndIsPleasedWhenGiven()
+	{
+		using var host = BootPastGuide();
+		using var art = new Art(("zhuanchang", 2f));
+		var p = Player.Instance;
+		Hatch(host);
+		GrowToYouth(host);
+		var seen = new HashSet<EggoDemondType>();
+		for (int i = 0; i < 100 && !(seen.Contains(EggoDemondType.Furniture) && seen.Contains(EggoDemondType.Touch)); i++)
+		{
+			if (p.CurrentDemand != null)
+			{
+				Time.Skip(DemandExistDuration + 1);
+				host.Frames(1);
+			}
+			RaiseDemand(host);
+			var demand = p.CurrentDemand;
+			if (!seen.Add(demand.type))
+				continue;
+			float happy = p.Happy;
+			if (demand.type == EggoDemondType.Furniture)
+			{
+				Assert.True(demand.demondItem.IsFurniture());
+				Assert.Equal("商店", demand.demondItem.unlockDescription);
+				GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.PlayerBuyFurniture, demand.demondItem.id);
+			}
+			else if (demand.type == EggoDemondType.Touch)
+			{
+				p.CurrentSaveMoney = 5;
+				Press(p);
+			}
+			else
+				continue;
+			Assert.Null(p.CurrentDemand);
+			Assert.Equal(happy + 10, p.Happy);
+		}
+
+		Assert.Contains(EggoDemondType.Furniture, seen);
+		Assert.Contains(EggoDemondType.Touch, seen);
+		Assert.Empty(host.Tree.Errors);
+	}
+
 	// ---- helpers ----
 
 	/// <summary>Lengths the skeleton art would give some animations, for one test.</summary>
@@ -266,6 +338,19 @@ public class PetTests
 		var p = Player.Instance;
 		p.GrowthPoint = 100;
 		Assert.True(host.RunUntil(() => p.CurPhase == PlayerPhase.Youth && !(bool)p.Get("_paused"), 10));
+	}
+
+	/// <summary>The demand timer's ticks, as its timer delivers them, until a demand shows.</summary>
+	private static void RaiseDemand(GameHost host)
+	{
+		var p = Player.Instance;
+		for (int i = 0; i < 20 && p.CurrentDemand == null; i++)
+		{
+			p.Call(Player.MethodName.DemandCheckTimer);
+			Time.Skip(5);
+		}
+		Assert.NotNull(p.CurrentDemand);
+		host.Frames(1);
 	}
 
 	private static GameItem Item(int id)

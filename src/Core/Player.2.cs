@@ -556,7 +556,7 @@ namespace SELVILOR.Core
 			{
 				return false;
 			}
-			if (item.subCategory != "floor" && item.subCategory != "ground" && item.subCategory != "wall" && item.subCategory != "ceiling")
+			if (item.subCategory != "bedroom" && item.subCategory != "livingroom" && item.subCategory != "bathroom" && item.subCategory != "background")
 			{
 				return false;
 			}
