@@ -290,6 +290,189 @@ public class PetTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
+	[Fact]
+	public void E7_AfterFiveMinutesThePetSleepsInTheBedroomAndHeals()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		Assert.Equal(SELVILOR.Core.World.HomeState.LivingRoom, host.Main.World.CurRoom);
+
+		Time.Skip(300);
+		host.Frames(1);
+		Assert.Equal(EggoActionType.Sleep, p.CurrentAction?.type);
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Sleep && p.GetNode<SpineSprite>("SubViewportContainer/SubViewport/Baby").IsState("shuijiao"), 5));
+		Assert.Equal(SELVILOR.Core.World.HomeState.Bedroom, host.Main.World.CurRoom);
+		float health = p.HealthPoint;
+		host.Run(2);
+		Assert.True(p.HealthPoint > health);
+
+		Time.Skip(15);
+		host.Frames(2);
+		Assert.NotEqual(PlayerState.Sleep, p.CurState);
+		Assert.Null(p.CurrentAction);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E8_BabyPooIsClickedAwayForCoins()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		int pooed = 0, cleaned = 0;
+		GlobalSignals.Instance.EggoPoo += () => pooed++;
+		GlobalSignals.Instance.CleanPoo += () => cleaned++;
+
+		p.PooPoint = p.PooPointMax;
+		Assert.True(host.RunUntil(() => pooed == 1, 3));
+		Assert.True(p.PooPoint < 1);
+		var poos = All<SELVILOR.World.Poo>(host.Main.World).ToList();
+		Assert.NotEmpty(poos);
+
+		long money = SaveSystem.Instance.Money;
+		foreach (var poo in poos)
+		{
+			while (GodotObject.IsInstanceValid(poo))
+			{
+				poo.Call(SELVILOR.World.Poo.MethodName.OnAreaInput, poo.GetViewport(), new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }, 0);
+				host.RunUntil(() => !GodotObject.IsInstanceValid(poo) || (int)poo.Get("hp") > 0 && poo.GetNode<SpineSprite>("pooSpine").IsState("enen_idle"), 60);
+			}
+		}
+		Assert.Equal(poos.Count, cleaned);
+		CollectCoins(host);
+		Assert.Equal(money + 10 * poos.Count, SaveSystem.Instance.Money);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E8_YouthPooDirtiesTheToiletWhichIsScrubbedOrAutoCleaned()
+	{
+		using var host = BootPastGuide();
+		using var art = new Art(("zhuanchang", 2f), ("laba_lababa", 3f));
+		var p = Player.Instance;
+		Hatch(host);
+		GrowToYouth(host);
+		var toilet = (SELVILOR.World.Toilet)host.Main.World.Get("_toilet");
+		int brushed = 0;
+		GlobalSignals.Instance.BrushToilet += () => brushed++;
+
+		p.PooPoint = p.PooPointMax;
+		Assert.True(host.RunUntil(() => (int)toilet.Get("_stainedPoint") > 0, 10));
+		Assert.Equal(SELVILOR.Core.World.HomeState.Bathroom, host.Main.World.CurRoom);
+		int stained = (int)toilet.Get("_stainedPoint");
+
+		toilet.EmitSignal(Area2D.SignalName.MouseEntered);
+		var press = new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true };
+		host.Tree.PushInput(press);
+		toilet.EmitSignal(CollisionObject2D.SignalName.InputEvent, toilet.GetViewport(), press, 0);
+		Assert.True(toilet.IsCleaning);
+		for (int i = 0; i < 20; i++)
+		{
+			toilet.EmitSignal(CollisionObject2D.SignalName.InputEvent, toilet.GetViewport(), new InputEventMouseMotion { Relative = new Vector2(30, 40) }, 0);
+			host.Frames(5);
+		}
+		Assert.Equal(stained - 100, (int)toilet.Get("_stainedPoint"));
+		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
+		host.Frames(1);
+		Assert.False(toilet.IsCleaning);
+
+		SaveSystem.Instance.Money = 1000;
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), 9301).OnButtonPressed();
+		Assert.Equal(1000 - Item(9301).price, SaveSystem.Instance.Money);
+		Assert.True(toilet.IsCleaning);
+		Assert.True(host.RunUntil(() => (int)toilet.Get("_stainedPoint") == 0, 20));
+		Assert.Equal(1, brushed);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E9_SavingsGrowAndAClickDropsThemAsCoins()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), 110).OnButtonPressed();
+		host.RunUntil(() => !p.IsStomachLow, 2);
+
+		for (int i = 0; i < 50; i++)
+			p.Call(Player.MethodName.SaveMoneyTimer);
+		Assert.Equal(50 * p.saveMoneySpeed, p.CurrentSaveMoney, 0.01f);
+		int coins = (int)p.CurrentSaveMoney;
+		long money = SaveSystem.Instance.Money;
+		Press(p);
+		host.Frames(15);
+		Assert.Equal(50 * p.saveMoneySpeed - coins, p.CurrentSaveMoney, 0.01f);
+		CollectCoins(host);
+		Assert.Equal(money + coins, SaveSystem.Instance.Money);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E10_DragMovesThePetWithinBoundsDropsCoinsAndReleasePutsItDown()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		var world = host.Main.World;
+		((Node2D)world.Get("_dragAreaLeftTop")).GlobalPosition = new Vector2(0, 0);
+		((Node2D)world.Get("_dragAreaRightBottom")).GlobalPosition = new Vector2(900, 900);
+		var window = host.Tree.Root.Position;
+		var start = p.GlobalPosition;
+		int drops = 0;
+		GlobalSignals.Instance.TouchEggoDropCoin += () => drops++;
+
+		p.Call(Player.MethodName.OnAreaInputEvent, p.GetViewport(), new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = new Vector2(500, 500) }, 0);
+		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, GlobalPosition = window + new Vector2(500, 500) });
+		host.Tree.PushInput(new InputEventMouseMotion { GlobalPosition = window + new Vector2(1500, 300) });
+		host.Run(1);
+		Assert.Equal(new Vector2(900, start.Y - 200), p.GlobalPosition);
+		Assert.True(drops >= 2);
+
+		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, GlobalPosition = window + new Vector2(1500, 300) });
+		host.Frames(1);
+		Assert.Equal(new Vector2(900, start.Y), p.GlobalPosition);
+		Assert.False(p.GetNode<SpineSprite>("SubViewportContainer/SubViewport/Baby").IsState("yaohuang"));
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E11_AttributesReachThePlayerInfoPanelAndStatsTheStatusBubble()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		var info = (PlayerInfo)p.Get("_playerInfo");
+		var changes = new List<(float, float)>();
+		GlobalSignals.Instance.PlayerCharmChanged += (a, b) => changes.Add((a, b));
+
+		Assert.True(p.IsStomachLow);
+		host.Frames(15);
+		Assert.True(p.statusBubble.Visible);
+		Assert.Equal(PlayerStatusBubble.BubbleInfo.QuickFood, p.statusBubble.info);
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), 111).OnBtnQuickFoodClick();
+		long money = SaveSystem.Instance.Money;
+		p.statusBubble.OnBubblePressed();
+		Assert.Equal(money - Item(111).price, SaveSystem.Instance.Money);
+		Assert.True(host.RunUntil(() => p.CurState == PlayerState.Eat, 2));
+		Assert.Equal((1f, 2f), changes.Single());
+		host.Frames(1);
+		Assert.True(info.Visible);
+		Assert.Equal("+1", ((Label)info.Get("_charmIncText")).Text);
+		host.Run(2);
+		Assert.Equal("2", ((Label)info.Get("_charmText")).Text);
+		Assert.False(p.statusBubble.Visible);
+		host.Run(2);
+		Assert.False(info.Visible);
+		p.OnMouseEnterPlayer();
+		host.Frames(1);
+		Assert.True(info.Visible);
+		Assert.Empty(host.Tree.Errors);
+	}
+
 	// ---- helpers ----
 
 	/// <summary>Lengths the skeleton art would give some animations, for one test.</summary>
@@ -351,6 +534,16 @@ public class PetTests
 		}
 		Assert.NotNull(p.CurrentDemand);
 		host.Frames(1);
+	}
+
+	/// <summary>The pointer passes over every dropped coin, once it may be picked up.</summary>
+	private static void CollectCoins(GameHost host)
+	{
+		host.Run(0.4);
+		foreach (var coin in All<DropCoin>(host.Tree.Root).ToList())
+			coin.OnMouseEnter();
+		host.Run(0.3);
+		Assert.Empty(All<DropCoin>(host.Tree.Root));
 	}
 
 	private static GameItem Item(int id)

@@ -560,7 +560,7 @@ namespace SELVILOR.Core
             AchievementSystem.Instance.StatMoneyByEggo(totalMoney);
 
             var count = 0;
-            while (money >= 0 && count < 10)
+            while (money > 0 && count < 10)
             {
                 GenerateDropCoin(1);
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
