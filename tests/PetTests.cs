@@ -473,6 +473,148 @@ public class PetTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
+	// ---- rules the jobs rest on ----
+
+	[Fact]
+	public void E3_ShopRefusesAnEggOrShortMoneyAndCancellingGivesBackWhatWasPaid()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		var tips = new List<string>();
+		GlobalSignals.Instance.ShowTextTips += tips.Add;
+		host.Main.World.OnShopClicked();
+		Assert.False(HUD.Instance.IsOpen("shop_window"));
+		Assert.Contains("PrioritizeIncubateTips", tips);
+
+		Hatch(host);
+		host.Main.World.OnShopClicked();
+		var shop = View("shop_window");
+		SaveSystem.Instance.Money = 5;
+		ShopItemOf(shop, 110).OnButtonPressed();
+		Assert.Equal("NotEnoughMoneyTips", ((Label)shop.Get("_tipsLabel")).Text);
+		Assert.Empty(p.IterateActionQueue());
+		Assert.Equal(5, SaveSystem.Instance.Money);
+
+		SaveSystem.Instance.Money = 300;
+		SaveSystem.Instance.AddConsumable(110, 1);
+		foreach (var id in new[] { 111, 110, 202 })
+			ShopItemOf(shop, id).OnButtonPressed();
+		Assert.Equal(300 - 50 - 30, SaveSystem.Instance.Money);
+		Assert.False(SaveSystem.Instance.CurProfile.Consumables.ContainsKey(110));
+
+		p.CancelAction(0);
+		p.CancelAction(2);
+		Assert.Equal(300 - 50, SaveSystem.Instance.Money);
+		p.CancelAction(1);
+		Assert.Equal(300 - 50, SaveSystem.Instance.Money);
+		Assert.Equal(1, SaveSystem.Instance.CurProfile.Consumables[110]);
+		Assert.Equal(new[] { 111 }, p.IterateActionQueue().Select(a => a.item.id));
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E3_AutoFeederBoughtInTheShopFeedsAtOnceAndTheShopOffersTheNextLevel()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		SaveSystem.Instance.Money = 1000;
+		host.Main.World.OnShopClicked();
+		var shop = View("shop_window");
+
+		ShopItemOf(shop, 9101).OnButtonPressed();
+
+		Assert.Equal(1000 - Item(9101).price, SaveSystem.Instance.Money);
+		Assert.Equal(new[] { 108 }, p.IterateActionQueue().Select(a => a.item.id));
+		Assert.Equal(9101, AutoSystem.Instance.GetCurAutomationId("food"));
+		Assert.Contains(All<ShopItem>(shop), i => i.item?.id == 9102);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E5_AFullQueueTakesNoMoreToysAndChargesNothing()
+	{
+		using var host = BootPastGuide();
+		using var art = new Art(("zhuanchang", 2f));
+		var p = Player.Instance;
+		Hatch(host);
+		GrowToYouth(host);
+		SaveSystem.Instance.AddConsumable(8012, 9);
+		host.Main.World.OnToyClicked();
+		var window = View("toy_window");
+
+		for (int i = 0; i < 8; i++)
+			ShopItemOf(window, 8012).OnButtonPressed();
+
+		Assert.Equal(7, p.IterateActionQueue().Count());
+		Assert.Equal(7, p.ToyPlayedCnt);
+		Assert.Equal(2, SaveSystem.Instance.CurProfile.Consumables[8012]);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E9_SavingsWaitForAFedPetStopAtTheCapAndTheFullBubbleCollectsThem()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		long money = SaveSystem.Instance.Money;
+		Press(p);
+		CollectCoins(host);
+		Assert.Equal(money + 1, SaveSystem.Instance.Money);
+
+		Assert.True(p.IsStomachLow);
+		p.Call(Player.MethodName.SaveMoneyTimer);
+		Assert.Equal(0, p.CurrentSaveMoney);
+
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), 110).OnButtonPressed();
+		host.RunUntil(() => !p.IsStomachLow, 2);
+		for (int i = 0; i < p.saveMoneyMax / p.saveMoneySpeed + 10; i++)
+			p.Call(Player.MethodName.SaveMoneyTimer);
+		Assert.Equal(p.saveMoneyMax, p.CurrentSaveMoney);
+		host.Frames(15);
+		Assert.Equal(PlayerStatusBubble.BubbleInfo.MoneyFull, p.statusBubble.info);
+		Assert.True(p.statusBubble.Visible);
+
+		money = SaveSystem.Instance.Money;
+		int saved = (int)p.CurrentSaveMoney;
+		p.statusBubble.OnBubblePressed();
+		host.Frames(30);
+		CollectCoins(host);
+		Assert.Equal(money + saved, SaveSystem.Instance.Money);
+		Assert.True(p.CurrentSaveMoney < 1);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
+	public void E11_OnlyARiseInAnAttributeCountsForItsStatAndLowHealthOffersAPill()
+	{
+		using var host = BootPastGuide();
+		var p = Player.Instance;
+		Hatch(host);
+		int signals = 0;
+		GlobalSignals.Instance.PlayerStrengthChanged += (_, _) => signals++;
+
+		p.Strength = 4;
+		Assert.Equal(4, host.Steam.getStatInt("STRENGTH"));
+		p.Strength = 2;
+		Assert.Equal(4, host.Steam.getStatInt("STRENGTH"));
+		Assert.Equal(2, signals);
+
+		host.Main.World.OnShopClicked();
+		ShopItemOf(View("shop_window"), 111).OnButtonPressed();
+		host.RunUntil(() => !p.IsStomachLow, 2);
+		host.Run(1);
+		p.HealthPoint = 0.2f * p.HealthPointMax;
+		host.Run(1);
+		Assert.Equal(PlayerStatusBubble.BubbleInfo.QuickHeal, p.statusBubble.info);
+		Assert.True(p.statusBubble.Visible);
+		p.statusBubble.OnBubblePressed();
+		Assert.Contains(p.IterateActionQueue(), a => a.type == EggoActionType.Heal && a.item.id == QuickFoodSystem.Instance.GetQuickHealId());
+		Assert.Empty(host.Tree.Errors);
+	}
+
 	// ---- helpers ----
 
 	/// <summary>Lengths the skeleton art would give some animations, for one test.</summary>

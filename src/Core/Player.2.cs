@@ -30,7 +30,7 @@ namespace SELVILOR.Core
 		}
 		public bool PushPillQueue(GameItem healItem)
 		{
-			return PushAction(new EggoAction { type = EggoActionType.Heal, duration = 2.0f, item = healItem, NeedLimit = true }) ;
+			return PushAction(new EggoAction { type = EggoActionType.Heal, duration = 2.0f, item = healItem, NeedLimit = true, IsPricedWithOff = healItem.PriceWithOff() < healItem.price }) ;
 		}
 		public bool PushToyQueue(GameItem item, bool isLimit = false)
 		{
@@ -84,7 +84,8 @@ namespace SELVILOR.Core
 				type = EggoActionType.Eat,
 				duration = 2,
 				item = foodItem,
-				NeedLimit = isLimit
+				NeedLimit = isLimit,
+				IsPricedWithOff = foodItem.PriceWithOff() < foodItem.price
 			};
 			return PushAction(action);
 		}
