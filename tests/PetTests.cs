@@ -357,22 +357,23 @@ public class PetTests
 		int brushed = 0;
 		GlobalSignals.Instance.BrushToilet += () => brushed++;
 
+		p.HealthPoint = p.HealthPointMax;
 		p.PooPoint = p.PooPointMax;
 		Assert.True(host.RunUntil(() => (int)toilet.Get("_stainedPoint") > 0, 10));
 		Assert.Equal(SELVILOR.Core.World.HomeState.Bathroom, host.Main.World.CurRoom);
-		int stained = (int)toilet.Get("_stainedPoint");
+		Assert.Equal(100, (int)toilet.Get("_stainedPoint"));
 
 		toilet.EmitSignal(Area2D.SignalName.MouseEntered);
 		var press = new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true };
 		host.Tree.PushInput(press);
 		toilet.EmitSignal(CollisionObject2D.SignalName.InputEvent, toilet.GetViewport(), press, 0);
 		Assert.True(toilet.IsCleaning);
-		for (int i = 0; i < 20; i++)
+		for (int i = 0; i < 10; i++)
 		{
 			toilet.EmitSignal(CollisionObject2D.SignalName.InputEvent, toilet.GetViewport(), new InputEventMouseMotion { Relative = new Vector2(30, 40) }, 0);
 			host.Frames(5);
 		}
-		Assert.Equal(stained - 100, (int)toilet.Get("_stainedPoint"));
+		Assert.Equal(50, (int)toilet.Get("_stainedPoint"));
 		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
 		host.Frames(1);
 		Assert.False(toilet.IsCleaning);
