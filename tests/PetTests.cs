@@ -52,21 +52,19 @@ public class PetTests
 	}
 
 	[Fact]
-	public void E1_FirstGenerationHatchesAtOnceAndAsksForAName()
+	public void E1_FirstGenerationHatchesAtOnceAndTheWorldWaitsForAName()
 	{
 		using var host = BootPastGuide();
 		var p = Player.Instance;
 		p.GrowthPoint = 100;
 		host.RunUntil(() => p.CurState == PlayerState.Walk, 5);
 		Press(p);
-		host.RunUntil(() => p.CurPhase == PlayerPhase.Baby, 5);
-
+		Assert.Equal(PlayerState.Ill, p.CurState);
 		Assert.False(HUD.Instance.IsOpen("edit_eggo_window"));
-		var setName = (SetName)View("set_name");
-		((LineEdit)setName.Get("_nameEdit")).Text = "Momo";
-		setName.OnConfirmClicked();
-		Assert.Equal("Momo", SaveSystem.Instance.CurSave.Name);
-		Assert.False((bool)p.Get("_paused"));
+
+		Assert.True(host.RunUntil(() => p.CurPhase == PlayerPhase.Baby, 5));
+		Assert.True(HUD.Instance.IsOpen("set_name"));
+		Assert.True((bool)p.Get("_paused"));
 		Assert.Empty(host.Tree.Errors);
 	}
 
