@@ -1,8 +1,11 @@
 // Part of the engine stand-in: resources. Art, sound, themes and shaders the repo lacks load as
-// blank placeholders; a missing scene "res://x/y_z.tscn" instantiates the script class named YZ.
+// blank placeholders; a missing scene "res://x/y_z.tscn" instantiates the script class named YZ,
+// and a scene with no known root, instantiated untyped, the class its caller tests the node as.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Godot;
 
@@ -163,7 +166,40 @@ public partial class PackedScene : Resource
 
 	public bool CanInstantiate() => true;
 
-	public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Make(typeof(Node));
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	public Node Instantiate(GenEditState editState = GenEditState.Disabled) =>
+		Make(RootType == null ? CheckedType(new StackFrame(1)) ?? typeof(Node) : typeof(Node));
+
+	/// <summary>
+	/// A scene whose root is unknown, instantiated untyped and then tested "as X" or "is X" by its
+	/// caller, is made as that class X: the root the scene would hold.
+	/// </summary>
+	private static Type CheckedType(StackFrame caller)
+	{
+		var method = caller.GetMethod();
+		var il = method?.GetMethodBody()?.GetILAsByteArray();
+		int at = caller.GetILOffset();
+		if (il == null || at < 0)
+			return null;
+		for (int i = at; i <= at + 8 && i + 10 <= il.Length; i++)
+		{
+			if ((il[i] != 0x6F && il[i] != 0x28) || il[i + 5] != 0x75)
+				continue;
+			try
+			{
+				var typeArgs = method.DeclaringType?.IsGenericType == true ? method.DeclaringType.GetGenericArguments() : null;
+				var called = method.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1), typeArgs, null);
+				if (called?.DeclaringType != typeof(PackedScene) || called.Name != nameof(Instantiate))
+					continue;
+				var type = method.Module.ResolveType(BitConverter.ToInt32(il, i + 6), typeArgs, null);
+				return type.IsSubclassOf(typeof(Node)) ? type : null;
+			}
+			catch (ArgumentException)
+			{
+			}
+		}
+		return null;
+	}
 
 	public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => (T)(object)Make(typeof(T));
 
