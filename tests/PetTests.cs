@@ -180,22 +180,23 @@ public class PetTests
 	}
 
 	[Fact]
-	public void E5_BallAndBubbleToysRaiseTheirAttributes()
+	public void E5_BallBubbleAndCurtainToysRaiseTheirAttributes()
 	{
 		using var host = BootPastGuide();
 		using var art = new Art(("zhuanchang", 2f));
 		var p = Player.Instance;
 		Hatch(host);
 		GrowToYouth(host);
-		var (top, bubbles) = (Item(8036), Item(8027));
-		float strength = p.Strength, charm = p.Charm;
+		var (top, bubbles, curtain) = (Item(8036), Item(8027), Item(8010));
+		float strength = p.Strength, charm = p.Charm, fortune = p.Fortune;
 
-		Assert.True(p.PushToyQueue(top, true));
-		Assert.True(p.PushToyQueue(bubbles, true));
-		Assert.True(host.RunUntil(() => p.CurrentAction == null && p.CurState == PlayerState.Idle, 20));
+		foreach (var toy in new[] { top, bubbles, curtain })
+			Assert.True(p.PushToyQueue(toy, true));
+		Assert.True(host.RunUntil(() => p.CurrentAction == null && p.CurState == PlayerState.Idle, 30));
 
 		Assert.Equal(strength + top.strengthAdd, p.Strength, 0.01f);
 		Assert.Equal(charm + bubbles.charmAdd, p.Charm, 0.01f);
+		Assert.Equal(fortune + curtain.fortuneAdd, p.Fortune, 0.01f);
 		Assert.Empty(host.Tree.Errors);
 	}
 
