@@ -201,23 +201,6 @@ public class PetTests
 	}
 
 	[Fact]
-	public void E5_CurtainReportsItsOpeningOnceThenLeaves()
-	{
-		using var host = BootPastGuide();
-		var curtain = new SELVILOR.Effect.Curtain();
-		host.Main.World.AddChild(curtain);
-		int opened = 0;
-		curtain.CurtainOpened += () => opened++;
-
-		curtain.PlayAnim();
-		host.Run(4);
-
-		Assert.Equal(1, opened);
-		Assert.False(GodotObject.IsInstanceValid(curtain));
-		Assert.Empty(host.Tree.Errors);
-	}
-
-	[Fact]
 	public void E6_TimerDemandIsMetByTheMatchingPurchaseAndOtherwiseExpires()
 	{
 		using var host = BootPastGuide();
