@@ -108,6 +108,7 @@ public class PetTests
 		long money = SaveSystem.Instance.Money;
 		float stomach = p.StomachPoint, strength = p.Strength, happy = p.Happy;
 		int stomachMax = p.StomachPointMax;
+		float demandMet = p.CurrentDemand?.demondItem?.id == apple.id ? 10 : 0;
 
 		host.Main.World.OnShopClicked();
 		ShopItemOf(View("shop_window"), apple.id).OnButtonPressed();
@@ -117,7 +118,7 @@ public class PetTests
 		Assert.Equal(stomachMax + apple.mealCapAdd, p.StomachPointMax);
 		Assert.Equal(stomach + apple.meal, p.StomachPoint, 0.5f);
 		Assert.Equal(strength + apple.strengthAdd, p.Strength, 0.01f);
-		Assert.Equal(happy + 5, p.Happy);
+		Assert.Equal(happy + 5 + demandMet, p.Happy);
 		Assert.Equal(1, host.Steam.getStatInt("FEED"));
 		Assert.True(host.RunUntil(() => p.CurrentAction == null && p.CurState == PlayerState.Idle, 5));
 		Assert.Empty(host.Tree.Errors);
