@@ -409,6 +409,27 @@ public class HomeTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
+	[Fact]
+	public void H5_OwnedMachinesActAgainAfterARestart()
+	{
+		string userDir;
+		using (var first = BootAdult())
+		{
+			SaveSystem.Instance.Money = 2000;
+			Click(OpenShop(), 9301);            // cleaner: every 300 s
+			userDir = first.UserDir;
+			first.Close();
+		}
+		using var host = GameHost.Boot(userDir);
+		host.RunUntil(() => HUD.Instance.IsOpen("main_menu"), 10);
+		int cleans = 0;
+		GlobalSignals.Instance.DoAutoCleanToilet += () => cleans++;
+
+		StandIn.Run(host.Tree, 301, 0.5);
+		Assert.Equal(1, cleans);
+		Assert.Empty(host.Tree.Errors);
+	}
+
 	// ---------------------------------------------------------------- H6 chests
 
 	[Fact]

@@ -66,6 +66,8 @@ namespace SELVILOR.Core
             GlobalSignals.Instance.Connect(GlobalSignals.SignalName.PlayerBuyAutomation, Callable.From<int>(OnPlayerBuyAutomation));
 
             Init();
+            // The save was loaded before this node was ready, so its first Reload went unheard.
+            Refresh();
 
             watch.Stop();
             SELVILOR.Misc.Log.Debug($"[AutoSystem] ready time: {watch.ElapsedMilliseconds} ms");
