@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -56,6 +57,18 @@ public sealed class GameHost : IDisposable
 				if (typeof(GodotObject).IsAssignableFrom(field.FieldType) || field.FieldType.IsPrimitive)
 					field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
 			}
+		}
+	}
+
+	/// <summary>The nodes of type T below a node, internal ones included, leaving out those queued to be freed.</summary>
+	public static IEnumerable<T> All<T>(Node node) where T : Node
+	{
+		foreach (var child in node.GetChildren(true))
+		{
+			if (child is T t && !child.IsQueuedForDeletion())
+				yield return t;
+			foreach (var inner in All<T>(child))
+				yield return inner;
 		}
 	}
 

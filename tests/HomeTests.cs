@@ -7,6 +7,7 @@ using SELVILOR.Core;
 using SELVILOR.UI;
 using SELVILOR.World;
 using Xunit;
+using static Game.Tests.GameHost;
 
 namespace Game.Tests;
 
@@ -27,17 +28,6 @@ public class HomeTests
 	}
 
 	private static MainMenu Menu => (MainMenu)HUD.Instance.Open("main_menu");
-
-	private static IEnumerable<T> All<T>(Node node) where T : Node
-	{
-		foreach (var child in node.GetChildren(true))
-		{
-			if (child is T t && !child.IsQueuedForDeletion())
-				yield return t;
-			foreach (var inner in All<T>(child))
-				yield return inner;
-		}
-	}
 
 	private static void Collect(int id, int count = 1)
 	{

@@ -6,6 +6,7 @@ using SELVILOR.Core;
 using SELVILOR.Misc;
 using SELVILOR.UI;
 using Xunit;
+using static Game.Tests.GameHost;
 using static SELVILOR.Core.Player;
 
 namespace Game.Tests;
@@ -682,17 +683,6 @@ public class PetTests
 	{
 		Assert.True(HUD.Instance.TryFindView(name, out var view), name + " is not open");
 		return view;
-	}
-
-	private static IEnumerable<T> All<T>(Node node) where T : Node
-	{
-		foreach (var child in node.GetChildren(true))
-		{
-			if (child is T t)
-				yield return t;
-			foreach (var below in All<T>(child))
-				yield return below;
-		}
 	}
 
 	private static ShopItem ShopItemOf(Node window, int id) => All<ShopItem>(window).First(i => i.item?.id == id);
