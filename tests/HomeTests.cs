@@ -326,6 +326,8 @@ public class HomeTests
 		ClickItem(items[0]);
 		var moved = layout[0].Position;
 		Assert.NotEqual(new Vector2I(0, 0), moved);
+		var origin = window.Get("_originMarker").As<Marker2D>().Position;
+		Assert.True((HomeController.GetDecorationPosition(origin, moved, items[0].Width, items[0].Height) - items[0].Position).Length() < 0.01f);
 
 		window.GetNode<TextureButton>("createButton").EmitSignal(BaseButton.SignalName.Pressed);
 		var decorationBag = HUD.Instance.Open("decoration_bag_window");
@@ -546,11 +548,14 @@ public class HomeTests
 			userDir = host.UserDir;
 			Collect(101, 2);
 			Collect(104);
+			Collect(51350);
 			var bag = RedPointSystem.Instance.GetRedPoint("root/bag");
-			Assert.Equal(3, bag.number);
+			Assert.Equal(4, bag.number);
 			RedPointSystem.Instance.ClearRedPointNumber("root/bag/misc/101");
-			Assert.Equal(1, bag.number);
+			Assert.Equal(2, bag.number);
 			Assert.Equal(1, RedPointSystem.Instance.GetRedPoint("root/bag/misc").number);
+			RedPointSystem.Instance.ClearRedPointNumber("root/bag/misc");   // a parent clears its leaves
+			Assert.Equal(1, bag.number);
 			SaveSystem.Instance.SaveCurSave();
 			Assert.Empty(host.Tree.Errors);
 		}
@@ -558,8 +563,8 @@ public class HomeTests
 		using var again = GameHost.Boot(userDir);
 		again.RunUntil(() => HUD.Instance.IsOpen("main_menu"), 10);
 		Assert.Equal(1, RedPointSystem.Instance.GetRedPoint("root/bag").number);
-		Assert.Equal(1, RedPointSystem.Instance.GetRedPoint("root/bag/misc/104").number);
-		Assert.Equal(0, RedPointSystem.Instance.GetRedPoint("root/bag/misc/101").number);
+		Assert.Equal(1, RedPointSystem.Instance.GetRedPoint("root/bag/drawing/51350").number);
+		Assert.Equal(0, RedPointSystem.Instance.GetRedPoint("root/bag/misc").number);
 		Assert.Empty(again.Tree.Errors);
 	}
 

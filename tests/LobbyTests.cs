@@ -319,13 +319,26 @@ public class LobbyTests
 		Assert.False(Lobby.Instance.TryFindNPC(Ann, out _));
 
 		// Bob marries our pet: a wedding plays, and the egg waits in our marriage history.
-		Receive(host, Bob, new LobbyMessagePayload { action = "marriage", selfId = Bob, selfName = "Bob", selfGene = BobGene, selfSkin = Skin(BobGene), marriageId = Me, newGene = BobGene, eggSkinName = "hong" }, 60 * 8);
+		var wedding = new LobbyMessagePayload { action = "marriage", selfId = Bob, selfName = "Bob", selfGene = BobGene, selfSkin = Skin(BobGene), marriageId = Me, newGene = BobGene, eggSkinName = "hong" };
+		Receive(host, Bob, wedding, 60 * 8);
 		var history = ((MultiPlayerGameplayMarriageLobby)LobbySystem.Instance.gameplay).marriageHistory.Single();
 		Assert.Equal((Bob, Me), (history.selfId, history.marriageId));
 		Assert.True(Lobby.Instance.GetNode<Control>("HBoxContainer/EggButton/RedPoint").Visible);
 		Assert.Equal(1, host.Steam.Stats["ATTEND_WEDDING"]);
+		Assert.True(Lobby.Instance.TryFindNPC(Bob, out var bobAfter));
+		Assert.Same(bob, bobAfter);         // Bob's own pet stays
+
+		// A second egg, deleted from the list, stays deleted when the list opens again.
+		Receive(host, Bob, wedding, 60 * 8);
+		Lobby.Instance.Call(Lobby.MethodName.OnChooseEggClicked);
+		var eggs = Lobby.Instance.chooseEgg.itemContainer.GetChildren().OfType<LobbyChooseEggItem>().ToArray();
+		Assert.Equal(2, eggs.Length);
+		eggs[1].Call(LobbyChooseEggItem.MethodName.OnDeleteClicked);
+		Lobby.Instance.chooseEgg.deleteConfirm.Call(ConfirmDialog.MethodName.OnConfirmClicked);
+		Lobby.Instance.Call(Lobby.MethodName.OnChooseEggClicked);
 
 		Lobby.Instance.Call(Lobby.MethodName.OnChooseEggClicked);
+		host.Frames(1);
 		var egg = Lobby.Instance.chooseEgg.itemContainer.GetChildren().OfType<LobbyChooseEggItem>().Single();
 		egg.Call(LobbyChooseEggItem.MethodName.OnConfirmClicked);
 		Lobby.Instance.chooseEgg.chooseConfirm.Call(ConfirmDialog.MethodName.OnConfirmClicked);
@@ -462,12 +475,17 @@ public class LobbyTests
 		Assert.Equal(new[] { "Player", "Ann" }, rows.Select(r => r.nicknameLabel.Text));
 		rows[1].Call(LobbyInviteFriendItem.MethodName.OnInviteClicked);
 		Assert.Equal((bobs, Ann), host.Steam.Invites.Single());
+		host.Steam.AddRemoteMember(bobs, Cid, "Cid");     // a newcomer stands in the next free place
+		SetRemotePet(host, bobs, Cid, "Cid");
+		Receive(host, Cid, new LobbyMessagePayload { action = "join_hello" });
+		Assert.True(visit.TryFindEggo(Cid, out _));
+		Assert.Equal(3, visit.eggoContainer.GetChildren().OfType<VisitEggo>().Select(e => e.Position).Distinct().Count());
 		visit.Call(VisitLobby.MethodName.OnSettingsClicked);
 		Assert.True(HUD.Instance.IsOpen("settings_window"));
 
 		visit.Call(VisitLobby.MethodName.OnExitClicked);
 		Assert.Equal(0, SteamManager.Instance.currentJoinedLobbyId);
-		Assert.Equal(new[] { Bob }, host.Steam.GetLobbyForTest(bobs).Members);
+		Assert.Equal(new[] { Bob, Cid }, host.Steam.GetLobbyForTest(bobs).Members);
 		Assert.Null(LobbySystem.Instance.gameplay);
 		Assert.True(host.Main.World.Visible);
 		Assert.False(visit.root.Visible);

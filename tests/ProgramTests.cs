@@ -119,14 +119,18 @@ public class ProgramTests
 
 		window = (SaveWindow)HUD.Instance.Open("save_window");
 		host.Frames(2);
-		window.Call(SaveWindow.MethodName.OnCellClick, 0, true);
+		window.Call(SaveWindow.MethodName.OnCellClick, 1, true);    // not the current save
 		window.Call(SaveWindow.MethodName.OnBtnChangeClick);
 		var nameEdit = window.Get("_nameEdit").As<LineEdit>();
 		nameEdit.CaretColumn = nameEdit.Text.Length;
 		nameEdit.InsertTextAtCaret("加微信");
 		window.Call(SaveWindow.MethodName.OnBtnChangeNameOKClick);
-		Assert.Equal("Eggo***", SaveSystem.Instance.CurSave.Name);
+		host.Close();
 
+		using var next = BootToMenu(host.UserDir);
+		Assert.Equal("Eggo***", SaveSystem.Instance.SaveList[1].Name);
+		window = (SaveWindow)HUD.Instance.Open("save_window");
+		next.Frames(2);
 		window.Call(SaveWindow.MethodName.OnCellClick, 1, true);
 		window.Call(SaveWindow.MethodName.OnBtnDeleteClick);
 		window.Call(SaveWindow.MethodName.OnBtnConfirmOKClick);
@@ -138,6 +142,7 @@ public class ProgramTests
 		Assert.Equal(6, SaveSystem.Instance.CurProfile.UnlockedSaveCount);
 		Assert.Equal(100, SaveSystem.Instance.Money);
 		Assert.Empty(host.Tree.Errors);
+		Assert.Empty(next.Tree.Errors);
 	}
 
 	[Fact]

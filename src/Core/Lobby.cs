@@ -157,6 +157,12 @@ public partial class Lobby : Node2D
 
     private void OnChooseEgg(long selfId, string selfName, string selfGene, string selfSkin)
     {
+        DoOnlineMarriage(BuildTempNPC(selfId, selfName, selfGene, selfSkin));
+    }
+
+    // A temporary NPC built from a member's info and skin.
+    public LobbyNPC BuildTempNPC(long selfId, string selfName, string selfGene, string selfSkin)
+    {
         LobbyNPC npcNode = NPCPrefab.Instantiate<LobbyNPC>();
         SceneRoot.AddChild(npcNode);
         npcNode.NpcInfo = new SaveSystem.LobbyNPCInfo
@@ -169,7 +175,7 @@ public partial class Lobby : Node2D
         PlayerAdultSkin skin = new PlayerAdultSkin(selfSkin);
 
         npcNode.ApplySkin(skin);
-        DoOnlineMarriage(npcNode);
+        return npcNode;
     }
 
     public void OnGiftCandyClicked()

@@ -104,6 +104,7 @@ namespace SELVILOR.Core
 			SteamManager.Instance.LobbyChatUpdate -= this.OnLobbyChatUpdate;
 			SteamManager.Instance.LobbyJoinRequested -= this.OnLobbyJoinRequested;
 			SteamManager.Instance.LobbyDataUpdate -= this.OnLobbyDataUpdate;
+			GlobalSignals.Instance.GameLoaded -= CheckCommandLine;
 		}
 
 		public override void _Process(double delta)

@@ -1097,6 +1097,12 @@ public partial class SaveSystem : Node
         GD.Print("AutoSave Finished");
     }
 
+    // 写入指定存档的文件
+    public void WriteSave(int saveIdx)
+    {
+        WriteJson(_saveFilePath + CurProfile.SaveInfos[saveIdx].SaveNameId.ToString(), SaveList[saveIdx], CheckIsRelease());
+    }
+
     // 保存Profile文件
     private void SaveCurrentProfile()
     {

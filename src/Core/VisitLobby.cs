@@ -254,8 +254,7 @@ public partial class VisitLobby : UI.WindowBase
         if (!float.TryParse(eggoFortune, out float fortune))
             fortune = 0f;
         Log.Debug($"Lobby.OnlinePlayerJoined playerId: {playerId}, eggoSkin: {eggoSkin}, strength: {strength}, intelligence: {intelligence}, charm: {charm}, fortune: {fortune}");
-        // The count is taken from root, while lookups and spawning use eggoContainer. A new joiner
-        // goes one slot past the current count, so with three pets it gets index 4.
+        // A new joiner goes one slot past the current count, so with three pets it gets index 4.
         var eggoIndex = CountEggo();
         eggoIndex++;
         SpawnEggo(eggoIndex, playerId, eggoSkin, strength, intelligence, charm, fortune);
@@ -289,7 +288,7 @@ public partial class VisitLobby : UI.WindowBase
 
     private int CountEggo()
     {
-        return root.CountChildren<VisitEggo>();
+        return eggoContainer.CountChildren<VisitEggo>();
     }
 
     private Vector2 MoneyFlyPositionQuery()

@@ -39,11 +39,12 @@ public partial class MultiPlayerGameplayMarriageLobby : MultiplayerGameplay
 				break;
 
 			case "marriage":
-				if (Lobby.Instance.TryFindNPC(msg.payload.selfId, out LobbyNPC from) &&
+				if (Lobby.Instance.TryFindNPC(msg.payload.selfId, out _) &&
 				    Lobby.Instance.TryFindNPC(msg.payload.marriageId, out LobbyNPC to))
 				{
+					// The wedding frees the NPC it is given, so the proposer's own pet stays.
 					Lobby.Instance.MarriageAnimation(
-						from,
+						Lobby.Instance.BuildTempNPC(msg.payload.selfId, msg.payload.selfName, msg.payload.selfGene, msg.payload.selfSkin),
 						to,
 						msg.payload.newGene,
 						msg.payload.eggSkinName,

@@ -216,10 +216,9 @@ namespace SELVILOR.UI
                     if (!_isCreating)
                     {
                         // Save entries share their order with _decorationItems, so the list index
-                        // finds the matching record. Here the grid is derived from the 0.47-scaled
-                        // sprite size, while the new-item branch derives it from GridBg.
+                        // finds the matching record.
                         SaveSystem.Instance.CurProfile.DecorationDataList[_decorationItems.IndexOf(_hoveredItem)].Position
-                            = HomeController.GetDecorationGridPosition(_originMarker.Position, _hoveredItem.Position - _hoveredItem.Sprite.GetRect().Size * 0.47f / 2f);
+                            = HomeController.GetDecorationGridPosition(_originMarker.Position, _hoveredItem.Position - _hoveredItem.GridBg.Size / 2);
                         SaveSystem.Instance.SaveCurSave();
 
                     }

@@ -83,8 +83,7 @@ namespace SELVILOR.UI
             {
                 // With the reminder turned off, the entry is removed at once and no dialog is
                 // shown.
-                currentSelectItem.QueueFree();
-                currentSelectItem = null;
+                OnDeleteConfirmed(false);
             }
         }
         private void OnChooseConfirmed(bool toggle)
@@ -105,6 +104,9 @@ namespace SELVILOR.UI
                 SaveSystem.Instance.CurProfile.ShouldAlertChooseDelete = false;
                 SaveSystem.Instance.SaveCurSave();
             }
+            // The list is built from the marriage history, so the entry leaves it too.
+            if (LobbySystem.Instance.gameplay is MultiPlayerGameplayMarriageLobby gameplay)
+                gameplay.marriageHistory.Remove(currentSelectItem.history);
             currentSelectItem.QueueFree();
             currentSelectItem = null;
         }

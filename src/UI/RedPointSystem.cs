@@ -132,6 +132,9 @@ namespace SELVILOR.UI
 		public void ClearRedPointNumber(string path)
 		{
 			var node = GetRedPoint(path);
+			// Only leaves are saved, so the leaves below are cleared as well.
+			foreach (var child in node.children)
+				ClearRedPointNumber(path + "/" + child.name);
 			// Goes through AddRedPointNumber so the cleared amount is also taken off every
 			// ancestor.
 			AddRedPointNumber(path, -node.number);

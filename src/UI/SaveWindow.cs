@@ -320,6 +320,7 @@ public partial class SaveWindow : WindowBase
         var saveInfo = SaveSystem.Instance.SaveList[curSelectedSaveIndex];
         // The typed name goes through the word filter before it is stored on the save.
         saveInfo.Name = SensitiveWordSystem.Instance.FilterWord(_nameEdit.Text);
+        SaveSystem.Instance.WriteSave(curSelectedSaveIndex);
         changeNameView.Visible = false;
         UpdateView();
     }
