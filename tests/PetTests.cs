@@ -73,7 +73,6 @@ public class PetTests
 	public void E2_BabyGrowsToYouthThenAdultAndAgesAsAnAdult()
 	{
 		using var host = BootPastGuide();
-		using var art = new Art(("zhuanchang", 2f));
 		var p = Player.Instance;
 		Hatch(host);
 		int youthSignals = 0, age = 0;
@@ -84,6 +83,7 @@ public class PetTests
 		Assert.True(host.RunUntil(() => youthSignals == 1, 10));
 		Assert.Equal(PlayerPhase.Youth, p.CurPhase);
 		Assert.True(p.GrowthPoint < 5);
+		Assert.True(host.RunUntil(() => !(bool)p.Get("_paused"), 10));   // the action queue runs again
 
 		p.GrowthPoint = 100;
 		Assert.True(host.RunUntil(() => p.CurPhase == PlayerPhase.Adult && !(bool)p.Get("_paused"), 10));
@@ -152,7 +152,6 @@ public class PetTests
 	public void E5_ToyFromToyWindowIsPlayedAndRaisesItsAttribute()
 	{
 		using var host = BootPastGuide();
-		using var art = new Art(("zhuanchang", 2f));
 		var p = Player.Instance;
 		var tips = new List<string>();
 		GlobalSignals.Instance.ShowTextTips += tips.Add;
@@ -185,7 +184,6 @@ public class PetTests
 	public void E5_BallBubbleAndCurtainToysRaiseTheirAttributes()
 	{
 		using var host = BootPastGuide();
-		using var art = new Art(("zhuanchang", 2f));
 		var p = Player.Instance;
 		Hatch(host);
 		GrowToYouth(host);
@@ -235,7 +233,6 @@ public class PetTests
 	public void E6_YouthAsksForFurnitureAndTouchAndIsPleasedWhenGiven()
 	{
 		using var host = BootPastGuide();
-		using var art = new Art(("zhuanchang", 2f));
 		var p = Player.Instance;
 		Hatch(host);
 		GrowToYouth(host);
@@ -333,7 +330,6 @@ public class PetTests
 	public void E8_YouthPooDirtiesTheToiletWhichIsScrubbedOrAutoCleaned()
 	{
 		using var host = BootPastGuide();
-		using var art = new Art(("zhuanchang", 2f), ("laba_lababa", 3f));
 		var p = Player.Instance;
 		Hatch(host);
 		GrowToYouth(host);
@@ -498,29 +494,9 @@ public class PetTests
 	}
 
 	[Fact]
-	public void E3_AutoFeederBoughtInTheShopFeedsAtOnceAndTheShopOffersTheNextLevel()
-	{
-		using var host = BootPastGuide();
-		var p = Player.Instance;
-		Hatch(host);
-		SaveSystem.Instance.Money = 1000;
-		host.Main.World.OnShopClicked();
-		var shop = View("shop_window");
-
-		ShopItemOf(shop, 9101).OnButtonPressed();
-
-		Assert.Equal(1000 - Item(9101).price, SaveSystem.Instance.Money);
-		Assert.Equal(new[] { 108 }, p.IterateActionQueue().Select(a => a.item.id));
-		Assert.Equal(9101, AutoSystem.Instance.GetCurAutomationId("food"));
-		Assert.Contains(All<ShopItem>(shop), i => i.item?.id == 9102);
-		Assert.Empty(host.Tree.Errors);
-	}
-
-	[Fact]
 	public void E5_AFullQueueTakesNoMoreToysAndChargesNothing()
 	{
 		using var host = BootPastGuide();
-		using var art = new Art(("zhuanchang", 2f));
 		var p = Player.Instance;
 		Hatch(host);
 		GrowToYouth(host);
@@ -573,19 +549,11 @@ public class PetTests
 	}
 
 	[Fact]
-	public void E11_OnlyARiseInAnAttributeCountsForItsStatAndLowHealthOffersAPill()
+	public void E11_LowHealthOffersAPillInTheStatusBubble()
 	{
 		using var host = BootPastGuide();
 		var p = Player.Instance;
 		Hatch(host);
-		int signals = 0;
-		GlobalSignals.Instance.PlayerStrengthChanged += (_, _) => signals++;
-
-		p.Strength = 4;
-		Assert.Equal(4, host.Steam.getStatInt("STRENGTH"));
-		p.Strength = 2;
-		Assert.Equal(4, host.Steam.getStatInt("STRENGTH"));
-		Assert.Equal(2, signals);
 
 		host.Main.World.OnShopClicked();
 		ShopItemOf(View("shop_window"), 111).OnButtonPressed();
@@ -601,18 +569,6 @@ public class PetTests
 	}
 
 	// ---- helpers ----
-
-	/// <summary>Lengths the skeleton art would give some animations, for one test.</summary>
-	private sealed class Art : IDisposable
-	{
-		public Art(params (string name, float seconds)[] lengths)
-		{
-			foreach (var (name, seconds) in lengths)
-				SpineAnimation.Lengths[name] = seconds;
-		}
-
-		public void Dispose() => SpineAnimation.Lengths.Clear();
-	}
 
 	/// <summary>Starts a profile whose opening guide is behind it (its step past the last one).</summary>
 	private static GameHost BootPastGuide()

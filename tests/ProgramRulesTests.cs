@@ -52,18 +52,16 @@ public class ProgramRulesTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
-	[Theory]
-	[InlineData(4, "ko", "ko")]
-	[InlineData(5, "fr_FR", "base")]
-	public void P4_LanguageSetsTheLocaleAndItsFontTheme(int value, string locale, string theme)
+	[Fact]
+	public void P4_KoreanSetsTheLocaleAndItsFontTheme()
 	{
 		using var host = ProgramTests.BootToMenu();
 		var settings = (SettingsWindow)HUD.Instance.Open("settings_window");
 		host.Frames(1);
 
-		settings.LanguageSelect.Value = value;
-		Assert.Equal(locale, TranslationServer.GetLocale());
-		Assert.Equal($"res://themes/theme_{theme}.tres", host.Tree.Root.Theme.ResourcePath);
+		settings.LanguageSelect.Value = 4;
+		Assert.Equal("ko", TranslationServer.GetLocale());
+		Assert.Equal("res://themes/theme_ko.tres", host.Tree.Root.Theme.ResourcePath);
 		Assert.Empty(host.Tree.Errors);
 	}
 

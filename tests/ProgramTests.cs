@@ -253,7 +253,6 @@ public class ProgramTests
 		var settings = (SettingsWindow)HUD.Instance.Open("settings_window");
 		host.Frames(1);
 		var background = settings.GetNode<WindowDragger>("Root/Control/BG");
-		background.Window = settings;
 		background.Size = new Vector2(400, 300);
 		var windowStart = settings.Position;
 		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Right, Pressed = true, Position = new Vector2(10, 10), GlobalPosition = new Vector2(500, 500) });

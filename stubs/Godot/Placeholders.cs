@@ -69,7 +69,7 @@ internal static class Placeholders
 	private static Node Ancestor(Node owner, Type type)
 	{
 		for (var node = owner.GetParent(); node != null; node = node.GetParent())
-			if (node.GetType() == type)
+			if (type.IsInstanceOfType(node))
 				return node;
 		return null;
 	}
@@ -144,13 +144,16 @@ internal static class Placeholders
 
 	private static bool HasOfType(Node node, Type type) => type.IsInstanceOfType(node) || node.AllChildren.Any(c => HasOfType(c, type));
 
-	/// <summary>A script node exporting its own kind, directly or through others, stops the chain.</summary>
+	/// <summary>
+	/// A script node exporting its own kind, directly or through others, stops the chain; a window
+	/// export is the window the node sits in.
+	/// </summary>
 	private static bool InOwnChain(Node owner, Type type)
 	{
 		if (type.Assembly == typeof(Node).Assembly)
-			return false;
+			return type == typeof(Window);
 		for (var node = owner; node != null; node = node.GetParent())
-			if (node.GetType() == type)
+			if (type.IsInstanceOfType(node))
 				return true;
 		return false;
 	}
@@ -197,6 +200,8 @@ internal static class Placeholders
 	/// <summary>An exported scene named after a script class ("_chestScene", "_decorationItemPrefab") is rooted by it.</summary>
 	private static Type SceneRootByName(string member)
 	{
+		if (ResourceLoader.SceneRoots.TryGetValue(member, out var known))
+			return ResourceLoader.ClassNamed(known);
 		var name = member.TrimStart('_');
 		foreach (var suffix in new[] { "Prefab", "Scene" })
 			if (name.Length > suffix.Length && name.EndsWith(suffix))

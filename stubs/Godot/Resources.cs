@@ -1,11 +1,9 @@
 // Part of the engine stand-in: resources. Art, sound, themes and shaders the repo lacks load as
 // blank placeholders; a missing scene "res://x/y_z.tscn" instantiates the script class named YZ,
-// and a scene with no known root, instantiated untyped, the class its caller tests the node as.
+// or, for the few scenes not named after their class, the class a table gives (SceneRoots).
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 namespace Godot;
 
@@ -169,57 +167,24 @@ public partial class PackedScene : Resource
 
 	public bool CanInstantiate() => true;
 
-	[MethodImpl(MethodImplOptions.NoInlining)]
-	public Node Instantiate(GenEditState editState = GenEditState.Disabled) =>
-		Make(RootType == null ? CheckedType(new StackFrame(1)) ?? typeof(Node) : typeof(Node));
-
-	/// <summary>
-	/// A scene whose root is unknown, instantiated untyped and then tested "as X" or "is X" by its
-	/// caller, is made as that class X: the root the scene would hold.
-	/// </summary>
-	private static Type CheckedType(StackFrame caller)
-	{
-		var method = caller.GetMethod();
-		var il = method?.GetMethodBody()?.GetILAsByteArray();
-		int at = caller.GetILOffset();
-		if (il == null || at < 0)
-			return null;
-		for (int i = at; i <= at + 8 && i + 10 <= il.Length; i++)
-		{
-			if ((il[i] != 0x6F && il[i] != 0x28) || il[i + 5] != 0x75)
-				continue;
-			try
-			{
-				var typeArgs = method.DeclaringType?.IsGenericType == true ? method.DeclaringType.GetGenericArguments() : null;
-				var called = method.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1), typeArgs, null);
-				if (called?.DeclaringType != typeof(PackedScene) || called.Name != nameof(Instantiate))
-					continue;
-				var type = method.Module.ResolveType(BitConverter.ToInt32(il, i + 6), typeArgs, null);
-				return type.IsSubclassOf(typeof(Node)) ? type : null;
-			}
-			catch (ArgumentException)
-			{
-			}
-		}
-		return null;
-	}
+	public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Make(typeof(Node));
 
 	public T Instantiate<T>(GenEditState editState = GenEditState.Disabled) where T : class => (T)(object)Make(typeof(T));
 
 	private Node Make(Type asked)
 	{
+		Node node;
 		if (MakeRoot != null)
+			node = MakeRoot();
+		else
 		{
-			var root = MakeRoot();
-			root.Name = ResourceLoader.SceneRootName(ResourcePath);
-			Placeholders.FillExports(root, instantiating: true);
-			return root;
+			var type = RootType != null && asked.IsAssignableFrom(RootType) ? RootType : asked;
+			if (type.IsAbstract)
+				type = typeof(Node);
+			node = (Node)Activator.CreateInstance(type, true);
 		}
-		var type = RootType != null && asked.IsAssignableFrom(RootType) ? RootType : asked;
-		if (type.IsAbstract)
-			type = typeof(Node);
-		var node = (Node)Activator.CreateInstance(type, true);
-		node.Name = type.Name;
+		// The root is named as the scene file names it ("gm_window.tscn" gives "GmWindow").
+		node.Name = ResourcePath == "" ? node.GetType().Name : ResourceLoader.SceneRootName(ResourcePath);
 		Placeholders.FillExports(node, instantiating: true);
 		return node;
 	}
@@ -299,8 +264,26 @@ public static class ResourceLoader
 		return resource;
 	}
 
+	/// <summary>
+	/// Scenes whose name doesn't name their root's class, by path or by the member exporting them,
+	/// and the class their .tscn roots them with.
+	/// </summary>
+	internal static readonly Dictionary<string, string> SceneRoots = new()
+	{
+		["res://scenes/npc/wild_npc_"] = "WildNpc",
+		["res://effects/curtain_toy/"] = "Node2D",
+		["_itemScene"] = "ChestItem",
+		["_verticalPartScene"] = "TextureRect",
+	};
+
 	/// <summary>The scene "res://x/y_z.tscn" is rooted by the script class named YZ, if there is one.</summary>
-	internal static Type SceneRootType(string path) => Bridge.ScriptManagerBridge.FindByName(SceneRootName(path));
+	internal static Type SceneRootType(string path)
+	{
+		var known = SceneRoots.FirstOrDefault(root => path.StartsWith(root.Key)).Value;
+		return known == null ? Bridge.ScriptManagerBridge.FindByName(SceneRootName(path)) : ClassNamed(known);
+	}
+
+	internal static Type ClassNamed(string name) => Bridge.ScriptManagerBridge.FindByName(name) ?? typeof(Node).Assembly.GetType("Godot." + name);
 
 	/// <summary>"res://x/y_z.tscn" gives "YZ".</summary>
 	internal static string SceneRootName(string path)

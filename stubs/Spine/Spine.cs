@@ -1,7 +1,7 @@
 // Stand-in for the spine-godot module classes, which stock GodotSharp lacks. There is no
-// skeleton art here: skins are names, every animation lasts one second unless a length is given
-// for its name (SpineAnimation.Lengths, what the art would hold), tracks hold the animation set on
-// them and advance with the frame, and completing one raises AnimationCompleted.
+// skeleton art here: skins are names, every animation lasts one second except those whose length
+// the game's timing relies on (SpineAnimation.Lengths, what the art would hold), tracks hold the
+// animation set on them and advance with the frame, and completing one raises AnimationCompleted.
 using System.Collections.Generic;
 
 namespace Godot;
@@ -144,8 +144,14 @@ public partial class SpineTrackEntry : RefCounted
 
 public partial class SpineAnimation : RefCounted
 {
-	/// <summary>Animation lengths in seconds by name, as the skeleton art would give them.</summary>
-	public static readonly Dictionary<string, float> Lengths = new();
+	/// <summary>Lengths in seconds, as the skeleton art gives them, of the animations the game times against.</summary>
+	private static readonly Dictionary<string, float> Lengths = new()
+	{
+		["zhuanchang"] = 2f,    // grow-up effect: Player waits 1.36 s before awaiting its end
+		["laba_lababa"] = 3f,   // poo: the drop comes at 2.5 s (youth) or 2.61 s (adult)
+		["yun_qi"] = 2f,        // getting up after fainting: done at 1.5 s
+		["open"] = 0.5f,        // chest: its item at 0.28 s, gone before the pile restacks at 0.68 s
+	};
 
 	private readonly string _name;
 
