@@ -21,16 +21,6 @@ public sealed class GlobalClassAttribute : Attribute
 {
 }
 
-[AttributeUsage(AttributeTargets.Class)]
-public sealed class ToolAttribute : Attribute
-{
-}
-
-[AttributeUsage(AttributeTargets.GenericParameter | AttributeTargets.Parameter)]
-public sealed class MustBeVariantAttribute : Attribute
-{
-}
-
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class ScriptPathAttribute : Attribute
 {
@@ -46,10 +36,6 @@ public sealed class ScriptPathAttribute : Attribute
 public sealed class AssemblyHasScriptsAttribute : Attribute
 {
 	public Type[] ScriptTypes { get; }
-
-	public AssemblyHasScriptsAttribute()
-	{
-	}
 
 	public AssemblyHasScriptsAttribute(Type[] scriptTypes)
 	{

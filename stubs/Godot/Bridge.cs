@@ -97,6 +97,4 @@ public static class ScriptManagerBridge
 	internal static Type FindByPath(string path) => ScriptsByPath.GetValueOrDefault(path);
 
 	internal static Type FindByName(string className) => ScriptsByName.GetValueOrDefault(className);
-
-	internal static IEnumerable<Type> AllScripts => ScriptsByPath.Values;
 }

@@ -42,7 +42,6 @@ internal readonly struct Xform
 
 	public Vector2 Origin => new(Tx, Ty);
 	public Vector2 Scale => new(MathF.Sqrt(A * A + B * B), MathF.Sqrt(C * C + D * D));
-	public float Rotation => MathF.Atan2(B, A);
 }
 
 public partial class CanvasItem : Node
@@ -50,22 +49,13 @@ public partial class CanvasItem : Node
 	public new class MethodName : Node.MethodName { }
 	public new class PropertyName : Node.PropertyName
 	{
-		public static readonly StringName Visible = "visible";
-		public static readonly StringName Modulate = "modulate";
 	}
 	public new class SignalName : Node.SignalName
 	{
 		public static readonly StringName VisibilityChanged = "visibility_changed";
-		public static readonly StringName Draw = "draw";
 	}
 
 	private bool _visible = true;
-
-	public event Action VisibilityChanged
-	{
-		add => Connect(SignalName.VisibilityChanged, Callable.From(value));
-		remove => Disconnect(SignalName.VisibilityChanged, Callable.From(value));
-	}
 
 	public bool Visible
 	{
@@ -82,7 +72,6 @@ public partial class CanvasItem : Node
 	public Color Modulate { get; set; } = Colors.White;
 	public Color SelfModulate { get; set; } = Colors.White;
 	public int ZIndex { get; set; }
-	public bool ZAsRelative { get; set; } = true;
 	public bool TopLevel { get; set; }
 	private Material _material;
 
@@ -92,25 +81,11 @@ public partial class CanvasItem : Node
 		get => _material ??= IsBlank ? new ShaderMaterial() : null;
 		set => _material = value;
 	}
-	public bool UseParentMaterial { get; set; }
 
 	public void Show() => Visible = true;
 	public void Hide() => Visible = false;
-	public bool IsVisible() => Visible;
-	public void SetVisible(bool visible) => Visible = visible;
-	public Color GetModulate() => Modulate;
-	public void SetModulate(Color color) => Modulate = color;
 	public Color GetSelfModulate() => SelfModulate;
 	public void SetSelfModulate(Color color) => SelfModulate = color;
-	public void QueueRedraw() { }
-
-	public bool IsVisibleInTree()
-	{
-		for (Node node = this; node != null; node = node.GetParent())
-			if (node is CanvasItem item && !item.Visible)
-				return false;
-		return IsInsideTree();
-	}
 
 	internal virtual Xform LocalXform => Xform.Identity;
 
@@ -128,10 +103,8 @@ public partial class CanvasItem : Node
 	internal Xform ParentXform => !TopLevel && GetParent() is CanvasItem parent ? parent.GlobalXform : Xform.Identity;
 
 	public Vector2 GetGlobalMousePosition() => GetViewport()?.GetMousePosition() ?? Vector2.Zero;
-	public Vector2 GetLocalMousePosition() => GlobalXform.Inverse().Apply(GetGlobalMousePosition());
 	public Vector2 MakeCanvasPositionLocal(Vector2 viewportPoint) => GlobalXform.Inverse().Apply(viewportPoint);
 	public World2D GetWorld2D() => GetViewport()?.World2D;
-	public Rect2 GetViewportRect() => new(Vector2.Zero, GetViewport()?.VisibleSize ?? Vector2.Zero);
 }
 
 public partial class Node2D : CanvasItem
@@ -139,17 +112,12 @@ public partial class Node2D : CanvasItem
 	public new class MethodName : CanvasItem.MethodName { }
 	public new class PropertyName : CanvasItem.PropertyName
 	{
-		public static readonly StringName Position = "position";
-		public static readonly StringName Scale = "scale";
-		public static readonly StringName Rotation = "rotation";
-		public static readonly StringName GlobalPosition = "global_position";
 	}
 	public new class SignalName : CanvasItem.SignalName { }
 
 	public Vector2 Position { get; set; }
 	public float Rotation { get; set; }
 	public Vector2 Scale { get; set; } = Vector2.One;
-	public float Skew { get; set; }
 
 	public float RotationDegrees
 	{
@@ -165,12 +133,6 @@ public partial class Node2D : CanvasItem
 		set => Position = ParentXform.Inverse().Apply(value);
 	}
 
-	public float GlobalRotation
-	{
-		get => GlobalXform.Rotation;
-		set => Rotation = value - ParentXform.Rotation;
-	}
-
 	public Vector2 GlobalScale
 	{
 		get => GlobalXform.Scale;
@@ -181,23 +143,12 @@ public partial class Node2D : CanvasItem
 		}
 	}
 
-	public Vector2 GetPosition() => Position;
-	public void SetPosition(Vector2 position) => Position = position;
-	public Vector2 GetGlobalPosition() => GlobalPosition;
-	public void SetGlobalPosition(Vector2 position) => GlobalPosition = position;
-	public Vector2 GetScale() => Scale;
-	public void SetScale(Vector2 scale) => Scale = scale;
 	public Vector2 ToGlobal(Vector2 localPoint) => GlobalXform.Apply(localPoint);
 	public Vector2 ToLocal(Vector2 globalPoint) => GlobalXform.Inverse().Apply(globalPoint);
-	public void Translate(Vector2 offset) => Position += offset;
-	public void LookAt(Vector2 point) => Rotation = (point - GlobalPosition).Angle();
 }
 
 public partial class Marker2D : Node2D
 {
-	public new class MethodName : Node2D.MethodName { }
-	public new class PropertyName : Node2D.PropertyName { }
-	public new class SignalName : Node2D.SignalName { }
 }
 
 public partial class Sprite2D : Node2D
@@ -206,22 +157,15 @@ public partial class Sprite2D : Node2D
 	public new class PropertyName : Node2D.PropertyName { }
 	public new class SignalName : Node2D.SignalName
 	{
-		public static readonly StringName TextureChanged = "texture_changed";
 	}
 
 	public Texture2D Texture { get; set; }
 	public bool Centered { get; set; } = true;
 	public Vector2 Offset { get; set; }
-	public bool FlipH { get; set; }
-	public bool FlipV { get; set; }
 	public int Hframes { get; set; } = 1;
 	public int Vframes { get; set; } = 1;
-	public int Frame { get; set; }
-	public bool RegionEnabled { get; set; }
-	public Rect2 RegionRect { get; set; }
 
 	public void SetTexture(Texture2D texture) => Texture = texture;
-	public Texture2D GetTexture() => Texture;
 
 	public Rect2 GetRect()
 	{
@@ -239,8 +183,6 @@ public partial class AnimatedSprite2D : Node2D
 	public new class SignalName : Node2D.SignalName
 	{
 		public static readonly StringName AnimationFinished = "animation_finished";
-		public static readonly StringName AnimationLooped = "animation_looped";
-		public static readonly StringName FrameChanged = "frame_changed";
 	}
 
 	/// <summary>Without sprite frames, an animation runs four frames at five per second and doesn't loop.</summary>
@@ -256,13 +198,9 @@ public partial class AnimatedSprite2D : Node2D
 	}
 
 	public StringName Animation { get; set; } = "default";
-	public SpriteFrames SpriteFrames { get; set; }
 	public int Frame { get; set; }
 	public float FrameProgress { get; set; }
 	public float SpeedScale { get; set; } = 1;
-	public bool Centered { get; set; } = true;
-	public bool FlipH { get; set; }
-	public Vector2 Offset { get; set; }
 
 	public void Play(StringName name = null, float customSpeed = 1, bool fromEnd = false)
 	{
@@ -282,9 +220,6 @@ public partial class AnimatedSprite2D : Node2D
 		FrameProgress = 0;
 		_time = 0;
 	}
-
-	public void Pause() => _playing = false;
-	public bool IsPlaying() => _playing;
 
 	internal override void EngineProcess(double delta)
 	{
@@ -307,24 +242,14 @@ public partial class AnimatedSprite2D : Node2D
 
 public partial class AnimationPlayer : Node
 {
-	public new class SignalName : Node.SignalName
-	{
-		public static readonly StringName AnimationFinished = "animation_finished";
-	}
-
 	public StringName CurrentAnimation { get; set; } = "";
 
 	public void Play(StringName name = null, double customBlend = -1, float customSpeed = 1, bool fromEnd = false) => CurrentAnimation = name ?? CurrentAnimation;
 	public void Stop(bool keepState = false) => CurrentAnimation = "";
-	public bool IsPlaying() => !CurrentAnimation.IsEmpty;
 }
 
 public partial class Polygon2D : Node2D
 {
-	public new class MethodName : Node2D.MethodName { }
-	public new class PropertyName : Node2D.PropertyName { }
-	public new class SignalName : Node2D.SignalName { }
-
 	/// <summary>Blank polygons are an 8-point outline, as the game's click areas have.</summary>
 	private Vector2[] _polygon =
 	{
@@ -339,20 +264,12 @@ public partial class Polygon2D : Node2D
 	}
 
 	public Vector2 Offset { get; set; }
-	public Color Color { get; set; } = Colors.White;
 
 	public void SetPolygon(Vector2[] polygon) => Polygon = polygon;
-	public Vector2[] GetPolygon() => (Vector2[])Polygon.Clone();
 }
 
 public partial class Path2D : Node2D
 {
-	public Curve2D Curve { get; set; }
-}
-
-public partial class Line2D : Node2D
-{
-	public Vector2[] Points { get; set; } = System.Array.Empty<Vector2>();
 }
 
 public partial class CollisionObject2D : Node2D
@@ -386,12 +303,7 @@ public partial class CollisionObject2D : Node2D
 		remove => Disconnect(SignalName.MouseExited, Callable.From(value));
 	}
 
-	public bool InputPickable { get; set; } = true;
-	public uint CollisionLayer { get; set; } = 1;
-	public uint CollisionMask { get; set; } = 1;
-
-	public void SetPickable(bool enabled) => InputPickable = enabled;
-	public bool IsPickable() => InputPickable;
+	public void SetPickable(bool enabled) { }
 }
 
 public partial class Area2D : CollisionObject2D
@@ -400,8 +312,6 @@ public partial class Area2D : CollisionObject2D
 	public new class PropertyName : CollisionObject2D.PropertyName { }
 	public new class SignalName : CollisionObject2D.SignalName
 	{
-		public static readonly StringName AreaEntered = "area_entered";
-		public static readonly StringName BodyEntered = "body_entered";
 	}
 
 	public bool Monitoring { get; set; } = true;
@@ -410,21 +320,9 @@ public partial class Area2D : CollisionObject2D
 
 public partial class CollisionShape2D : Node2D
 {
-	public new class MethodName : Node2D.MethodName { }
-	public new class PropertyName : Node2D.PropertyName { }
-	public new class SignalName : Node2D.SignalName { }
-
 	/// <summary>Blank collision shapes hold a rectangle, as the game's click and hover areas have.</summary>
 	public Shape2D Shape { get; set; } = new RectangleShape2D();
 	public bool Disabled { get; set; }
 
 	public Shape2D GetShape() => Shape;
-	public void SetShape(Shape2D shape) => Shape = shape;
-	public void SetDisabled(bool disabled) => Disabled = disabled;
-}
-
-public partial class CanvasLayer : Node
-{
-	public int Layer { get; set; } = 1;
-	public bool Visible { get; set; } = true;
 }

@@ -24,15 +24,6 @@ public sealed class Array : IList<Variant>, IReadOnlyList<Variant>
 		Items = new List<Variant>();
 	}
 
-	public Array(IEnumerable<Variant> collection)
-	{
-		Items = new List<Variant>(collection);
-	}
-
-	public Array(Variant[] array) : this((IEnumerable<Variant>)array)
-	{
-	}
-
 	public Array(GodotObject[] array)
 	{
 		Items = array.Select(o => new Variant(o)).ToList();
@@ -59,18 +50,13 @@ public sealed class Array : IList<Variant>, IReadOnlyList<Variant>
 	public override string ToString() => "[" + string.Join(", ", Items) + "]";
 }
 
-public sealed class Array<[MustBeVariant] T> : IList<T>, IReadOnlyList<T>, IGenericGodotArray
+public sealed class Array<T> : IList<T>, IReadOnlyList<T>, IGenericGodotArray
 {
 	private readonly Array _underlying;
 
 	public Array()
 	{
 		_underlying = new Array();
-	}
-
-	public Array(Array array)
-	{
-		_underlying = array ?? new Array();
 	}
 
 	public Array(IEnumerable<T> collection) : this()
@@ -105,7 +91,6 @@ public sealed class Array<[MustBeVariant] T> : IList<T>, IReadOnlyList<T>, IGene
 	}
 
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-	public static explicit operator Array(Array<T> from) => from._underlying;
 	public override string ToString() => _underlying.ToString();
 }
 
@@ -137,18 +122,13 @@ public sealed class Dictionary : IDictionary<Variant, Variant>
 	public override string ToString() => "{ " + string.Join(", ", Items.Select(p => $"{p.Key}: {p.Value}")) + " }";
 }
 
-public sealed class Dictionary<[MustBeVariant] TKey, [MustBeVariant] TValue> : IDictionary<TKey, TValue>, IGenericGodotDictionary
+public sealed class Dictionary<TKey, TValue> : IDictionary<TKey, TValue>, IGenericGodotDictionary
 {
 	private readonly Dictionary _underlying;
 
 	public Dictionary()
 	{
 		_underlying = new Dictionary();
-	}
-
-	public Dictionary(Dictionary dictionary)
-	{
-		_underlying = dictionary ?? new Dictionary();
 	}
 
 	Dictionary IGenericGodotDictionary.UnderlyingDictionary => _underlying;
@@ -190,6 +170,5 @@ public sealed class Dictionary<[MustBeVariant] TKey, [MustBeVariant] TValue> : I
 	}
 
 	IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-	public static explicit operator Dictionary(Dictionary<TKey, TValue> from) => from._underlying;
 	public override string ToString() => _underlying.ToString();
 }

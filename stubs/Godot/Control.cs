@@ -1,6 +1,5 @@
 // Part of the engine stand-in: GUI controls, keeping their plain state. Containers don't lay out.
 using System;
-using System.Collections.Generic;
 
 namespace Godot;
 
@@ -8,22 +7,15 @@ public partial class Control : CanvasItem
 {
 	public new class MethodName : CanvasItem.MethodName
 	{
-		public static readonly StringName _GuiInput = "_gui_input";
 	}
 	public new class PropertyName : CanvasItem.PropertyName
 	{
-		public static readonly StringName Position = "position";
-		public static readonly StringName Size = "size";
-		public static readonly StringName Scale = "scale";
 	}
 	public new class SignalName : CanvasItem.SignalName
 	{
 		public static readonly StringName MouseEntered = "mouse_entered";
 		public static readonly StringName MouseExited = "mouse_exited";
-		public static readonly StringName GuiInput = "gui_input";
 		public static readonly StringName Resized = "resized";
-		public static readonly StringName FocusEntered = "focus_entered";
-		public static readonly StringName FocusExited = "focus_exited";
 	}
 
 	public enum CursorShape : long
@@ -31,20 +23,6 @@ public partial class Control : CanvasItem
 		Arrow, Ibeam, PointingHand, Cross, Wait, Busy, Drag, CanDrop, Forbidden, Vsize, Hsize, Bdiagsize, Fdiagsize, Move, Vsplit, Hsplit, Help,
 	}
 
-	public enum MouseFilterEnum : long
-	{
-		Stop, Pass, Ignore,
-	}
-
-	public enum FocusModeEnum : long
-	{
-		None, Click, All,
-	}
-
-	public delegate void GuiInputEventHandler(InputEvent @event);
-
-	private readonly Dictionary<string, Color> _colorOverrides = new();
-	private readonly Dictionary<string, int> _fontSizeOverrides = new();
 	private Vector2 _size;
 
 	public event Action MouseEntered
@@ -59,18 +37,6 @@ public partial class Control : CanvasItem
 		remove => Disconnect(SignalName.MouseExited, Callable.From(value));
 	}
 
-	public event GuiInputEventHandler GuiInput
-	{
-		add => Connect(SignalName.GuiInput, Callable.From<InputEvent>(value.Invoke));
-		remove => Disconnect(SignalName.GuiInput, Callable.From<InputEvent>(value.Invoke));
-	}
-
-	public event Action Resized
-	{
-		add => Connect(SignalName.Resized, Callable.From(value));
-		remove => Disconnect(SignalName.Resized, Callable.From(value));
-	}
-
 	public Vector2 Position { get; set; }
 	public float Rotation { get; set; }
 	public Vector2 Scale { get; set; } = Vector2.One;
@@ -78,10 +44,7 @@ public partial class Control : CanvasItem
 	public Vector2 CustomMinimumSize { get; set; }
 	public bool ClipContents { get; set; }
 	public Theme Theme { get; set; }
-	public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
-	public FocusModeEnum FocusMode { get; set; }
 	public CursorShape MouseDefaultCursorShape { get; set; }
-	public string TooltipText { get; set; } = "";
 
 	public Vector2 Size
 	{
@@ -91,12 +54,6 @@ public partial class Control : CanvasItem
 			_size = value;
 			EmitSignal(SignalName.Resized);
 		}
-	}
-
-	public float RotationDegrees
-	{
-		get => Mathf.RadToDeg(Rotation);
-		set => Rotation = Mathf.DegToRad(value);
 	}
 
 	internal override Xform LocalXform =>
@@ -110,33 +67,15 @@ public partial class Control : CanvasItem
 		set => Position = ParentXform.Inverse().Apply(value);
 	}
 
-	public virtual void _GuiInput(InputEvent @event)
-	{
-	}
-
-	public Vector2 GetPosition() => Position;
-	public void SetPosition(Vector2 position, bool keepOffsets = false) => Position = position;
-	public Vector2 GetGlobalPosition() => GlobalPosition;
-	public void SetGlobalPosition(Vector2 position, bool keepOffsets = false) => GlobalPosition = position;
 	public Vector2 GetSize() => Size;
-	public void SetSize(Vector2 size, bool keepOffsets = false) => Size = size;
 	public Vector2 GetMinimumSize() => CustomMinimumSize;
-	public Vector2 GetCombinedMinimumSize() => CustomMinimumSize;
 	public void UpdateMinimumSize() { }
 	public Rect2 GetRect() => new(Position, Size);
 	public Rect2 GetGlobalRect() => new(GlobalPosition, Size * GlobalXform.Scale);
-	public void GrabFocus() => GetViewport()?.SetFocusOwner(this);
-	public void ReleaseFocus() => GetViewport()?.SetFocusOwner(null);
-	public bool HasFocus() => GetViewport()?.GuiGetFocusOwner() == this;
-	public void AcceptEvent() => GetViewport()?.SetInputAsHandled();
+	public void GrabFocus() { }
 
-	public void AddThemeColorOverride(StringName name, Color color) => _colorOverrides[name] = color;
-	public void AddThemeFontSizeOverride(StringName name, int fontSize) => _fontSizeOverrides[name] = fontSize;
-	public void AddThemeConstantOverride(StringName name, int constant) { }
-	public void AddThemeStyleboxOverride(StringName name, Resource stylebox) { }
-	public void RemoveThemeColorOverride(StringName name) => _colorOverrides.Remove(name);
-	public Color GetThemeColor(StringName name, StringName themeType = null) => _colorOverrides.GetValueOrDefault(name, Colors.White);
-	public int GetThemeFontSize(StringName name, StringName themeType = null) => _fontSizeOverrides.GetValueOrDefault(name, 16);
+	public void AddThemeColorOverride(StringName name, Color color) { }
+	public int GetThemeFontSize(StringName name, StringName themeType = null) => 16;
 }
 
 public partial class Container : Control
@@ -144,8 +83,6 @@ public partial class Container : Control
 	public new class MethodName : Control.MethodName { }
 	public new class PropertyName : Control.PropertyName { }
 	public new class SignalName : Control.SignalName { }
-
-	public void QueueSort() { }
 }
 
 public partial class BoxContainer : Container
@@ -169,28 +106,13 @@ public partial class VBoxContainer : BoxContainer
 	public new class SignalName : BoxContainer.SignalName { }
 }
 
-public partial class GridContainer : Container
-{
-	public int Columns { get; set; } = 1;
-}
-
-public partial class MarginContainer : Container
-{
-}
-
-public partial class CenterContainer : Container
-{
-}
-
 public partial class ScrollContainer : Container
 {
 	public int ScrollVertical { get; set; }
-	public int ScrollHorizontal { get; set; }
 }
 
 public partial class SubViewportContainer : Container
 {
-	public bool Stretch { get; set; }
 }
 
 public partial class Panel : Control
@@ -200,17 +122,11 @@ public partial class Panel : Control
 	public new class SignalName : Control.SignalName { }
 }
 
-public partial class PanelContainer : Container
-{
-}
-
 public partial class ColorRect : Control
 {
 	public new class MethodName : Control.MethodName { }
 	public new class PropertyName : Control.PropertyName { }
 	public new class SignalName : Control.SignalName { }
-
-	public Color Color { get; set; } = Colors.White;
 }
 
 public partial class TextureRect : Control
@@ -221,7 +137,6 @@ public partial class TextureRect : Control
 
 	public Texture2D Texture { get; set; }
 	public bool FlipH { get; set; }
-	public bool FlipV { get; set; }
 }
 
 public partial class NinePatchRect : Control
@@ -229,60 +144,27 @@ public partial class NinePatchRect : Control
 	public new class MethodName : Control.MethodName { }
 	public new class PropertyName : Control.PropertyName { }
 	public new class SignalName : Control.SignalName { }
-
-	public Texture2D Texture { get; set; }
 }
 
 public partial class Label : Control
 {
-	public new class MethodName : Control.MethodName { }
-	public new class PropertyName : Control.PropertyName { }
-	public new class SignalName : Control.SignalName { }
-
 	public string Text { get; set; } = "";
-	public LabelSettings LabelSettings { get; set; }
 	public TextServer.AutowrapMode AutowrapMode { get; set; }
-	public int VisibleCharacters { get; set; } = -1;
-	public float VisibleRatio { get; set; } = 1;
-	public bool Uppercase { get; set; }
-
-	public string GetText() => Text;
-	public void SetText(string text) => Text = text;
-	public int GetLineCount() => Text.Split('\n').Length;
 }
 
 public partial class RichTextLabel : Control
 {
-	public new class MethodName : Control.MethodName { }
-	public new class PropertyName : Control.PropertyName { }
-	public new class SignalName : Control.SignalName { }
-
 	public string Text { get; set; } = "";
-	public bool BbcodeEnabled { get; set; }
-	public int VisibleCharacters { get; set; } = -1;
-	public float VisibleRatio { get; set; } = 1;
-	public bool FitContent { get; set; }
-	public TextServer.AutowrapMode AutowrapMode { get; set; }
-
-	public void Clear() => Text = "";
-	public void AppendText(string bbcode) => Text += bbcode;
-	public void AddText(string text) => Text += text;
-	public string GetParsedText() => Text;
-	public int GetTotalCharacterCount() => Text.Length;
 }
 
 public partial class LineEdit : Control
 {
-	public new class MethodName : Control.MethodName { }
-	public new class PropertyName : Control.PropertyName { }
 	public new class SignalName : Control.SignalName
 	{
 		public static readonly StringName TextChanged = "text_changed";
-		public static readonly StringName TextSubmitted = "text_submitted";
 	}
 
 	public delegate void TextChangedEventHandler(string newText);
-	public delegate void TextSubmittedEventHandler(string newText);
 
 	private string _text = "";
 
@@ -290,12 +172,6 @@ public partial class LineEdit : Control
 	{
 		add => Connect(SignalName.TextChanged, Callable.From<string>(value.Invoke));
 		remove => Disconnect(SignalName.TextChanged, Callable.From<string>(value.Invoke));
-	}
-
-	public event TextSubmittedEventHandler TextSubmitted
-	{
-		add => Connect(SignalName.TextSubmitted, Callable.From<string>(value.Invoke));
-		remove => Disconnect(SignalName.TextSubmitted, Callable.From<string>(value.Invoke));
 	}
 
 	/// <summary>Setting Text doesn't emit text_changed, as in the engine; typing does.</summary>
@@ -306,13 +182,9 @@ public partial class LineEdit : Control
 	}
 
 	public bool Editable { get; set; } = true;
-	public int MaxLength { get; set; }
 	public int CaretColumn { get; set; }
-	public string PlaceholderText { get; set; } = "";
 
 	public void SetSelectAllOnFocus(bool enabled) { }
-	public void SelectAll() { }
-	public void Clear() => Text = "";
 
 	/// <summary>Types text as a user would: the text changes and text_changed is emitted.</summary>
 	public void InsertTextAtCaret(string text)
@@ -325,8 +197,6 @@ public partial class LineEdit : Control
 
 public partial class TextEdit : Control
 {
-	public new class MethodName : Control.MethodName { }
-	public new class PropertyName : Control.PropertyName { }
 	public new class SignalName : Control.SignalName
 	{
 		public static readonly StringName TextChanged = "text_changed";
@@ -339,11 +209,6 @@ public partial class TextEdit : Control
 	}
 
 	public string Text { get; set; } = "";
-	public bool Editable { get; set; } = true;
-	public string PlaceholderText { get; set; } = "";
-
-	public string GetText() => Text;
-	public void SetText(string text) => Text = text;
 
 	/// <summary>Types text as a user would: the text changes and text_changed is emitted.</summary>
 	public void InsertTextAtCaret(string text, int caretIndex = -1)
@@ -355,26 +220,15 @@ public partial class TextEdit : Control
 
 public partial class Range : Control
 {
-	public new class MethodName : Control.MethodName { }
-	public new class PropertyName : Control.PropertyName { }
 	public new class SignalName : Control.SignalName
 	{
 		public static readonly StringName ValueChanged = "value_changed";
 	}
 
-	public delegate void ValueChangedEventHandler(double value);
-
 	private double _value;
-
-	public event ValueChangedEventHandler ValueChanged
-	{
-		add => Connect(SignalName.ValueChanged, Callable.From<double>(value.Invoke));
-		remove => Disconnect(SignalName.ValueChanged, Callable.From<double>(value.Invoke));
-	}
 
 	public double MinValue { get; set; }
 	public double MaxValue { get; set; } = 100;
-	public double Step { get; set; } = 1;
 
 	public double Value
 	{
@@ -388,30 +242,12 @@ public partial class Range : Control
 			EmitSignal(SignalName.ValueChanged, _value);
 		}
 	}
-
-	public void SetValueNoSignal(double value) => _value = Math.Clamp(value, MinValue, Math.Max(MinValue, MaxValue));
-}
-
-public partial class ProgressBar : Range
-{
-	public bool ShowPercentage { get; set; } = true;
 }
 
 public partial class TextureProgressBar : Range
 {
-	public new class MethodName : Range.MethodName { }
-	public new class PropertyName : Range.PropertyName { }
-	public new class SignalName : Range.SignalName { }
-
 	public Texture2D TextureProgress { get; set; }
-	public Texture2D TextureUnder { get; set; }
-	public Texture2D TextureOver { get; set; }
 	public Color TintProgress { get; set; } = Colors.White;
-	public Color TintUnder { get; set; } = Colors.White;
-}
-
-public partial class HSlider : Range
-{
 }
 
 public partial class BaseButton : Control
@@ -457,12 +293,6 @@ public partial class BaseButton : Control
 	public bool Disabled { get; set; }
 	public bool ToggleMode { get; set; }
 
-	public bool ButtonPressed
-	{
-		get => _buttonPressed;
-		set => SetPressed(value);
-	}
-
 	public bool IsPressed() => _buttonPressed;
 
 	public void SetPressed(bool pressed)
@@ -507,14 +337,6 @@ public partial class Button : BaseButton
 	public new class MethodName : BaseButton.MethodName { }
 	public new class PropertyName : BaseButton.PropertyName { }
 	public new class SignalName : BaseButton.SignalName { }
-
-	public string Text { get; set; } = "";
-	public Texture2D Icon { get; set; }
-	public bool Flat { get; set; }
-}
-
-public partial class CheckBox : Button
-{
 }
 
 public partial class TextureButton : BaseButton
@@ -526,10 +348,6 @@ public partial class TextureButton : BaseButton
 	public Texture2D TextureNormal { get; set; }
 	public Texture2D TexturePressed { get; set; }
 	public Texture2D TextureHover { get; set; }
-	public Texture2D TextureDisabled { get; set; }
-	public Texture2D TextureFocused { get; set; }
-	public bool FlipH { get; set; }
-	public bool IgnoreTextureSize { get; set; }
 }
 
 public static partial class TextServer

@@ -19,10 +19,7 @@ public partial class FileAccess : RefCounted
 		WriteRead = 7,
 	}
 
-	private static Error _openError;
 	private FileStream _stream;
-
-	public static Error GetOpenError() => _openError;
 
 	public static bool FileExists(string path) => File.Exists(ProjectSettings.GlobalizePath(path));
 
@@ -38,36 +35,19 @@ public partial class FileAccess : RefCounted
 				ModeFlags.ReadWrite => new FileStream(full, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.Read),
 				_ => new FileStream(full, FileMode.Create, System.IO.FileAccess.ReadWrite, FileShare.Read),
 			};
-			_openError = Error.Ok;
 			return new FileAccess { _stream = stream };
-		}
-		catch (FileNotFoundException)
-		{
-			_openError = Error.FileNotFound;
-		}
-		catch (DirectoryNotFoundException)
-		{
-			_openError = Error.FileBadPath;
 		}
 		catch (IOException)
 		{
-			_openError = Error.FileCantOpen;
 		}
 		catch (UnauthorizedAccessException)
 		{
-			_openError = Error.FileNoPermission;
 		}
 		return null;
 	}
 
-	public static string GetFileAsString(string path) => FileExists(path) ? File.ReadAllText(ProjectSettings.GlobalizePath(path)) : "";
-	public static byte[] GetFileAsBytes(string path) => FileExists(path) ? File.ReadAllBytes(ProjectSettings.GlobalizePath(path)) : System.Array.Empty<byte>();
-
-	public bool IsOpen() => _stream != null;
 	public ulong GetLength() => (ulong)_stream.Length;
 	public ulong GetPosition() => (ulong)_stream.Position;
-	public void Seek(ulong position) => _stream.Position = (long)position;
-	public bool EofReached() => _stream.Position >= _stream.Length;
 
 	public string GetAsText(bool skipCr = false)
 	{
@@ -93,13 +73,6 @@ public partial class FileAccess : RefCounted
 		return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r').TrimStart('\uFEFF');
 	}
 
-	public byte[] GetBuffer(long length)
-	{
-		var bytes = new byte[Math.Min(length, _stream.Length - _stream.Position)];
-		_stream.ReadExactly(bytes);
-		return bytes;
-	}
-
 	public bool StoreString(string text)
 	{
 		var bytes = Encoding.UTF8.GetBytes(text);
@@ -108,14 +81,6 @@ public partial class FileAccess : RefCounted
 	}
 
 	public bool StoreLine(string line) => StoreString(line + "\n");
-
-	public bool StoreBuffer(byte[] buffer)
-	{
-		_stream.Write(buffer);
-		return true;
-	}
-
-	public void Flush() => _stream.Flush();
 
 	public void Close()
 	{
@@ -186,27 +151,6 @@ public partial class DirAccess : RefCounted
 		return Error.Ok;
 	}
 
-	public static Error RenameAbsolute(string from, string to)
-	{
-		var source = ProjectSettings.GlobalizePath(from);
-		var target = ProjectSettings.GlobalizePath(to);
-		if (File.Exists(source))
-			File.Move(source, target, true);
-		else if (Directory.Exists(source))
-			Directory.Move(source, target);
-		else
-			return Error.FileNotFound;
-		return Error.Ok;
-	}
-
-	public static string[] GetFilesAt(string path) => Directory.Exists(ProjectSettings.GlobalizePath(path))
-		? Directory.GetFiles(ProjectSettings.GlobalizePath(path)).Select(Path.GetFileName).Order().ToArray()
-		: System.Array.Empty<string>();
-
-	public static string[] GetDirectoriesAt(string path) => Directory.Exists(ProjectSettings.GlobalizePath(path))
-		? Directory.GetDirectories(ProjectSettings.GlobalizePath(path)).Select(Path.GetFileName).Order().ToArray()
-		: System.Array.Empty<string>();
-
 	public Error ListDirBegin()
 	{
 		_listing = Directory.GetDirectories(_path).Select(d => (Path.GetFileName(d), true))
@@ -226,11 +170,4 @@ public partial class DirAccess : RefCounted
 	}
 
 	public bool CurrentIsDir() => _currentIsDir;
-	public void ListDirEnd() => _listing = null;
-	public string[] GetFiles() => Directory.GetFiles(_path).Select(Path.GetFileName).Order().ToArray();
-	public string[] GetDirectories() => Directory.GetDirectories(_path).Select(Path.GetFileName).Order().ToArray();
-	public bool FileExists(string path) => File.Exists(Path.Combine(_path, path));
-	public bool DirExists(string path) => Directory.Exists(Path.Combine(_path, path));
-	public Error MakeDir(string path) => MakeDirAbsolute(Path.Combine(_path, path));
-	public Error Remove(string path) => RemoveAbsolute(Path.Combine(_path, path));
 }

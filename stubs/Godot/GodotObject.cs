@@ -10,12 +10,10 @@ namespace Godot;
 
 public partial class GodotObject : IDisposable
 {
-	public const long NotificationPostinitialize = 0;
 	public const long NotificationPredelete = 1;
 
 	public class MethodName
 	{
-		public static readonly StringName Free = "free";
 	}
 
 	public class PropertyName
@@ -24,7 +22,6 @@ public partial class GodotObject : IDisposable
 
 	public class SignalName
 	{
-		public static readonly StringName ScriptChanged = "script_changed";
 	}
 
 	[Flags]
@@ -53,22 +50,7 @@ public partial class GodotObject : IDisposable
 	{
 	}
 
-	public void Notification(int what, bool reversed = false) => SafeNotify(what);
-
 	internal void SafeNotify(int what) => SceneTree.Guard(() => _Notification(what));
-
-	/// <summary>Frees the object now: it stops receiving signals and IsInstanceValid turns false.</summary>
-	public void Free()
-	{
-		if (_freed)
-			return;
-		if (this is Node node)
-		{
-			node.FreeNow();
-			return;
-		}
-		MarkFreed();
-	}
 
 	internal void MarkFreed()
 	{
@@ -151,14 +133,6 @@ public partial class GodotObject : IDisposable
 		throw new MissingMethodException(GetType().Name, $"{method} with {args.Length} arguments");
 	}
 
-	public Variant CallDeferred(StringName method, params Variant[] args)
-	{
-		SceneTree.Deferred(() => Call(method, args));
-		return default;
-	}
-
-	public bool HasMethod(StringName method) => HasGodotClassMethod(new godot_string_name(method));
-
 	public Variant Get(StringName property)
 	{
 		if (GetGodotClassPropertyValue(new godot_string_name(property), out var value))
@@ -166,18 +140,9 @@ public partial class GodotObject : IDisposable
 		return PropertyAccess.Get(this, property);
 	}
 
-	public void Set(StringName property, Variant value)
-	{
-		if (!SetGodotClassPropertyValue(new godot_string_name(property), new godot_variant(value.Obj)))
-			PropertyAccess.Set(this, property, value);
-	}
-
 	public SignalAwaiter ToSignal(GodotObject source, StringName signal) => new(source, signal, this);
 
 	public string Tr(StringName message, StringName context = null) => TranslationServer.Translate(message);
-
-	public string TrN(StringName message, StringName pluralMessage, int n, StringName context = null) =>
-		TranslationServer.Translate(n == 1 ? message : pluralMessage);
 
 	protected internal virtual bool InvokeGodotClassMethod(in godot_string_name method, NativeVariantPtrArgs args, out godot_variant ret)
 	{
@@ -220,7 +185,6 @@ public interface IAwaiter<out TResult> : INotifyCompletion
 
 public interface IAwaitable<out TResult>
 {
-	IAwaiter<TResult> GetAwaiter();
 }
 
 /// <summary>

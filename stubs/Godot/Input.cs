@@ -1,6 +1,5 @@
 // Part of the engine stand-in: input events and the input state they leave behind (mouse position
-// and buttons, keys held). A host or test pushes events into the tree.
-using System;
+// and buttons). A host or test pushes events into the tree.
 using System.Collections.Generic;
 
 namespace Godot;
@@ -8,18 +7,6 @@ namespace Godot;
 public enum MouseButton : long
 {
 	None = 0, Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5, WheelLeft = 6, WheelRight = 7, Xbutton1 = 8, Xbutton2 = 9,
-}
-
-[Flags]
-public enum MouseButtonMask : long
-{
-	Left = 1, Right = 2, Middle = 4,
-}
-
-[Flags]
-public enum KeyModifierMask : long
-{
-	CodeMask = 8388607, ModifierMask = 2130706432, MaskCmdOrCtrl = 16777216, MaskShift = 33554432, MaskAlt = 67108864, MaskMeta = 134217728, MaskCtrl = 268435456,
 }
 
 public enum Key : long
@@ -37,11 +24,6 @@ public enum Key : long
 public partial class InputEvent : Resource
 {
 	public virtual bool IsPressed() => false;
-	public bool IsEcho() => this is InputEventKey { Echo: true };
-	public bool IsReleased() => !IsPressed();
-	public bool IsAction(StringName action, bool exactMatch = false) => false;
-	public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) => false;
-	public virtual string AsText() => GetType().Name;
 }
 
 public partial class InputEventWithModifiers : InputEvent
@@ -49,7 +31,6 @@ public partial class InputEventWithModifiers : InputEvent
 	public bool AltPressed { get; set; }
 	public bool ShiftPressed { get; set; }
 	public bool CtrlPressed { get; set; }
-	public bool MetaPressed { get; set; }
 }
 
 public partial class InputEventKey : InputEventWithModifiers
@@ -57,11 +38,8 @@ public partial class InputEventKey : InputEventWithModifiers
 	public bool Pressed { get; set; }
 	public bool Echo { get; set; }
 	public Key Keycode { get; set; }
-	public Key PhysicalKeycode { get; set; }
-	public long Unicode { get; set; }
 
 	public override bool IsPressed() => Pressed;
-	public Key GetKeycodeWithModifiers() => Keycode;
 
 	public string AsTextKeycode()
 	{
@@ -77,23 +55,18 @@ public partial class InputEventKey : InputEventWithModifiers
 		var prefix = (CtrlPressed && Keycode != Key.Ctrl ? "Ctrl+" : "") + (AltPressed && Keycode != Key.Alt ? "Alt+" : "") + (ShiftPressed && Keycode != Key.Shift ? "Shift+" : "");
 		return prefix + name;
 	}
-
-	public override string AsText() => AsTextKeycode();
 }
 
 public partial class InputEventMouse : InputEventWithModifiers
 {
 	public Vector2 Position { get; set; }
 	public Vector2 GlobalPosition { get; set; }
-	public MouseButtonMask ButtonMask { get; set; }
 }
 
 public partial class InputEventMouseButton : InputEventMouse
 {
 	public MouseButton ButtonIndex { get; set; }
 	public bool Pressed { get; set; }
-	public bool DoubleClick { get; set; }
-	public bool Canceled { get; set; }
 
 	public override bool IsPressed() => Pressed;
 	public MouseButton GetButtonIndex() => ButtonIndex;
@@ -102,7 +75,6 @@ public partial class InputEventMouseButton : InputEventMouse
 public partial class InputEventMouseMotion : InputEventMouse
 {
 	public Vector2 Relative { get; set; }
-	public Vector2 Velocity { get; set; }
 }
 
 public static class Input
@@ -118,8 +90,6 @@ public static class Input
 	}
 
 	private static readonly HashSet<MouseButton> Buttons = new();
-	private static readonly HashSet<Key> Keys = new();
-	private static readonly Dictionary<CursorShape, (Resource image, Vector2 hotspot)> Cursors = new();
 
 	public static MouseModeEnum MouseMode { get; set; }
 
@@ -140,34 +110,16 @@ public static class Input
 			case InputEventMouseMotion motion:
 				MouseScreenPosition = motion.GlobalPosition;
 				break;
-			case InputEventKey key:
-				if (key.Pressed)
-					Keys.Add(key.Keycode);
-				else
-					Keys.Remove(key.Keycode);
-				break;
 		}
 	}
 
 	internal static void Reset()
 	{
 		Buttons.Clear();
-		Keys.Clear();
-		Cursors.Clear();
 		MouseScreenPosition = Vector2.Zero;
 	}
 
 	public static bool IsMouseButtonPressed(MouseButton button) => Buttons.Contains(button);
-	public static bool IsKeyPressed(Key keycode) => Keys.Contains(keycode);
-	public static bool IsPhysicalKeyPressed(Key keycode) => Keys.Contains(keycode);
-	public static bool IsActionPressed(StringName action, bool exactMatch = false) => false;
-	public static bool IsActionJustPressed(StringName action, bool exactMatch = false) => false;
 
-	public static void SetCustomMouseCursor(Resource image, CursorShape shape = CursorShape.Arrow, Vector2? hotspot = null) =>
-		Cursors[shape] = (image, hotspot ?? Vector2.Zero);
-
-	/// <summary>The image last set for a cursor shape.</summary>
-	public static Resource GetCustomMouseCursor(CursorShape shape = CursorShape.Arrow) => Cursors.TryGetValue(shape, out var c) ? c.image : null;
-
-	public static void WarpMouse(Vector2 position) => MouseScreenPosition = position;
+	public static void SetCustomMouseCursor(Resource image, CursorShape shape = CursorShape.Arrow, Vector2? hotspot = null) { }
 }

@@ -12,12 +12,6 @@ public enum godot_bool : byte
 	True = 1,
 }
 
-public static class GodotBoolExtensions
-{
-	public static godot_bool ToGodotBool(this bool b) => b ? godot_bool.True : godot_bool.False;
-	public static bool ToBool(this godot_bool b) => b != godot_bool.False;
-}
-
 public struct godot_string_name
 {
 	internal string Name;
@@ -58,11 +52,9 @@ public static class VariantUtils
 {
 	public static godot_variant CreateFrom<T>(scoped in T from) => new(from);
 	public static godot_variant CreateFromDictionary<TKey, TValue>(Collections.Dictionary<TKey, TValue> from) => new(from);
-	public static godot_variant CreateFromArray<T>(Collections.Array<T> from) => new(from);
 	public static godot_variant CreateFromSystemArrayOfGodotObject<T>(T[] from) where T : GodotObject => new(from == null ? null : new Collections.Array(from));
 	public static T ConvertTo<T>(in godot_variant variant) => VariantConversion.To<T>(variant.Obj);
 	public static Collections.Dictionary<TKey, TValue> ConvertToDictionary<TKey, TValue>(in godot_variant variant) => ConvertTo<Collections.Dictionary<TKey, TValue>>(variant);
-	public static Collections.Array<T> ConvertToArray<T>(in godot_variant variant) => ConvertTo<Collections.Array<T>>(variant);
 	public static T[] ConvertToSystemArrayOfGodotObject<T>(in godot_variant variant) where T : GodotObject => ConvertTo<T[]>(variant);
 }
 

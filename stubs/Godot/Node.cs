@@ -14,8 +14,6 @@ public partial class Node : GodotObject
 	public const long NotificationEnterTree = 10;
 	public const long NotificationExitTree = 11;
 	public const long NotificationReady = 13;
-	public const long NotificationPaused = 14;
-	public const long NotificationUnpaused = 15;
 	public const long NotificationPhysicsProcess = 16;
 	public const long NotificationProcess = 17;
 	public const long NotificationParented = 18;
@@ -25,25 +23,15 @@ public partial class Node : GodotObject
 
 	public new class MethodName : GodotObject.MethodName
 	{
-		public static readonly StringName _Ready = "_ready";
-		public static readonly StringName _Process = "_process";
-		public static readonly StringName _PhysicsProcess = "_physics_process";
-		public static readonly StringName _Input = "_input";
-		public static readonly StringName _EnterTree = "_enter_tree";
-		public static readonly StringName _ExitTree = "_exit_tree";
-		public static readonly StringName QueueFree = "queue_free";
 	}
 
 	public new class PropertyName : GodotObject.PropertyName
 	{
-		public static readonly StringName Name = "name";
-		public static readonly StringName ProcessMode = "process_mode";
 	}
 
 	public new class SignalName : GodotObject.SignalName
 	{
 		public static readonly StringName Ready = "ready";
-		public static readonly StringName Renamed = "renamed";
 		public static readonly StringName TreeEntered = "tree_entered";
 		public static readonly StringName TreeExiting = "tree_exiting";
 		public static readonly StringName TreeExited = "tree_exited";
@@ -67,14 +55,6 @@ public partial class Node : GodotObject
 		Back,
 	}
 
-	public enum DuplicateFlags : long
-	{
-		Signals = 1,
-		Groups = 2,
-		Scripts = 4,
-		UseInstantiation = 8,
-	}
-
 	private StringName _name;
 	private Node _parent;
 	private readonly List<Node> _children = new();
@@ -83,21 +63,7 @@ public partial class Node : GodotObject
 	private bool _readyCalled;
 	private bool _exportsFilled;
 	private bool _queuedForDeletion;
-	private bool _processing = true;
-	private bool _physicsProcessing = true;
 	private bool _processingInput = true;
-
-	public event Action Ready
-	{
-		add => Connect(SignalName.Ready, Callable.From(value));
-		remove => Disconnect(SignalName.Ready, Callable.From(value));
-	}
-
-	public event Action TreeEntered
-	{
-		add => Connect(SignalName.TreeEntered, Callable.From(value));
-		remove => Disconnect(SignalName.TreeEntered, Callable.From(value));
-	}
 
 	public event Action TreeExiting
 	{
@@ -152,10 +118,7 @@ public partial class Node : GodotObject
 	{
 	}
 
-	public void SetName(string name) => Name = name;
-	public StringName GetName() => Name;
 	public Node GetParent() => _parent;
-	public T GetParent<T>() where T : class => _parent as T;
 	public SceneTree GetTree() => _tree;
 	public bool IsInsideTree() => _tree != null;
 	public bool IsNodeReady() => _readyCalled;
@@ -177,15 +140,9 @@ public partial class Node : GodotObject
 		return _tree?.Root;
 	}
 
-	public void SetProcess(bool enable) => _processing = enable;
-	public bool IsProcessing() => _processing;
-	public void SetPhysicsProcess(bool enable) => _physicsProcessing = enable;
-	public bool IsPhysicsProcessing() => _physicsProcessing;
 	public void SetProcessInput(bool enable) => _processingInput = enable;
-	public bool IsProcessingInput() => _processingInput;
 
 	public double GetProcessDeltaTime() => _tree?.ProcessDelta ?? 0;
-	public double GetPhysicsProcessDeltaTime() => _tree?.ProcessDelta ?? 0;
 
 	public Tween CreateTween()
 	{
@@ -214,12 +171,6 @@ public partial class Node : GodotObject
 		}
 	}
 
-	public void AddSibling(Node sibling, bool forceReadableName = false)
-	{
-		_parent.AddChild(sibling, forceReadableName);
-		_parent.MoveChild(sibling, GetIndex() + 1);
-	}
-
 	public void RemoveChild(Node node)
 	{
 		if (node._parent != this)
@@ -236,12 +187,6 @@ public partial class Node : GodotObject
 		node.SafeNotify((int)NotificationUnparented);
 		if (wasInTree)
 			node.EmitSignal(SignalName.TreeExited);
-	}
-
-	public void Reparent(Node newParent, bool keepGlobalTransform = true)
-	{
-		_parent?.RemoveChild(this);
-		newParent.AddChild(this);
 	}
 
 	private IEnumerable<Node> VisibleChildren(bool includeInternal) =>
@@ -285,8 +230,6 @@ public partial class Node : GodotObject
 		return idx >= 0 && idx < list.Count ? list[idx] : null;
 	}
 
-	public T GetChild<T>(int idx, bool includeInternal = false) where T : class => GetChild(idx, includeInternal) as T;
-
 	public T GetChildOrNull<T>(int idx, bool includeInternal = false) where T : class => GetChild(idx, includeInternal) as T;
 
 	public int GetIndex(bool includeInternal = false) => _parent == null ? -1 : _parent.VisibleChildren(includeInternal).ToList().IndexOf(this);
@@ -325,18 +268,6 @@ public partial class Node : GodotObject
 	public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNodeOrCreate(path, typeof(T));
 
 	public Node GetNodeOrNull(NodePath path) => Resolve(path);
-
-	public T GetNodeOrNull<T>(NodePath path) where T : class => Resolve(path) as T;
-
-	public bool HasNode(NodePath path) => Resolve(path) != null;
-
-	public NodePath GetPath()
-	{
-		var names = new List<string>();
-		for (var node = this; node != null; node = node._parent)
-			names.Insert(0, node.Name);
-		return (_tree != null ? "/" : "") + string.Join("/", names);
-	}
 
 	private Node Resolve(NodePath path)
 	{
@@ -570,16 +501,6 @@ public partial class Node : GodotObject
 			child.PropagateNotification(what);
 	}
 
-	public void PropagateCall(StringName method, Collections.Array args = null, bool parentFirst = false)
-	{
-		if (parentFirst && HasMethod(method))
-			Call(method, args?.ToArray() ?? System.Array.Empty<Variant>());
-		foreach (var child in _children.ToList())
-			child.PropagateCall(method, args, parentFirst);
-		if (!parentFirst && HasMethod(method))
-			Call(method, args?.ToArray() ?? System.Array.Empty<Variant>());
-	}
-
 	/// <summary>Whether the node runs now, from its process mode and the tree's pause.</summary>
 	public bool CanProcess()
 	{
@@ -606,15 +527,13 @@ public partial class Node : GodotObject
 		if (!CanProcess())
 			return;
 		EngineProcess(delta);
-		if (!_processing)
-			return;
 		SafeNotify((int)NotificationProcess);
 		SceneTree.Guard(() => _Process(delta));
 	}
 
 	internal void PhysicsFrame(double delta)
 	{
-		if (!CanProcess() || !_physicsProcessing)
+		if (!CanProcess())
 			return;
 		SafeNotify((int)NotificationPhysicsProcess);
 		SceneTree.Guard(() => _PhysicsProcess(delta));

@@ -22,13 +22,9 @@ public partial class Resource : RefCounted
 	public new class PropertyName : RefCounted.PropertyName { }
 	public new class SignalName : RefCounted.SignalName
 	{
-		public static readonly StringName Changed = "changed";
 	}
 
 	public string ResourcePath { get; set; } = "";
-	public string ResourceName { get; set; } = "";
-
-	public Resource Duplicate(bool subresources = false) => (Resource)MemberwiseClone();
 }
 
 public partial class Texture : Resource
@@ -39,22 +35,12 @@ public partial class Texture2D : Texture
 {
 	internal Vector2I BlankSize = new(64, 64);
 
-	public int GetWidth() => BlankSize.X;
-	public int GetHeight() => BlankSize.Y;
 	public Vector2 GetSize() => BlankSize;
 }
 
 public partial class ImageTexture : Texture2D
 {
-	public Image Image { get; private set; }
-
-	public static ImageTexture CreateFromImage(Image image) => new() { Image = image, BlankSize = new Vector2I(image.GetWidth(), image.GetHeight()) };
-
-	public void Update(Image image)
-	{
-		Image = image;
-		BlankSize = new Vector2I(image.GetWidth(), image.GetHeight());
-	}
+	public static ImageTexture CreateFromImage(Image image) => new() { BlankSize = new Vector2I(image.GetWidth(), image.GetHeight()) };
 }
 
 public partial class CompressedTexture2D : Texture2D
@@ -70,10 +56,9 @@ public partial class Image : Resource
 
 	private int _width;
 	private int _height;
-	public byte[] Data { get; private set; } = System.Array.Empty<byte>();
 
 	public static Image CreateFromData(int width, int height, bool useMipmaps, Format format, byte[] data) =>
-		new() { _width = width, _height = height, Data = data };
+		new() { _width = width, _height = height };
 
 	public int GetWidth() => _width;
 	public int GetHeight() => _height;
@@ -97,16 +82,8 @@ public partial class Theme : Resource
 {
 }
 
-public partial class Font : Resource
-{
-}
-
 public partial class LabelSettings : Resource
 {
-	public int FontSize { get; set; } = 16;
-	public Color FontColor { get; set; } = Colors.White;
-	public int OutlineSize { get; set; }
-	public Color OutlineColor { get; set; } = Colors.White;
 }
 
 public partial class Material : Resource
@@ -137,21 +114,6 @@ public partial class RectangleShape2D : Shape2D
 	public Vector2 Size { get; set; } = new(20, 20);
 
 	public override Rect2 GetRect() => new(-Size / 2, Size);
-}
-
-public partial class CircleShape2D : Shape2D
-{
-	public float Radius { get; set; } = 10;
-
-	public override Rect2 GetRect() => new(new Vector2(-Radius, -Radius), new Vector2(Radius * 2, Radius * 2));
-}
-
-public partial class Curve2D : Resource
-{
-}
-
-public partial class SpriteFrames : Resource
-{
 }
 
 public partial class PackedScene : Resource
@@ -352,8 +314,4 @@ public partial class CSharpScript : Resource
 	{
 		ResourcePath = path;
 	}
-
-	public Type ScriptType => Bridge.ScriptManagerBridge.FindByPath(ResourcePath);
-
-	public Variant New() => (GodotObject)Activator.CreateInstance(ScriptType, true);
 }

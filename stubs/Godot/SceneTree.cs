@@ -19,8 +19,6 @@ public partial class SceneTree : MainLoop
 	{
 		public static readonly StringName ProcessFrame = "process_frame";
 		public static readonly StringName PhysicsFrame = "physics_frame";
-		public static readonly StringName NodeAdded = "node_added";
-		public static readonly StringName TreeChanged = "tree_changed";
 	}
 
 	[ThreadStatic]
@@ -56,7 +54,7 @@ public partial class SceneTree : MainLoop
 		RootHolder.AddChild(Root);
 		Root.PropagateEnterTree(this);
 		Root.PropagateReady();
-		_context = new MainLoopContext(this);
+		_context = new MainLoopContext();
 		SynchronizationContext.SetSynchronizationContext(_context);
 	}
 
@@ -75,18 +73,7 @@ public partial class SceneTree : MainLoop
 		return timer;
 	}
 
-	public Tween CreateTween()
-	{
-		var tween = new Tween(null);
-		AddTween(tween);
-		return tween;
-	}
-
 	internal void AddTween(Tween tween) => _tweens.Add(tween);
-
-	public Collections.Array<Tween> GetProcessedTweens() => new(_tweens.Where(t => t.IsValid()));
-
-	public Collections.Array<Node> GetNodesInGroup(StringName group) => new();
 
 	/// <summary>Runs one frame of the loop.</summary>
 	public void Step(double delta)
@@ -128,22 +115,17 @@ public partial class SceneTree : MainLoop
 		FlushDeletes();
 	}
 
-	/// <summary>Delivers an input event to the nodes, the last in the tree first, until one handles it.</summary>
+	/// <summary>Delivers an input event to the nodes, the last in the tree first.</summary>
 	public void PushInput(InputEvent @event)
 	{
 		Input.Record(@event);
-		Root.InputHandled = false;
 		foreach (var node in Walk(Root).Reverse().ToList())
 		{
-			if (Root.InputHandled)
-				break;
 			if (node.IsInsideTree())
 				node.DeliverInput(@event);
 		}
 		foreach (var node in Walk(Root).Reverse().ToList())
 		{
-			if (Root.InputHandled)
-				break;
 			if (node.IsInsideTree())
 				node.DeliverUnhandledInput(@event);
 		}
@@ -222,14 +204,8 @@ public partial class SceneTree : MainLoop
 	/// <summary>Runs posted continuations (awaited tasks) on the main loop.</summary>
 	private sealed class MainLoopContext : SynchronizationContext
 	{
-		private readonly SceneTree _tree;
 		private readonly Queue<(SendOrPostCallback, object)> _posted = new();
 		private readonly Thread _mainThread = Thread.CurrentThread;
-
-		public MainLoopContext(SceneTree tree)
-		{
-			_tree = tree;
-		}
 
 		public override void Post(SendOrPostCallback d, object state)
 		{
@@ -272,12 +248,6 @@ public partial class SceneTreeTimer : RefCounted
 	internal bool ProcessAlways { get; }
 	internal bool IgnoreTimeScale { get; }
 	public double TimeLeft { get; set; }
-
-	public event Action Timeout
-	{
-		add => Connect(SignalName.Timeout, Callable.From(value));
-		remove => Disconnect(SignalName.Timeout, Callable.From(value));
-	}
 
 	internal SceneTreeTimer(double timeSec, bool processAlways, bool ignoreTimeScale)
 	{

@@ -28,13 +28,9 @@ public static class GD
 
 	public static void Print(string what) => Console.WriteLine(what);
 	public static void Print(params object[] what) => Console.WriteLine(string.Concat(what.Select(Str)));
-	public static void PrintRich(params object[] what) => Print(what);
 	public static void PrintErr(string what) => Console.Error.WriteLine(what);
-	public static void PrintErr(params object[] what) => Console.Error.WriteLine(string.Concat(what.Select(Str)));
 	public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
-	public static void PushError(params object[] what) => PushError(string.Concat(what.Select(Str)));
 	public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
-	public static void PushWarning(params object[] what) => PushWarning(string.Concat(what.Select(Str)));
 
 	private static string Str(object o) => o switch
 	{
@@ -45,12 +41,7 @@ public static class GD
 	};
 
 	public static float Randf() => Rng.NextSingle();
-	public static double RandRange(double from, double to) => from + Rng.NextDouble() * (to - from);
 	public static int RandRange(int from, int to) => Rng.Next(Math.Min(from, to), Math.Max(from, to) + 1);
-	public static uint Randi() => (uint)Rng.NextInt64(0, uint.MaxValue + 1L);
-	public static void Randomize() { }
-
-	public static Resource Load(string path) => ResourceLoader.Load(path);
 	public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
 }
 
@@ -59,20 +50,12 @@ public static class Engine
 	private static readonly Dictionary<string, GodotObject> Singletons = new();
 
 	public static double TimeScale { get; set; } = 1;
-	public static int MaxFps { get; set; }
-	public static int PhysicsTicksPerSecond { get; set; } = 60;
 
 	public static GodotObject GetSingleton(StringName name) => Singletons.GetValueOrDefault(name);
-	public static bool HasSingleton(StringName name) => Singletons.ContainsKey(name);
 	public static void RegisterSingleton(StringName name, GodotObject instance) => Singletons[name] = instance;
-	public static void UnregisterSingleton(StringName name) => Singletons.Remove(name);
 	public static bool IsEditorHint() => false;
 	public static ulong GetFramesDrawn() => (ulong)(SceneTree.Current?.FramesDrawn ?? 0);
-	public static ulong GetProcessFrames() => GetFramesDrawn();
-	public static double GetFramesPerSecond() => 60;
 	public static void SetTimeScale(double timeScale) => TimeScale = timeScale;
-	public static double GetTimeScale() => TimeScale;
-	public static MainLoop GetMainLoop() => SceneTree.Current;
 }
 
 public static class Time
@@ -88,23 +71,11 @@ public static class Time
 	private static DateTime Now => DateTime.UtcNow.AddSeconds(_offset);
 
 	public static double GetUnixTimeFromSystem() => (Now - DateTime.UnixEpoch).TotalSeconds;
-	public static ulong GetTicksMsec() => (ulong)(Environment.TickCount64 + (long)(_offset * 1000));
-	public static ulong GetTicksUsec() => GetTicksMsec() * 1000;
 
 	public static string GetDatetimeStringFromSystem(bool utc = false, bool useSpace = false)
 	{
 		var time = utc ? Now : Now.ToLocalTime();
 		return time.ToString(useSpace ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-	}
-
-	public static Collections.Dictionary GetDatetimeDictFromSystem(bool utc = false)
-	{
-		var time = utc ? Now : Now.ToLocalTime();
-		return new Collections.Dictionary
-		{
-			["year"] = time.Year, ["month"] = time.Month, ["day"] = time.Day, ["weekday"] = (int)time.DayOfWeek,
-			["hour"] = time.Hour, ["minute"] = time.Minute, ["second"] = time.Second,
-		};
 	}
 }
 
@@ -127,11 +98,7 @@ public static class OS
 	public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
 	public static string GetUserDataDir() => _userDir;
 	public static string[] GetCmdlineArgs() => CmdlineArgs;
-	public static string[] GetCmdlineUserArgs() => System.Array.Empty<string>();
 	public static int GetProcessId() => Environment.ProcessId;
-	public static bool IsDebugBuild() => true;
-	public static bool HasFeature(string tagName) => tagName is "pc" or "debug" || tagName == GetName().ToLowerInvariant();
-	public static string GetExecutablePath() => Environment.ProcessPath;
 
 	/// <summary>Opening a file or address is recorded; nothing is launched.</summary>
 	public static Error ShellOpen(string uri)
@@ -145,8 +112,6 @@ public static class ProjectSettings
 {
 	private static readonly Dictionary<string, Variant> Settings = new();
 	private static string _resDir = Directory.GetCurrentDirectory();
-
-	internal static string ResDir => _resDir;
 
 	/// <summary>Reads project.godot: "[section]" heads and "key=value" lines.</summary>
 	public static void Load(string projectFile)
@@ -190,8 +155,6 @@ public static class ProjectSettings
 		Settings.Where(p => p.Key.StartsWith(section + "/")).Select(p => new KeyValuePair<string, Variant>(p.Key[(section.Length + 1)..], p.Value));
 
 	public static Variant GetSetting(string name, Variant defaultValue = default) => Settings.TryGetValue(name, out var v) ? v : defaultValue;
-	public static bool HasSetting(string name) => Settings.ContainsKey(name);
-	public static void SetSetting(string name, Variant value) => Settings[name] = value;
 
 	public static string GlobalizePath(string path)
 	{
@@ -200,13 +163,6 @@ public static class ProjectSettings
 		if (path.StartsWith("user://"))
 			return Path.Combine(OS.UserDir, path[7..]).Replace('\\', '/');
 		return path;
-	}
-
-	public static string LocalizePath(string path)
-	{
-		var full = Path.GetFullPath(path).Replace('\\', '/');
-		var res = _resDir.Replace('\\', '/').TrimEnd('/') + "/";
-		return full.StartsWith(res) ? "res://" + full[res.Length..] : path;
 	}
 
 	internal static bool FileExists(string path) => File.Exists(GlobalizePath(path));
@@ -225,7 +181,6 @@ public static class RenderingServer
 {
 	public static string GetCurrentRenderingMethod() => "stand-in";
 	public static string GetCurrentRenderingDriverName() => "none";
-	public static void SetDefaultClearColor(Color color) { }
 }
 
 public static class DisplayServer
@@ -240,11 +195,6 @@ public static class DisplayServer
 		DisplayHandle, WindowHandle, WindowView, OpenglContext, EglDisplay, EglConfig,
 	}
 
-	public enum WindowFlags : long
-	{
-		ResizeDisabled, Borderless, AlwaysOnTop, Transparent, NoFocus, Popup, ExtendToTitle, MousePassthrough,
-	}
-
 	public const int MainWindowId = 0;
 
 	/// <summary>One screen; a taskbar of 48 px at the bottom leaves the rest usable.</summary>
@@ -255,12 +205,9 @@ public static class DisplayServer
 	private static Window Main => SceneTree.Current?.Root;
 
 	public static int GetScreenCount() => 1;
-	public static int GetPrimaryScreen() => 0;
 	public static Vector2I ScreenGetSize(int screen = -1) => ScreenSize;
 	public static Vector2I ScreenGetPosition(int screen = -1) => Vector2I.Zero;
 	public static Rect2I ScreenGetUsableRect(int screen = -1) => new(Vector2I.Zero, new Vector2I(ScreenSize.X, ScreenSize.Y - 48));
-	public static float ScreenGetScale(int screen = -1) => 1;
-	public static int ScreenGetDpi(int screen = -1) => 96;
 	public static Vector2I MouseGetPosition() => (Vector2I)Input.MouseScreenPosition;
 	public static void ClipboardSet(string clipboard) => Clipboard = clipboard;
 	public static string ClipboardGet() => Clipboard;
@@ -278,14 +225,7 @@ public static class DisplayServer
 			Main.Size = size;
 	}
 	public static WindowMode WindowGetMode(int windowId = MainWindowId) => (WindowMode)(long)(Main?.Mode ?? Window.ModeEnum.Windowed);
-	public static void WindowSetMode(WindowMode mode, int windowId = MainWindowId)
-	{
-		if (Main != null)
-			Main.Mode = (Window.ModeEnum)(long)mode;
-	}
 	public static void WindowSetMousePassthrough(Vector2[] region, int windowId = MainWindowId) => MousePassthrough = region;
-	public static void WindowSetFlag(WindowFlags flag, bool enabled, int windowId = MainWindowId) { }
-	public static void WindowSetTitle(string title, int windowId = MainWindowId) { }
 
 	/// <summary>The main window's native handle: a fixed number the desktop stand-in keeps styles for.</summary>
 	public static long WindowGetNativeHandle(HandleType handleType, int windowId = MainWindowId) => 0x20000 + windowId;
@@ -297,7 +237,6 @@ public static class AudioServer
 	{
 		public string Name;
 		public float VolumeDb;
-		public bool Mute;
 	}
 
 	private static readonly List<Bus> Buses = new() { new Bus { Name = "Master" } };
@@ -315,12 +254,7 @@ public static class AudioServer
 		}
 	}
 
-	public static int BusCount => Buses.Count;
-	public static int GetBusCount() => Buses.Count;
 	public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName);
-	public static string GetBusName(int busIdx) => Buses[busIdx].Name;
 	public static void SetBusVolumeDb(int busIdx, float volumeDb) => Buses[busIdx].VolumeDb = volumeDb;
 	public static float GetBusVolumeDb(int busIdx) => Buses[busIdx].VolumeDb;
-	public static void SetBusMute(int busIdx, bool enable) => Buses[busIdx].Mute = enable;
-	public static bool IsBusMute(int busIdx) => Buses[busIdx].Mute;
 }

@@ -1,7 +1,6 @@
 // Part of the engine stand-in: StringName, NodePath and Callable.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Godot.NativeInterop;
 
 namespace Godot;
@@ -9,11 +8,6 @@ namespace Godot;
 public sealed class StringName : IEquatable<StringName>
 {
 	private readonly string _name;
-
-	public StringName()
-	{
-		_name = "";
-	}
 
 	public StringName(string name)
 	{
@@ -29,8 +23,6 @@ public sealed class StringName : IEquatable<StringName>
 	public static bool operator !=(StringName left, StringName right) => !(left == right);
 	public static bool operator ==(in godot_string_name left, StringName right) => left.Name == right?._name;
 	public static bool operator !=(in godot_string_name left, StringName right) => !(left == right);
-	public static bool operator ==(StringName left, in godot_string_name right) => right == left;
-	public static bool operator !=(StringName left, in godot_string_name right) => !(right == left);
 
 	public bool Equals(StringName other) => other is not null && other._name == _name;
 	public override bool Equals(object obj) => obj is StringName s && Equals(s) || obj is string str && str == _name;
@@ -42,24 +34,13 @@ public sealed class NodePath : IEquatable<NodePath>
 {
 	private readonly string _path;
 
-	public NodePath()
-	{
-		_path = "";
-	}
-
 	public NodePath(string path)
 	{
 		_path = path ?? "";
 	}
 
-	public bool IsEmpty => _path.Length == 0;
-	public bool IsAbsolute() => _path.StartsWith('/');
-
 	/// <summary>The node part, without a ":property" tail.</summary>
 	internal string NodePart => _path.Split(':')[0];
-
-	/// <summary>The ":a:b" tail after the node part, as names.</summary>
-	internal string[] SubNames => _path.Split(':').Skip(1).ToArray();
 
 	public static implicit operator NodePath(string from) => new(from);
 	public static implicit operator string(NodePath from) => from?._path;
@@ -93,10 +74,6 @@ public readonly struct Callable : IEquatable<Callable>
 		_method = method;
 	}
 
-	public GodotObject Target => _target;
-	public StringName Method => _method;
-	internal Delegate Delegate => _delegate;
-
 	/// <summary>A callable that takes the signal's arguments as they are.</summary>
 	internal static Callable Raw(Func<Variant[], Variant> call) => new(call, call);
 
@@ -105,8 +82,6 @@ public readonly struct Callable : IEquatable<Callable>
 	public static Callable From<T0, T1>(Action<T0, T1> action) => new(action, a => { action(Arg<T0>(a, 0), Arg<T1>(a, 1)); return default; });
 	public static Callable From<T0, T1, T2>(Action<T0, T1, T2> action) => new(action, a => { action(Arg<T0>(a, 0), Arg<T1>(a, 1), Arg<T2>(a, 2)); return default; });
 	public static Callable From<T0, T1, T2, T3>(Action<T0, T1, T2, T3> action) => new(action, a => { action(Arg<T0>(a, 0), Arg<T1>(a, 1), Arg<T2>(a, 2), Arg<T3>(a, 3)); return default; });
-	public static Callable From<TResult>(Func<TResult> func) => new(func, _ => Variant.From(func()));
-	public static Callable From<T0, TResult>(Func<T0, TResult> func) => new(func, a => Variant.From(func(Arg<T0>(a, 0))));
 
 	private static T Arg<T>(Variant[] args, int index)
 	{
@@ -123,13 +98,6 @@ public readonly struct Callable : IEquatable<Callable>
 		if (_trampoline != null)
 			return _trampoline(args);
 		return _target.Call(_method, args);
-	}
-
-	public Variant CallDeferred(params Variant[] args)
-	{
-		var self = this;
-		SceneTree.Deferred(() => self.Call(args));
-		return default;
 	}
 
 	public bool Equals(Callable other) => _delegate != null ? Equals(_delegate, other._delegate) : other._delegate == null && _target == other._target && _method == other._method;

@@ -11,11 +11,6 @@ public partial class Tweener : RefCounted
 	internal double Delay;
 	internal double Elapsed;
 
-	public new class SignalName : RefCounted.SignalName
-	{
-		public static readonly StringName Finished = "finished";
-	}
-
 	/// <summary>Advances the tweener; true once it's done.</summary>
 	internal virtual bool Step(double delta)
 	{
@@ -33,7 +28,6 @@ public partial class PropertyTweener : Tweener
 	private Variant? _from;
 	private Variant _start;
 	private bool _started;
-	private bool _relative;
 	private Tween.TransitionType _trans;
 	private Tween.EaseType _ease;
 
@@ -53,18 +47,6 @@ public partial class PropertyTweener : Tweener
 		return this;
 	}
 
-	public PropertyTweener FromCurrent()
-	{
-		_from = null;
-		return this;
-	}
-
-	public PropertyTweener AsRelative()
-	{
-		_relative = true;
-		return this;
-	}
-
 	public PropertyTweener SetEase(Tween.EaseType ease)
 	{
 		_ease = ease;
@@ -74,12 +56,6 @@ public partial class PropertyTweener : Tweener
 	public PropertyTweener SetTrans(Tween.TransitionType trans)
 	{
 		_trans = trans;
-		return this;
-	}
-
-	public PropertyTweener SetDelay(double delay)
-	{
-		Delay = delay;
 		return this;
 	}
 
@@ -97,7 +73,7 @@ public partial class PropertyTweener : Tweener
 			if (_from.HasValue)
 				PropertyAccess.SetPath(_object, _property, _start);
 		}
-		var end = _relative ? Interpolation.Add(_start, _final) : _final;
+		var end = _final;
 		double t = _duration <= 0 ? 1 : Math.Min(1, (Elapsed - Delay) / _duration);
 		PropertyAccess.SetPath(_object, _property, t >= 1 ? end : Interpolation.Lerp(_start, end, Interpolation.Ease(t, _trans, _ease)));
 		return t >= 1;
@@ -156,24 +132,6 @@ public partial class MethodTweener : Tweener
 		_ease = tween.DefaultEase;
 	}
 
-	public MethodTweener SetDelay(double delay)
-	{
-		Delay = delay;
-		return this;
-	}
-
-	public MethodTweener SetEase(Tween.EaseType ease)
-	{
-		_ease = ease;
-		return this;
-	}
-
-	public MethodTweener SetTrans(Tween.TransitionType trans)
-	{
-		_trans = trans;
-		return this;
-	}
-
 	internal override bool Step(double delta)
 	{
 		Elapsed += delta;
@@ -195,12 +153,6 @@ public partial class SubtweenTweener : Tweener
 	{
 		_subtween = subtween;
 		subtween.Detach();
-	}
-
-	public SubtweenTweener SetDelay(double delay)
-	{
-		Delay = delay;
-		return this;
 	}
 
 	internal override bool Step(double delta)
@@ -232,11 +184,6 @@ public partial class Tween : RefCounted
 		In, Out, InOut, OutIn,
 	}
 
-	public enum TweenPauseMode : long
-	{
-		Bound, Stop, Process,
-	}
-
 	private readonly Node _bound;
 	private readonly List<List<Tweener>> _steps = new();
 	private int _current;
@@ -246,18 +193,9 @@ public partial class Tween : RefCounted
 	private int _loopsDone;
 	private bool _killed;
 	private bool _finished;
-	private bool _paused;
 	private bool _detached;
-	private double _speed = 1;
 	internal TransitionType DefaultTrans = TransitionType.Linear;
 	internal EaseType DefaultEase = EaseType.InOut;
-	private TweenPauseMode _pauseMode = TweenPauseMode.Bound;
-
-	public event Action Finished
-	{
-		add => Connect(SignalName.Finished, Callable.From(value));
-		remove => Disconnect(SignalName.Finished, Callable.From(value));
-	}
 
 	public Tween()
 	{
@@ -315,51 +253,16 @@ public partial class Tween : RefCounted
 		return this;
 	}
 
-	public Tween SetEase(EaseType ease)
-	{
-		DefaultEase = ease;
-		return this;
-	}
-
-	public Tween SetTrans(TransitionType trans)
-	{
-		DefaultTrans = trans;
-		return this;
-	}
-
-	public Tween SetSpeedScale(float speed)
-	{
-		_speed = speed;
-		return this;
-	}
-
-	public Tween SetPauseMode(TweenPauseMode mode)
-	{
-		_pauseMode = mode;
-		return this;
-	}
-
-	public Tween BindNode(Node node) => this;
-
 	public void Kill() => _killed = true;
-	public void Stop()
-	{
-		_paused = true;
-		_current = 0;
-	}
-	public void Pause() => _paused = true;
-	public void Play() => _paused = false;
-	public bool IsRunning() => !_paused && !_killed && !_finished;
+	public bool IsRunning() => !_killed && !_finished;
 	public bool IsValid() => !_killed && !_finished && (_bound == null || IsInstanceValid(_bound));
 
 	internal void Detach() => _detached = true;
 
 	internal bool CanRun(bool treePaused)
 	{
-		if (_detached || _paused)
+		if (_detached)
 			return false;
-		if (_pauseMode == TweenPauseMode.Process)
-			return true;
 		if (_bound == null)
 			return !treePaused;
 		return _bound.IsInsideTree() && _bound.CanProcess();
@@ -375,7 +278,6 @@ public partial class Tween : RefCounted
 			EmitSignal(SignalName.Finished);
 			return;
 		}
-		delta *= _speed;
 		var step = _steps[_current];
 		bool done = true;
 		foreach (var tweener in step.ToList())
@@ -412,16 +314,6 @@ internal static class Interpolation
 		(Vector2 x, Vector2 y) => x + (y - x) * (float)t,
 		(Color x, Color y) => new Color(x.R + (y.R - x.R) * (float)t, x.G + (y.G - x.G) * (float)t, x.B + (y.B - x.B) * (float)t, x.A + (y.A - x.A) * (float)t),
 		_ => t >= 1 ? b : a,
-	};
-
-	public static Variant Add(Variant a, Variant b) => (a.Obj, b.Obj) switch
-	{
-		(double x, double y) => x + y,
-		(long x, long y) => x + y,
-		(long x, double y) => x + y,
-		(double x, long y) => x + y,
-		(Vector2 x, Vector2 y) => x + y,
-		_ => b,
 	};
 
 	public static double Ease(double t, Tween.TransitionType trans, Tween.EaseType ease)

@@ -73,28 +73,15 @@ public partial struct Variant : IEquatable<Variant>
 
 	public static Variant From<T>(in T from) => new(from);
 	public static Variant CreateFrom<T>(in T from) => new(from);
-	public static Variant CreateFrom(GodotObject[] from) => new(from);
 	public static Variant CreateFrom<TKey, TValue>(Dictionary<TKey, TValue> from) => new(from);
-	public static Variant CreateFrom<T>(Array<T> from) => new(from);
 
 	public T As<T>() => VariantConversion.To<T>(Obj);
 	public bool AsBool() => As<bool>();
 	public int AsInt32() => As<int>();
 	public long AsInt64() => As<long>();
-	public uint AsUInt32() => As<uint>();
-	public float AsSingle() => As<float>();
-	public double AsDouble() => As<double>();
 	public string AsString() => As<string>();
-	public StringName AsStringName() => As<StringName>();
-	public NodePath AsNodePath() => As<NodePath>();
-	public Vector2 AsVector2() => As<Vector2>();
-	public Vector2I AsVector2I() => As<Vector2I>();
-	public Color AsColor() => As<Color>();
 	public byte[] AsByteArray() => As<byte[]>();
-	public string[] AsStringArray() => As<string[]>();
-	public GodotObject AsGodotObject() => As<GodotObject>();
 	public Collections.Array AsGodotArray() => As<Collections.Array>();
-	public Array<T> AsGodotArray<T>() => As<Array<T>>();
 	public Dictionary AsGodotDictionary() => As<Dictionary>();
 	public Dictionary<TKey, TValue> AsGodotDictionary<TKey, TValue>() => As<Dictionary<TKey, TValue>>();
 	public T[] AsGodotObjectArray<T>() where T : GodotObject => As<T[]>();
@@ -103,39 +90,23 @@ public partial struct Variant : IEquatable<Variant>
 	public static implicit operator Variant(int from) => new(from);
 	public static implicit operator Variant(long from) => new(from);
 	public static implicit operator Variant(uint from) => new(from);
-	public static implicit operator Variant(ulong from) => new(from);
 	public static implicit operator Variant(float from) => new(from);
 	public static implicit operator Variant(double from) => new(from);
 	public static implicit operator Variant(string from) => new(from);
-	public static implicit operator Variant(StringName from) => new(from);
-	public static implicit operator Variant(NodePath from) => new(from);
 	public static implicit operator Variant(Vector2 from) => new(from);
-	public static implicit operator Variant(Vector2I from) => new(from);
-	public static implicit operator Variant(Rect2 from) => new(from);
 	public static implicit operator Variant(Color from) => new(from);
 	public static implicit operator Variant(GodotObject from) => new(from);
 	public static implicit operator Variant(Collections.Array from) => new(from);
 	public static implicit operator Variant(Dictionary from) => new(from);
 	public static implicit operator Variant(byte[] from) => new(from);
-	public static implicit operator Variant(string[] from) => new(from);
-	public static implicit operator Variant(Vector2[] from) => new(from);
-	public static implicit operator Variant(GodotObject[] from) => new(from);
-	public static implicit operator Variant(Callable from) => new(from);
 
 	public static explicit operator bool(Variant from) => from.As<bool>();
 	public static explicit operator int(Variant from) => from.As<int>();
-	public static explicit operator long(Variant from) => from.As<long>();
-	public static explicit operator float(Variant from) => from.As<float>();
-	public static explicit operator double(Variant from) => from.As<double>();
-	public static explicit operator string(Variant from) => from.As<string>();
 	public static explicit operator GodotObject(Variant from) => from.As<GodotObject>();
-	public static explicit operator Vector2(Variant from) => from.As<Vector2>();
 
 	public bool Equals(Variant other) => Equals(Obj, other.Obj) || (Obj is StringName or string && other.Obj is StringName or string && Obj.ToString() == other.Obj.ToString());
 	public override bool Equals(object obj) => obj is Variant v && Equals(v);
 	public override int GetHashCode() => Obj is StringName sn ? sn.ToString().GetHashCode() : Obj?.GetHashCode() ?? 0;
-	public static bool operator ==(Variant left, Variant right) => left.Equals(right);
-	public static bool operator !=(Variant left, Variant right) => !left.Equals(right);
 
 	public override string ToString() => Obj switch
 	{

@@ -12,36 +12,15 @@ public partial class Viewport : Node
 	public new class PropertyName : Node.PropertyName { }
 	public new class SignalName : Node.SignalName
 	{
-		public static readonly StringName SizeChanged = "size_changed";
 	}
 
-	private Control _focusOwner;
-	internal bool InputHandled;
-
 	public World2D World2D { get; set; } = new();
-	public bool TransparentBg { get; set; }
-	public bool GuiEmbedSubwindows { get; set; }
-
-	internal virtual Vector2 VisibleSize => Vector2.Zero;
 
 	public World2D GetWorld2D() => World2D;
-	public void SetTransparentBackground(bool enable) => TransparentBg = enable;
-	public void SetInputAsHandled() => InputHandled = true;
-	public bool IsInputHandled() => InputHandled;
-	public Control GuiGetFocusOwner() => _focusOwner;
-	internal void SetFocusOwner(Control control) => _focusOwner = control;
-	public Rect2 GetVisibleRect() => new(Vector2.Zero, VisibleSize);
+	public void SetTransparentBackground(bool enable) { }
 
 	/// <summary>The mouse in this viewport's coordinates.</summary>
 	public Vector2 GetMousePosition() => Input.MouseScreenPosition - (Vector2)(this is Window w ? w.Position : Vector2I.Zero);
-
-	public void PushInput(InputEvent @event, bool inLocalCoords = false) => GetTree()?.PushInput(@event);
-}
-
-public partial class SubViewport : Viewport
-{
-	public Vector2I Size { get; set; } = new(512, 512);
-	internal override Vector2 VisibleSize => Size;
 }
 
 public partial class Window : Viewport
@@ -50,11 +29,8 @@ public partial class Window : Viewport
 	public new class PropertyName : Viewport.PropertyName { }
 	public new class SignalName : Viewport.SignalName
 	{
-		public static readonly StringName CloseRequested = "close_requested";
 		public static readonly StringName MouseEntered = "mouse_entered";
 		public static readonly StringName MouseExited = "mouse_exited";
-		public static readonly StringName FocusEntered = "focus_entered";
-		public static readonly StringName FocusExited = "focus_exited";
 		public static readonly StringName VisibilityChanged = "visibility_changed";
 	}
 
@@ -65,12 +41,6 @@ public partial class Window : Viewport
 
 	private static int _nextId;
 	private bool _visible = true;
-
-	public event Action CloseRequested
-	{
-		add => Connect(SignalName.CloseRequested, Callable.From(value));
-		remove => Disconnect(SignalName.CloseRequested, Callable.From(value));
-	}
 
 	public event Action MouseEntered
 	{
@@ -84,39 +54,15 @@ public partial class Window : Viewport
 		remove => Disconnect(SignalName.MouseExited, Callable.From(value));
 	}
 
-	public event Action FocusEntered
-	{
-		add => Connect(SignalName.FocusEntered, Callable.From(value));
-		remove => Disconnect(SignalName.FocusEntered, Callable.From(value));
-	}
-
-	public event Action FocusExited
-	{
-		add => Connect(SignalName.FocusExited, Callable.From(value));
-		remove => Disconnect(SignalName.FocusExited, Callable.From(value));
-	}
-
 	public int WindowId { get; } = _nextId++;
 	public Vector2I Position { get; set; }
 	public Vector2I Size { get; set; } = new(1152, 648);
-	public Vector2I MinSize { get; set; }
-	public Vector2I MaxSize { get; set; }
 	public Vector2I ContentScaleSize { get; set; }
-	public float ContentScaleFactor { get; set; } = 1;
 	public ModeEnum Mode { get; set; }
-	public string Title { get; set; } = "";
 	public bool AlwaysOnTop { get; set; }
 	public bool Borderless { get; set; }
 	public bool Transparent { get; set; }
-	public bool Unresizable { get; set; }
-	public bool Unfocusable { get; set; }
-	public bool Exclusive { get; set; }
-	public bool Transient { get; set; }
-	public bool PopupWindow { get; set; }
-	public bool MousePassthrough { get; set; }
-	public Vector2[] MousePassthroughPolygon { get; set; } = System.Array.Empty<Vector2>();
 	public Theme Theme { get; set; }
-	public bool HasFocusNow { get; private set; }
 
 	public bool Visible
 	{
@@ -130,36 +76,21 @@ public partial class Window : Viewport
 		}
 	}
 
-	internal override Vector2 VisibleSize => Size;
-
 	public int GetWindowId() => WindowId;
 	public Vector2I GetPosition() => Position;
-	public void SetPosition(Vector2I position) => Position = position;
 	public Vector2I GetSize() => Size;
 	public void SetSize(Vector2I size) => Size = size;
 	public void Show() => Visible = true;
 	public void Hide() => Visible = false;
-	public bool IsVisible() => Visible;
-	public void GrabFocus() => HasFocusNow = true;
-	public bool HasFocus() => HasFocusNow;
-	public void SetMousePassthroughPolygon(Vector2[] polygon) => MousePassthroughPolygon = polygon;
-	public void MoveToForeground() { }
-	public void PopupCentered(Vector2I minsize = default) => Show();
-	public void Popup(Rect2I rect = default) => Show();
+	public void GrabFocus() { }
+	public void SetMousePassthroughPolygon(Vector2[] polygon) { }
 }
 
 public partial class Timer : Node
 {
-	public new class MethodName : Node.MethodName { }
-	public new class PropertyName : Node.PropertyName { }
 	public new class SignalName : Node.SignalName
 	{
 		public static readonly StringName Timeout = "timeout";
-	}
-
-	public enum TimerProcessCallback : long
-	{
-		Physics, Idle,
 	}
 
 	private double _timeLeft;
@@ -176,7 +107,6 @@ public partial class Timer : Node
 	public bool Autostart { get; set; }
 	public bool Paused { get; set; }
 	public bool IgnoreTimeScale { get; set; }
-	public TimerProcessCallback ProcessCallback { get; set; } = TimerProcessCallback.Idle;
 
 	public double TimeLeft => _running ? _timeLeft : 0;
 
@@ -190,9 +120,6 @@ public partial class Timer : Node
 
 	public void Stop() => _running = false;
 	public bool IsStopped() => !_running;
-	public double GetTimeLeft() => TimeLeft;
-	public double GetWaitTime() => WaitTime;
-	public void SetWaitTime(double time) => WaitTime = time;
 
 	public override void _Notification(int what)
 	{
@@ -226,24 +153,11 @@ public partial class AudioStreamPlayer : Node
 
 	private readonly AudioPlayback _playback = new();
 
-	public event Action Finished
-	{
-		add => Connect(SignalName.Finished, Callable.From(value));
-		remove => Disconnect(SignalName.Finished, Callable.From(value));
-	}
-
 	public AudioStream Stream { get; set; }
 	public float VolumeDb { get; set; }
 	public float PitchScale { get; set; } = 1;
-	public StringName Bus { get; set; } = "Master";
-	public bool Autoplay { get; set; }
-	public bool StreamPaused { get => _playback.Paused; set => _playback.Paused = value; }
-	public bool Playing => _playback.Playing;
 
 	public void Play(float fromPosition = 0) => _playback.Play(Stream, fromPosition);
-	public void Stop() => _playback.Stop();
-	public bool IsPlaying() => _playback.Playing;
-	public float GetPlaybackPosition() => (float)_playback.Position;
 
 	internal override void EngineProcess(double delta)
 	{
@@ -254,8 +168,6 @@ public partial class AudioStreamPlayer : Node
 
 public partial class AudioStreamPlayer2D : Node2D
 {
-	public new class MethodName : Node2D.MethodName { }
-	public new class PropertyName : Node2D.PropertyName { }
 	public new class SignalName : Node2D.SignalName
 	{
 		public static readonly StringName Finished = "finished";
@@ -272,9 +184,7 @@ public partial class AudioStreamPlayer2D : Node2D
 	public AudioStream Stream { get; set; }
 	public float VolumeDb { get; set; }
 	public float PitchScale { get; set; } = 1;
-	public float MaxDistance { get; set; } = 2000;
 	public StringName Bus { get; set; } = "Master";
-	public bool Autoplay { get; set; }
 	public bool StreamPaused { get => _playback.Paused; set => _playback.Paused = value; }
 
 	public bool Playing
@@ -292,7 +202,6 @@ public partial class AudioStreamPlayer2D : Node2D
 	public void Play(float fromPosition = 0) => _playback.Play(Stream, fromPosition);
 	public void Stop() => _playback.Stop();
 	public bool IsPlaying() => _playback.Playing;
-	public float GetPlaybackPosition() => (float)_playback.Position;
 
 	internal override void EngineProcess(double delta)
 	{
@@ -341,10 +250,9 @@ public partial class PhysicsPointQueryParameters2D : RefCounted
 	public Vector2 Position { get; set; }
 	public bool CollideWithAreas { get; set; }
 	public bool CollideWithBodies { get; set; } = true;
-	public uint CollisionMask { get; set; } = uint.MaxValue;
 }
 
-/// <summary>Point queries over the tree's collision shapes (rectangles and circles, by their bounds).</summary>
+/// <summary>Point queries over the tree's collision shapes (rectangles, by their bounds).</summary>
 public partial class PhysicsDirectSpaceState2D : GodotObject
 {
 	public Collections.Array<Collections.Dictionary> IntersectPoint(PhysicsPointQueryParameters2D parameters, int maxResults = 32)

@@ -58,7 +58,6 @@ public partial class Steam : GodotObject
 		public int FriendFlags;            // 0 = not a friend; FriendImmediate for a friend
 		public long GameAppId;             // 0 = not playing
 		public long GameLobbyId;
-		public bool AvatarLoaded;          // medium/small avatar handles available at once
 	}
 
 	public class Lobby
@@ -99,14 +98,8 @@ public partial class Steam : GodotObject
 	private long _nextImageHandle = 1;
 
 	public string PersonaName { get; set; } = "Player";
-	public long AppId { get; private set; }
-	public bool Initialized { get; private set; }
-	public bool RelayAllowed { get; private set; }
-	public int InitStatus { get; set; }                 // a test may set a failing status
 	public int StoreStatsCount { get; private set; }
-	public int LastDistanceFilter { get; private set; } = -1;   // recorded, not applied
 	public List<(long LobbyId, long PlayerId)> Invites { get; } = new();
-	public List<int> DlcInstallRequests { get; } = new();
 
 	private void Queue(string signal, params Variant[] args) => _callbacks.Add((signal, args));
 
@@ -142,19 +135,17 @@ public partial class Steam : GodotObject
 
 	public GDictionary steamInitEx(long appId)
 	{
-		AppId = appId;
-		Initialized = InitStatus == 0;
 		return new GDictionary
 		{
-			{ "status", (long)InitStatus },
-			{ "verbal", Initialized ? "Steamworks active." : "Steamworks failed to initialize." },
+			{ "status", 0L },
+			{ "verbal", "Steamworks active." },
 		};
 	}
 
 	public long getSteamID() => LocalSteamId;
 
 	// ---- Lobby list ----
-	public void addRequestLobbyListDistanceFilter(int distance) => LastDistanceFilter = distance;
+	public void addRequestLobbyListDistanceFilter(int distance) { }
 
 	public void addRequestLobbyListStringFilter(string key, string value, int comparison) =>
 		_stringFilters.Add((key ?? "", value ?? "", comparison));
@@ -362,7 +353,7 @@ public partial class Steam : GodotObject
 			handle = _nextImageHandle++;
 			_avatarHandles[(steamId, size)] = handle;
 			_imageSizes[handle] = size;
-			var atHand = steamId == LocalSteamId || (_users.TryGetValue(steamId, out var u) && (u.FriendFlags != 0 || u.AvatarLoaded));
+			var atHand = steamId == LocalSteamId || (_users.TryGetValue(steamId, out var u) && u.FriendFlags != 0);
 			if (!atHand)
 			{
 				Queue("avatar_image_loaded", steamId, handle, size, size);
@@ -389,11 +380,7 @@ public partial class Steam : GodotObject
 	}
 
 	// ---- Networking messages ----
-	public bool allowP2PPacketRelay(bool allow)
-	{
-		RelayAllowed = allow;
-		return true;
-	}
+	public bool allowP2PPacketRelay(bool allow) => true;
 
 	public bool acceptSessionWithUser(long steamId)
 	{
@@ -500,8 +487,8 @@ public partial class Steam : GodotObject
 
 	public bool isDLCInstalled(int dlcId) => _installedDlcs.Contains(dlcId);
 
-	/// <summary>Records the request; grants nothing and raises nothing (there is no store here).</summary>
-	public void installDLC(int dlcId) => DlcInstallRequests.Add(dlcId);
+	/// <summary>Grants nothing and raises nothing (there is no store here).</summary>
+	public void installDLC(int dlcId) { }
 
 	// =====================================================================================
 	// Test-facing helpers (PascalCase; the game never calls these)
@@ -589,14 +576,8 @@ public partial class Steam : GodotObject
 		return list;
 	}
 
-	/// <summary>Queues lobby_invite(inviter, lobby, app id) for the local user.</summary>
-	public void QueueLobbyInvite(long inviterId, long lobbyId) => Queue("lobby_invite", inviterId, lobbyId, AppId);
-
 	/// <summary>Queues join_requested(lobby, friend), as when the user accepts a friend's invite in the overlay.</summary>
 	public void QueueJoinRequested(long lobbyId, long friendId) => Queue("join_requested", lobbyId, friendId);
-
-	/// <summary>Makes an avatar image of another user at hand at once (no avatar_image_loaded wait).</summary>
-	public void SetAvatarLoadedForTest(long steamId) => GetOrAddUser(steamId).AvatarLoaded = true;
 
 	/// <summary>The only way the add-on becomes owned (and installed): a test's own call.</summary>
 	public void SetDlcOwnedForTest(int dlcId, bool installed = true)
@@ -611,22 +592,7 @@ public partial class Steam : GodotObject
 		if (_ownedDlcs.Contains(dlcId)) Queue("dlc_installed", dlcId);
 	}
 
-	public void SetAchievementForTest(string name, bool achieved)
-	{
-		if (achieved) _achieved.Add(name); else _achieved.Remove(name);
-	}
-
-	public void SetStatForTest(string name, int value) => _stats[name] = value;
-
-	public bool IsAchieved(string name) => _achieved.Contains(name);
-
 	public IReadOnlyDictionary<string, int> Stats => _stats;
 
 	public Lobby GetLobbyForTest(long lobbyId) => FindLobby(lobbyId);
-
-	public IReadOnlyCollection<Lobby> Lobbies => _lobbies.Values.ToList();
-
-	public bool HasOpenSession(long steamId) => _openSessions.Contains(steamId);
-
-	public int PendingCallbackCount => _callbacks.Count;
 }

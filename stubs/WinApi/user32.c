@@ -1,11 +1,9 @@
 /* Stand-in of the Windows desktop calls for this Linux build: user32's
-   GetSystemMetrics, FindWindow, GetWindowRect, SetWindowLong and
-   GetWindowLong, for a 1920x1080 screen with a bottom taskbar and windows
-   whose long values (such as the extended style) are kept per handle.
+   GetSystemMetrics, SetWindowLong and GetWindowLong, for a 1920x1080
+   screen and windows whose long values (such as the extended style) are
+   kept per handle.
    Not Windows code. Built by WinApi.targets. */
 #include <pthread.h>
-#include <stddef.h>
-#include <strings.h>
 #include "winapi.h"
 
 #define SM_CXSCREEN 0
@@ -18,24 +16,6 @@ EXPORT int32_t GetSystemMetrics(int32_t nIndex)
     case SM_CYSCREEN: return SCREEN_H;
     default: return 0;
     }
-}
-
-/* Only the taskbar ("Shell_TrayWnd") is known; the window name is ignored. */
-EXPORT intptr_t FindWindow(const char *lpClassName, const char *lpWindowName)
-{
-    (void)lpWindowName;
-    if (lpClassName != NULL && strcasecmp(lpClassName, "Shell_TrayWnd") == 0)
-        return TASKBAR_HWND;
-    return 0;
-}
-
-/* Returns 1 and the taskbar's rectangle for its handle, 0 for any other. */
-EXPORT int32_t GetWindowRect(intptr_t hWnd, rect_t *lpRect)
-{
-    if (hWnd != TASKBAR_HWND || lpRect == NULL)
-        return 0;
-    *lpRect = taskbar_rect();
-    return 1;
 }
 
 /* Values set by SetWindowLong, keyed by (handle, index); any handle is taken. */

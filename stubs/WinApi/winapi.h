@@ -1,5 +1,5 @@
 /* Stand-in of the Windows desktop calls for this Linux build: the screen and
-   taskbar that user32.c and shell32.c both report. Not Windows code. */
+   taskbar that user32.c and shell32.c report. Not Windows code. */
 #ifndef WINAPI_STANDIN_H
 #define WINAPI_STANDIN_H
 
@@ -11,7 +11,7 @@
 #define SCREEN_W 1920
 #define SCREEN_H 1080
 #define TASKBAR_H 48
-#define TASKBAR_HWND ((intptr_t)0x10010)  /* handle FindWindow gives the taskbar */
+#define TASKBAR_HWND ((intptr_t)0x10010)  /* the taskbar's handle */
 
 typedef struct {  /* RECT */
     int32_t left, top, right, bottom;

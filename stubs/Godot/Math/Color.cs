@@ -50,8 +50,6 @@ public struct Color : IEquatable<Color>
         _ => throw new ArgumentOutOfRangeException(nameof(c), $"Invalid hex digit: {c}"),
     };
 
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
     public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
     public override readonly bool Equals(object? obj) => obj is Color c && Equals(c);
     public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);

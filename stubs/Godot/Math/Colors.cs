@@ -7,6 +7,4 @@ public static class Colors
     public static Color Black => new(0f, 0f, 0f, 1f);
     public static Color Red => new(1f, 0f, 0f, 1f);
     public static Color Green => new(0f, 1f, 0f, 1f);
-    public static Color Blue => new(0f, 0f, 1f, 1f);
-    public static Color Transparent => new(1f, 1f, 1f, 0f);
 }

@@ -9,11 +9,6 @@ public struct Rect2 : IEquatable<Rect2>
     public Vector2 Size;
 
     public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
-    public Rect2(float x, float y, float width, float height)
-    {
-        Position = new Vector2(x, y);
-        Size = new Vector2(width, height);
-    }
 
     public Vector2 End
     {
@@ -36,8 +31,6 @@ public struct Rect2 : IEquatable<Rect2>
                Position.Y < bEnd.Y && end.Y > b.Position.Y;
     }
 
-    public static bool operator ==(Rect2 a, Rect2 b) => a.Equals(b);
-    public static bool operator !=(Rect2 a, Rect2 b) => !a.Equals(b);
     public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
     public override readonly bool Equals(object? obj) => obj is Rect2 r && Equals(r);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);

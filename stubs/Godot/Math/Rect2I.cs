@@ -9,11 +9,6 @@ public struct Rect2I : IEquatable<Rect2I>
     public Vector2I Size;
 
     public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
-    public Rect2I(int x, int y, int width, int height)
-    {
-        Position = new Vector2I(x, y);
-        Size = new Vector2I(width, height);
-    }
 
     public Vector2I End
     {
@@ -29,13 +24,6 @@ public struct Rect2I : IEquatable<Rect2I>
                Position.Y < bEnd.Y && end.Y > b.Position.Y;
     }
 
-    // Inclusive of Position, exclusive of End.
-    public readonly bool HasPoint(Vector2I point) =>
-        point.X >= Position.X && point.Y >= Position.Y &&
-        point.X < Position.X + Size.X && point.Y < Position.Y + Size.Y;
-
-    public static bool operator ==(Rect2I a, Rect2I b) => a.Equals(b);
-    public static bool operator !=(Rect2I a, Rect2I b) => !a.Equals(b);
     public readonly bool Equals(Rect2I other) => Position == other.Position && Size == other.Size;
     public override readonly bool Equals(object? obj) => obj is Rect2I r && Equals(r);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);

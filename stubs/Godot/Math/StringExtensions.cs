@@ -6,5 +6,4 @@ namespace Godot;
 public static class StringExtensions
 {
     public static byte[] ToUtf8Buffer(this string s) => Encoding.UTF8.GetBytes(s);
-    public static string GetStringFromUtf8(this byte[] b) => Encoding.UTF8.GetString(b);
 }

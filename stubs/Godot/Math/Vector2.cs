@@ -15,8 +15,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 One => new(1f, 1f);
     public static Vector2 Up => new(0f, -1f);
     public static Vector2 Down => new(0f, 1f);
-    public static Vector2 Left => new(-1f, 0f);
-    public static Vector2 Right => new(1f, 0f);
 
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
@@ -31,7 +29,6 @@ public struct Vector2 : IEquatable<Vector2>
 
     public readonly float Dot(Vector2 with) => X * with.X + Y * with.Y;
     public readonly float Cross(Vector2 with) => X * with.Y - Y * with.X;
-    public readonly float Angle() => MathF.Atan2(Y, X);
     public readonly float AngleTo(Vector2 to) => MathF.Atan2(Cross(to), Dot(to));
 
     public readonly Vector2 Rotated(float angle)
@@ -54,12 +51,6 @@ public struct Vector2 : IEquatable<Vector2>
         float resultLen = fromLen + (toLen - fromLen) * weight;
         return Rotated(AngleTo(to) * weight) * (resultLen / fromLen);
     }
-
-    public readonly float DistanceSquaredTo(Vector2 to) => (to - this).LengthSquared();
-    public readonly float DistanceTo(Vector2 to) => (to - this).Length();
-
-    public readonly bool IsEqualApprox(Vector2 other) =>
-        Mathf.IsEqualApprox(X, other.X) && Mathf.IsEqualApprox(Y, other.Y);
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);

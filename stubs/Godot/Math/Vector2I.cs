@@ -11,11 +11,9 @@ public struct Vector2I : IEquatable<Vector2I>
     public Vector2I(int x, int y) { X = x; Y = y; }
 
     public static Vector2I Zero => new(0, 0);
-    public static Vector2I One => new(1, 1);
 
     public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
-    public static Vector2I operator -(Vector2I v) => new(-v.X, -v.Y);
     public static bool operator ==(Vector2I a, Vector2I b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(Vector2I a, Vector2I b) => !(a == b);
 
