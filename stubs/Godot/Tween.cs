@@ -28,17 +28,15 @@ public partial class PropertyTweener : Tweener
 	private Variant? _from;
 	private Variant _start;
 	private bool _started;
-	private Tween.TransitionType _trans;
-	private Tween.EaseType _ease;
+	private Tween.TransitionType _trans = Tween.TransitionType.Linear;
+	private Tween.EaseType _ease = Tween.EaseType.InOut;
 
-	internal PropertyTweener(GodotObject obj, NodePath property, Variant final, double duration, Tween tween)
+	internal PropertyTweener(GodotObject obj, NodePath property, Variant final, double duration)
 	{
 		_object = obj;
 		_property = property;
 		_final = final;
 		_duration = duration;
-		_trans = tween.DefaultTrans;
-		_ease = tween.DefaultEase;
 	}
 
 	public PropertyTweener From(Variant value)
@@ -119,17 +117,13 @@ public partial class MethodTweener : Tweener
 	private readonly Variant _from;
 	private readonly Variant _to;
 	private readonly double _duration;
-	private Tween.TransitionType _trans;
-	private Tween.EaseType _ease;
 
-	internal MethodTweener(Callable method, Variant from, Variant to, double duration, Tween tween)
+	internal MethodTweener(Callable method, Variant from, Variant to, double duration)
 	{
 		_method = method;
 		_from = from;
 		_to = to;
 		_duration = duration;
-		_trans = tween.DefaultTrans;
-		_ease = tween.DefaultEase;
 	}
 
 	internal override bool Step(double delta)
@@ -140,7 +134,7 @@ public partial class MethodTweener : Tweener
 		if (_method.IsDead)
 			return true;
 		double t = _duration <= 0 ? 1 : Math.Min(1, (Elapsed - Delay) / _duration);
-		_method.Call(t >= 1 ? _to : Interpolation.Lerp(_from, _to, Interpolation.Ease(t, _trans, _ease)));
+		_method.Call(t >= 1 ? _to : Interpolation.Lerp(_from, _to, t));
 		return t >= 1;
 	}
 }
@@ -194,8 +188,6 @@ public partial class Tween : RefCounted
 	private bool _killed;
 	private bool _finished;
 	private bool _detached;
-	internal TransitionType DefaultTrans = TransitionType.Linear;
-	internal EaseType DefaultEase = EaseType.InOut;
 
 	public Tween()
 	{
@@ -216,14 +208,14 @@ public partial class Tween : RefCounted
 	}
 
 	public PropertyTweener TweenProperty(GodotObject @object, NodePath property, Variant finalVal, double duration) =>
-		Append(new PropertyTweener(@object, property, finalVal, duration, this));
+		Append(new PropertyTweener(@object, property, finalVal, duration));
 
 	public CallbackTweener TweenCallback(Callable callback) => Append(new CallbackTweener(callback));
 
 	public IntervalTweener TweenInterval(double time) => Append(new IntervalTweener(time));
 
 	public MethodTweener TweenMethod(Callable method, Variant from, Variant to, double duration) =>
-		Append(new MethodTweener(method, from, to, duration, this));
+		Append(new MethodTweener(method, from, to, duration));
 
 	public SubtweenTweener TweenSubtween(Tween subtween) => Append(new SubtweenTweener(subtween));
 
