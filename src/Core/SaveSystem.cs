@@ -1091,8 +1091,7 @@ public partial class SaveSystem : Node
         UpdateCurSave();
         // The file id comes from SaveInfos at the same index, so SaveInfos and SaveList must stay
         // aligned.
-        WriteJson(_saveFilePath + CurProfile.SaveInfos[CurProfile.RecentSaveIdx].SaveNameId.ToString(), CurSave,
-            CheckIsRelease());
+        WriteSave(CurProfile.RecentSaveIdx);
         SaveCurrentProfile();
         GD.Print("AutoSave Finished");
     }
