@@ -15,28 +15,32 @@ public partial class ClickthroughCSharp : Node
     [System.Runtime.InteropServices.DllImport("user32.dll")]
     private static extern int SetWindowLong(IntPtr hWnd, int nIndex, uint dwNewLong);
 
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
 
     public override void _Ready()
     {
         // SetClickthrough uses this handle, so it needs _Ready to have run first.
         this._hWnd = (IntPtr)DisplayServer.WindowGetNativeHandle(DisplayServer.HandleType.WindowHandle, this.GetWindow().GetWindowId());
-        // SetWindowLong replaces the whole extended style, so any other extended bits are dropped
+        // The current extended style is read and merged, so other extended bits are kept
         // here and on every later call.
-        SetWindowLong(this._hWnd, GwlExStyle, WsExLayered);
+        SetWindowLong(this._hWnd, GwlExStyle, (uint)GetWindowLong(this._hWnd, GwlExStyle) | WsExLayered);
         SetClickthrough(true);
     }
 
     // Change click-through status
     public void SetClickthrough(bool clickthrough)
     {
+        uint currentStyle = (uint)GetWindowLong(this._hWnd, GwlExStyle);
         if (clickthrough)
         {
             // Layered plus transparent lets mouse input fall through to windows underneath.
-            SetWindowLong(this._hWnd, GwlExStyle, WsExLayered | WsExTransparent);
+            SetWindowLong(this._hWnd, GwlExStyle, currentStyle | WsExLayered | WsExTransparent);
         }
         else
         {
-            SetWindowLong(this._hWnd, GwlExStyle, WsExLayered);
+            SetWindowLong(this._hWnd, GwlExStyle, (currentStyle | WsExLayered) & ~WsExTransparent);
         }
 
     }
