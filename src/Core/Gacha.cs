@@ -150,6 +150,10 @@ public class MarriageGacha
             else if (rare == 5)
             {
                 gen = rare5GenePool;
+                if (rare5GuaranteeCounter > 90)
+                {
+                    gen = limitedRare5NotOwned.Count != 0 ? limitedRare5NotOwned : limitedRare5;
+                }
                 rare5GuaranteeCounter = 0;
             }
 
