@@ -58,16 +58,19 @@ public partial class LobbyNPC : Node2D
                 spineEffect.SetAnimation("appear", true);
             }
 
-            // This part runs on every assignment whatever the value: the like100 textures, the
+            // This part runs only at full affection: the like100 textures, the
             // sweep effect and the LobbyLike100 signal.
-            marriageButton.TextureNormal = GD.Load<Texture2D>("res://textures/ui/lobby/lobby_marriage_like100.png");
-            marriageButton.TextureHover = GD.Load<Texture2D>("res://textures/ui/lobby/lobby_marriage_like100.png");
-            marriageButton.TexturePressed = GD.Load<Texture2D>("res://textures/ui/lobby/lobby_marriage_like100.png");
-            var saoGuang = GetNode<SpineSprite>("MarriageButton/SaoGuang");
-            saoGuang.Visible = true;
-            saoGuang.SetAnimation("saoguang", true);
-            guideArrow.Visible = GuideSystem.Instance.IsGuideInLobbyMarriage();
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.LobbyLike100);
+            if (_like == 100)
+            {
+                marriageButton.TextureNormal = GD.Load<Texture2D>("res://textures/ui/lobby/lobby_marriage_like100.png");
+                marriageButton.TextureHover = GD.Load<Texture2D>("res://textures/ui/lobby/lobby_marriage_like100.png");
+                marriageButton.TexturePressed = GD.Load<Texture2D>("res://textures/ui/lobby/lobby_marriage_like100.png");
+                var saoGuang = GetNode<SpineSprite>("MarriageButton/SaoGuang");
+                saoGuang.Visible = true;
+                saoGuang.SetAnimation("saoguang", true);
+                guideArrow.Visible = GuideSystem.Instance.IsGuideInLobbyMarriage();
+                GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.LobbyLike100);
+            }
         }
     }
 
@@ -231,7 +234,7 @@ public partial class LobbyNPC : Node2D
 
                     GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
                     GlobalPosition = lastDragValidEggoPos;
-                    SetNPCState(NPCState.Idle);
+                    ArriveMoveTarget();
                 }
             }
         }
