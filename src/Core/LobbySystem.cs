@@ -121,9 +121,9 @@ namespace SELVILOR.Core
 			var messages = SteamManager.Instance.ReceiveMessagesOnChannel(channel, 10);
 			foreach (var message in messages)
 			{
-				// gameplay is null until a lobby is created or joined, so this throws if a message
-				// arrives first.
-				gameplay.OnReceiveMessage(message);
+				// gameplay is null until a lobby is created or joined, so a message that arrives
+				// first is dropped.
+				gameplay?.OnReceiveMessage(message);
 			}
 		}
 
@@ -219,6 +219,7 @@ namespace SELVILOR.Core
 		public void DoJoinLobby(long lobbyId, LobbyGameplayType gameplayType)
 		{
 			Log.Debug($"[LobbySystem] DoJoinLobby lobbyId: {lobbyId} lobbyType: {gameplayType}");
+			if (SteamManager.Instance.currentJoinedLobbyId != lobbyId || gameplay == null)
 			switch (gameplayType) {
 				case LobbyGameplayType.Marriage:
 				default:
