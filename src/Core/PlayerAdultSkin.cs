@@ -645,6 +645,8 @@ namespace SELVILOR.Core
                     switch (pair.Key)
                     {
                         case PlayerAdultSkinPart.SkinColor:
+                        case PlayerAdultSkinPart.Face:
+                        case PlayerAdultSkinPart.Mask:
                         case PlayerAdultSkinPart.Ear:
                         case PlayerAdultSkinPart.Eye:
                         case PlayerAdultSkinPart.Cheek:
