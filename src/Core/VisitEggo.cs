@@ -291,7 +291,7 @@ public partial class VisitEggo : Node2D
         double now = Time.GetUnixTimeFromSystem();
         // Pacing starts once the rest interval has passed; the interval is chosen once in _Ready
         // and not re-rolled.
-        if ((now - lastPacingTime) < pacingRestInterval)
+        if (isDragging || (now - lastPacingTime) < pacingRestInterval)
         {
             return;
         }
