@@ -102,9 +102,13 @@ public partial class GeneCollection : Control
         foreach (var kvp in SaveSystem.Instance.CurProfile.EarGeneUnlocked)
         {
             int earId = kvp.Key;
-            // This indexer throws if no gene with part "ear" was added in the first loop, so any
-            // entry in EarGeneUnlocked needs at least one unlocked ear gene in GeneUnlocked. The
-            // values added here are ear ids, but lookups compare against geneIndex.
+            // Ear keys are ear part indices, which is what lookups compare against geneIndex. The
+            // ear list is created if the first loop added none.
+            if (!partUnlockedTypes.ContainsKey("ear"))
+            {
+                partUnlockedTypes.Add("ear", new List<int>());
+            }
+
             partUnlockedTypes["ear"].Add(earId);
             Log.Debug($"[GeneCollection] add partUnlockedTypes part: ear geneIndex: {earId}");
         }
