@@ -68,12 +68,16 @@ public partial class LobbyNpcInfo: Control
 		npcPlayerId = npc.playerSteamId;
 		var playerImageHandle = SteamManager.Instance.GetMediumFriendAvatar(npcPlayerId);
 
-		// A handle of zero or less means no avatar yet; the old texture stays until
+		// A handle of zero or less means no avatar yet; the texture is cleared until
 		// OnAvatarImageLoaded delivers one.
 		if (playerImageHandle > 0)
 		{
 			var texture = SteamManager.Instance.CreateImageTexture(playerImageHandle);
 			_avatar.Texture = texture;
+		}
+		else
+		{
+			_avatar.Texture = null;
 		}
 		GetNode<TextureButton>("Panel/AvatarFrame").Visible = true;
 	}
