@@ -79,8 +79,7 @@ public partial class NPCPage : Control
         data.rewards = new List<CollectionNPC.NPCReward>();
         int minIndex = 0;
         int endIndex = 0;
-        // Stops one short so i + 1 stays in range. The last tier's group is never added, and a
-        // list of zero or one tier yields no rewards.
+        // Stops one short so i + 1 stays in range. The last tier's group is added after the loop.
         for (int i = 0; i < evt.rewardTierDataList.Count - 1; i++)
         {
             int curId = evt.rewardTierDataList[i].ItemId;
@@ -102,6 +101,16 @@ public partial class NPCPage : Control
             {
                 endIndex = i + 1;
             }
+        }
+        int lastIndex = evt.rewardTierDataList.Count - 1;
+        if (lastIndex >= 0)
+        {
+            CollectionNPC.NPCReward lastReward = new CollectionNPC.NPCReward();
+            lastReward.itemId = evt.rewardTierDataList[lastIndex].ItemId;
+            lastReward.startIndex = minIndex;
+            lastReward.endIndex = endIndex;
+            lastReward.isSpecial = evt.rewardTierDataList[lastIndex].IsSpecial;
+            data.rewards.Add(lastReward);
         }
     }
 
@@ -132,6 +141,16 @@ public partial class NPCPage : Control
             {
                 endIndex = i + 1;
             }
+        }
+        int lastIndex = evt.junkTierDataList.Count - 1;
+        if (lastIndex >= 0)
+        {
+            CollectionNPC.NPCReward lastReward = new CollectionNPC.NPCReward();
+            lastReward.itemId = evt.junkTierDataList[lastIndex].ItemId;
+            lastReward.startIndex = minIndex;
+            lastReward.endIndex = endIndex;
+            lastReward.isSpecial = evt.junkTierDataList[lastIndex].IsSpecial;
+            data.rewards.Add(lastReward);
         }
     }
 
