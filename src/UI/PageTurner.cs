@@ -101,7 +101,7 @@ public partial class PageTurner : Control
     private void OnPageChanged(int pageIndex)
     {
         // Out-of-range requests clamp to the first or last page. If maxNum is 0 the upper clamp
-        // gives -1.
+        // gives 0.
         int newPageIndex = pageIndex;
         if (pageIndex < 0)
         {
@@ -109,7 +109,7 @@ public partial class PageTurner : Control
         }
         else if (pageIndex >= maxNum)
         {
-            newPageIndex = maxNum - 1;
+            newPageIndex = Math.Max(maxNum - 1, 0);
         }
         // Re-selecting the current page neither fires the callback nor redraws.
         if (newPageIndex == curSeletedPageIndex)
