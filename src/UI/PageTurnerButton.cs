@@ -22,6 +22,11 @@ public partial class PageTurnerButton : NormalButton
     public override void _Ready()
     {
         base._Ready();
+    }
+
+    public override void _EnterTree()
+    {
+        base._EnterTree();
         // Clicks fire on press rather than release, and report the page last set by UpdateView.
         ButtonDown += OnSelfClick;
     }
