@@ -23,6 +23,7 @@ public partial class PassiveRedPoint : Control
         base._ExitTree();
         var obj = RedPointSystem.Instance.GetRedPoint(path);
         obj.NumberChanged -= OnRedPointChanged;
+        RequestReady();
 
     }
 

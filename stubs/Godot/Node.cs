@@ -122,6 +122,7 @@ public partial class Node : GodotObject
 	public SceneTree GetTree() => _tree;
 	public bool IsInsideTree() => _tree != null;
 	public bool IsNodeReady() => _readyCalled;
+	public void RequestReady() => _readyCalled = false;
 	public bool IsQueuedForDeletion() => _queuedForDeletion;
 
 	public Viewport GetViewport()
