@@ -83,16 +83,16 @@ public partial class PlayerInfo : Control
         _shitBar.TintProgress = Color.FromHtml("#c5865a");
 
         //初始化值
-        _curStomach = _player.StomachPoint;
+        _targetStomach = _curStomach = _player.StomachPoint;
         _curStomachMax = _player.StomachPointMax;
-        _curHealth = _player.HealthPoint;
+        _targetHealth = _curHealth = _player.HealthPoint;
         _curHealthMax = _player.HealthPointMax;
         Log.Debug($"[PlayerInfo] Ready health Max {_curHealthMax}");
-        _curStrength = _player.Strength;
-        _curIntelligence = _player.Intelligence;
-        _curCharm = _player.Charm;
-        _curFortune = _player.Fortune;
-        _curHappy = _player.Happy;
+        _targetStrength = _curStrength = _player.Strength;
+        _targetIntelligence = _curIntelligence = _player.Intelligence;
+        _targetCharm = _curCharm = _player.Charm;
+        _targetFortune = _curFortune = _player.Fortune;
+        _targetHappy = _curHappy = _player.Happy;
         
         // 连接信号
         GlobalSignals.Instance.PlayerStomachChanged += OnPlayerStomachChanged;
