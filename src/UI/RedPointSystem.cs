@@ -118,6 +118,8 @@ namespace SELVILOR.UI
 			}
 
 			var node = GetRedPoint(path);
+			if (node.number + n < 0)
+				n = -node.number;
 			while (true)
 			{
 				node.AddNumber(n);
