@@ -114,7 +114,7 @@ public class RichTextTree
                 }
 
                 var CloseTagMatch = CloseTagRegex.Match(Text, i);
-                if (CloseTagMatch.Success)
+                if (CloseTagMatch.Success && CloseTagMatch.Index == i)
                 {
                     var NewNode = new RichTextNode();
                     NewNode.SetParent(Parent);                    
@@ -136,7 +136,7 @@ public class RichTextTree
                 }
 
                 var OpenTagMatch = OpenTagRegex.Match(Text, i);
-                if (OpenTagMatch.Success)
+                if (OpenTagMatch.Success && OpenTagMatch.Index == i)
                 {
                     var NewNode = new RichTextNode();
                     NewNode.SetParent(Parent);                    
