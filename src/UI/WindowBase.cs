@@ -178,6 +178,11 @@ public partial class WindowBase : Window
 
 		async void OpenTween()
 		{
+			if (TweenRoot == null)
+			{
+				return;
+			}
+
 			// 获取原始大小、位置
 			originalSize = TweenRoot.Size;
 			originalPos = TweenRoot.Position;
