@@ -22,7 +22,7 @@ public partial class WindowDragger : Control
             {
                 // Only presses inside this control's rect start a drag, since _Input sees every
                 // event.
-                if (GetRect().HasPoint(mouseEvent.Position))
+                if (GetGlobalRect().HasPoint(mouseEvent.Position))
                 {
                     _startMousePosition = DisplayServer.MouseGetPosition(); //鼠标在屏幕上的位置
                     _startWindowPosition = Window.GetPosition();
