@@ -614,7 +614,7 @@ public partial class GuestRoom : Node2D
     public void ShowTaskDialogue()
     {
         GD.Print($"show task dialogue: task dialogue is null ? {_taskDialogueCtrl == null}");
-        // Built once per guest room; later calls only move it and show it again.
+        // Built once per guest; later calls only move it and show it again.
         if (_taskDialogueCtrl == null)
         {
             _taskDialogueCtrl = _taskDialogueScene.Instantiate<TaskDialogue>();
