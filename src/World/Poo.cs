@@ -13,6 +13,7 @@ public partial class Poo : Area2D
     [Export] private SubViewportContainer _subViewportContainer;
 
     private int hp;
+    private bool _collected;
     // Called when the node enters the scene tree for the first time.
     public override void _Ready()
     {
@@ -55,6 +56,7 @@ public partial class Poo : Area2D
 
     async void CollectPoo()
     {
+        if (_collected) return;
         hp--;
         _pooSpine.GetAnimationState().SetAnimation("baba_dianji", false);
         // Each click costs one hp. A poo set up with quality 2 is cleared on the second click.
@@ -62,6 +64,7 @@ public partial class Poo : Area2D
         {
             // Gives the click animation time to play before the coin appears and the node is
             // freed.
+            _collected = true;
             await Task.Delay(500);
             //设置光标
             GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType,(int)ECursorType.Arrow);
@@ -77,6 +80,7 @@ public partial class Poo : Area2D
         {
             // After this delay the idle loop replaces the click animation.
             await Task.Delay(800);
+            if (_collected || !IsInstanceValid(this)) return;
             _pooSpine.GetAnimationState().SetAnimation("enen_idle",true);
         }
         
