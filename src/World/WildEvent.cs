@@ -138,7 +138,7 @@ namespace SELVILOR.World {
                     }
                     // Picks a category first, then an item within it, so each category has equal
                     // odds however many items it holds. If every id is skipped the list is empty
-                    // and rewardTypeList[rewardTypeRandId] below throws.
+                    // and no item is given.
                     int rewardTypeRandId = Random.Shared.Next(rewardTypeList.Count);
                     List<int> rewardList = [];
                     // This filter must match the one above exactly, or the chosen category could
@@ -148,7 +148,7 @@ namespace SELVILOR.World {
                         if ((rewardItem.category == "note" || rewardItem.category == "decoration") && SaveSystem.Instance.CurProfile.Unlocked.ContainsKey(rewardId)) continue;
                         if (rewardItem.category == rewardTypeList[rewardTypeRandId]) rewardList.Add(rewardId);
                     }
-                    RewardItem(rewardList[Random.Shared.Next(rewardList.Count)], _eventConfig.ObjectRewardTierItemCount);
+                    if (rewardList.Count > 0) RewardItem(rewardList[Random.Shared.Next(rewardList.Count)], _eventConfig.ObjectRewardTierItemCount);
                 }
             }
 
