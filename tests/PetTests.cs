@@ -312,11 +312,14 @@ public class PetTests
 		Assert.NotEmpty(poos);
 
 		long money = SaveSystem.Instance.Money;
+		var click = new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true };
 		foreach (var poo in poos)
 		{
 			while (GodotObject.IsInstanceValid(poo))
 			{
-				poo.Call(SELVILOR.World.Poo.MethodName.OnAreaInput, poo.GetViewport(), new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true }, 0);
+				poo.Call(SELVILOR.World.Poo.MethodName.OnAreaInput, poo.GetViewport(), click, 0);
+				if ((int)poo.Get("hp") <= 0)
+					poo.Call(SELVILOR.World.Poo.MethodName.OnAreaInput, poo.GetViewport(), click, 0);   // clicked again while it clears
 				host.RunUntil(() => !GodotObject.IsInstanceValid(poo) || (int)poo.Get("hp") > 0 && poo.GetNode<SpineSprite>("pooSpine").IsState("enen_idle"), 60);
 			}
 		}
