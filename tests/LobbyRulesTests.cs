@@ -108,6 +108,20 @@ public class LobbyRulesTests
 	}
 
 	[Fact]
+	public void Message_BeforeAnyLobbyIsDroppedAndAJoinStillWorks()
+	{
+		using var host = BootAdult();
+		Receive(host, Bob, new LobbyMessagePayload { action = "emoji", selfId = Bob, emojiName = "emoji_0001" }, 10);
+		Assert.Empty(host.Tree.Errors);
+
+		JoinBobsLobby(host);
+		Assert.True(Lobby.Instance.TryFindNPC(Bob, out var bob));
+		Receive(host, Bob, new LobbyMessagePayload { action = "emoji", selfId = Bob, emojiName = "emoji_0001" });
+		Assert.True(bob.emojiBubble.Visible);
+		Assert.Empty(host.Tree.Errors);
+	}
+
+	[Fact]
 	public void OnlineGift_GoesToOthersNotToOneself()
 	{
 		using var host = BootAdult();

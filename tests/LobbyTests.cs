@@ -243,6 +243,16 @@ public class LobbyTests
 		Assert.Equal(100, npc.like);
 		Assert.Equal(2, gifts);
 
+		// A walking NPC that is picked up and let go rests, then walks on.
+		host.Run(1);
+		Assert.Equal(LobbyNPC.BrainState.Pacing, npc.brainState);
+		npc.EnterDrag();
+		host.Frames(10);
+		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
+		var dropped = npc.Position;
+		host.Run(25);
+		Assert.NotEqual(dropped, npc.Position);
+
 		// Two hours on, entering again draws a new set of NPCs for the save.
 		var refreshed = SaveSystem.Instance.CurSave.lastLobbyRefreshTime;
 		Lobby.Instance.Call(Lobby.MethodName.OnCloseClicked);
@@ -459,6 +469,11 @@ public class LobbyTests
 			coin.OnMouseEnter();
 		host.Frames(10);
 		Assert.Equal(money + 10, SaveSystem.Instance.Money);
+		// Held past its rest, the pet stays in the hand.
+		var held = bob.GlobalPosition;
+		host.Run(31);
+		Assert.Equal(held, bob.GlobalPosition);
+		Assert.True(bob.spine.IsState("yaohuang"));
 		host.Tree.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false });
 
 		// Any key claps our pet and tells the lobby; Bob's input claps his.
