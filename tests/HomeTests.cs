@@ -512,6 +512,25 @@ public class HomeTests
 		Assert.Empty(host.Tree.Errors);
 	}
 
+	[Fact]
+	public void H7_GenePageShowsAnEarFoundOnASkinWithoutEarArt()
+	{
+		using var host = BootAdult();
+		var profile = SaveSystem.Instance.CurProfile;
+		profile.GeneUnlocked.Clear();
+		profile.EarGeneUnlocked.Clear();
+		SaveSystem.Instance.CheckNewGeneUnlock("aaMM" + SaveSystem.Instance.CurSave.Gene[4..]);   // skin 1015 has no ear genes
+		Assert.Equal(new[] { 0 }, profile.EarGeneUnlocked.Keys);
+		var window = OpenScene<FamilyWindow>("family_window", () => Menu.Call(MainMenu.MethodName.OnCollectionPressed), FamilyScene);
+
+		window.Call(FamilyWindow.MethodName.OnGeneClicked);
+		var genes = All<GeneCollection>(window).Single();
+		genes.Call(GeneCollection.MethodName.OnEarClicked);
+		var ear = All<CollectionItem>(genes).Single(v => v.gene?.id == 4008);   // the tile of ear 0
+		Assert.False(ear.question.Visible);
+		Assert.Empty(host.Tree.Errors);
+	}
+
 	// ---------------------------------------------------------------- H8 achievements and stats
 
 	[Fact]
@@ -556,6 +575,10 @@ public class HomeTests
 			Assert.Equal(1, RedPointSystem.Instance.GetRedPoint("root/bag/misc").number);
 			RedPointSystem.Instance.ClearRedPointNumber("root/bag/misc");   // a parent clears its leaves
 			Assert.Equal(1, bag.number);
+			Collect(104);
+			OpenBag().Call(BagWindow.MethodName.OnSellClicked);   // takes 1 off 101 at 0 and 104 at 1
+			Assert.Equal(1, bag.number);
+			Assert.Equal(bag.children.Sum(c => c.number), bag.number);
 			SaveSystem.Instance.SaveCurSave();
 			Assert.Empty(host.Tree.Errors);
 		}
