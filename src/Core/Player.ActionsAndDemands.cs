@@ -344,36 +344,36 @@ namespace SELVILOR.Core
 		}
 		private void ProcessPlayerStatus()
 		{
-			string stathmPath;
+			string anchorPath;
 			if (_currentSaveMoney >= saveMoneyMax)
 			{
 				statusBubble.Show(PlayerStatusBubble.BubbleInfo.MoneyFull);
-				stathmPath = CurPhase switch
+				anchorPath = CurPhase switch
 				{
 					PlayerPhase.Baby => "PlayerStatusBubbleAnchorBaby",
 					_ => "PlayerStatusBubbleAnchor",
 				};
-				statusBubble.GlobalPosition = GetNode<Node2D>(stathmPath).GlobalPosition;
+				statusBubble.GlobalPosition = GetNode<Node2D>(anchorPath).GlobalPosition;
 			}
 			else if (IsStomachLow && !IsInWild && CurPhase != PlayerPhase.Egg)
 			{
 				statusBubble.Show(PlayerStatusBubble.BubbleInfo.QuickFood);
-				stathmPath = CurPhase switch
+				anchorPath = CurPhase switch
 				{
 					PlayerPhase.Baby => "PlayerStatusBubbleAnchorBaby",
 					_ => "PlayerStatusBubbleAnchor",
 				};
-				statusBubble.GlobalPosition = GetNode<Node2D>(stathmPath).GlobalPosition;
+				statusBubble.GlobalPosition = GetNode<Node2D>(anchorPath).GlobalPosition;
 			}
 			else if (IsHealthLow && !IsInWild)
 			{
 				statusBubble.Show(PlayerStatusBubble.BubbleInfo.QuickHeal);
-				stathmPath = CurPhase switch
+				anchorPath = CurPhase switch
 				{
 					PlayerPhase.Baby => "PlayerStatusBubbleAnchorBaby",
 					_ => "PlayerStatusBubbleAnchor",
 				};
-				statusBubble.GlobalPosition = GetNode<Node2D>(stathmPath).GlobalPosition;
+				statusBubble.GlobalPosition = GetNode<Node2D>(anchorPath).GlobalPosition;
 			}
 			else
 				statusBubble.Hide();

@@ -922,8 +922,7 @@ public partial class SteamManager : Node {
 	public int GetStatInt(string statName)
     {
 		var ret = steamApi.Call("getStatInt", statName);
-		var success = ret.AsInt32();
-		return success;
+		return ret.AsInt32();
 	}
 	
 	/// <summary>

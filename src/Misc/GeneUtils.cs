@@ -48,10 +48,10 @@ public static class GeneUtils
         return letters[number % letters.Length];
     }
 
-    public static int MapEyeCharToNumber(char cheekChar)
+    public static int MapEyeCharToNumber(char eyeChar)
     {
         string letters = "RrSsTtUuVvWwXxYyZzAaBbCcDdEeFfGgHhIiJjKkLlMmNnOoPpQq";
-        var index = letters.IndexOf(cheekChar);
+        var index = letters.IndexOf(eyeChar);
         return index;
     }
 

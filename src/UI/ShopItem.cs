@@ -249,8 +249,8 @@ namespace SELVILOR.UI
             }
             else if (_item.category == "heal")
             {
-                int quickFoodId = QuickFoodSystem.Instance.GetQuickHealId();
-                _quickFoodSelect.Visible = (_item.id == quickFoodId);
+                int quickHealId = QuickFoodSystem.Instance.GetQuickHealId();
+                _quickFoodSelect.Visible = (_item.id == quickHealId);
             }
         }
         
