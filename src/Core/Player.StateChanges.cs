@@ -721,7 +721,7 @@ public partial class Player : Node2D
         // A save with no skin entries gets the fixed default part ids below.
         if (curSave.SkinDict.Count > 0)
         {
-            GD.Print((string)$"face changed, upper part changed: {curSave.SkinDict.TryGetValue(PlayerAdultSkin.PlayerAdultSkinPart.Upper, out int upperId)} and is {upperId}");
+            GD.Print($"face changed, upper part changed: {curSave.SkinDict.TryGetValue(PlayerAdultSkin.PlayerAdultSkinPart.Upper, out int upperId)} and is {upperId}");
             _myAdultSkin = new PlayerAdultSkin();
             foreach ((var key, int v) in curSave.SkinDict)
             {

@@ -279,7 +279,7 @@ public partial class PlayerInfo : Control
 
         // 生命值
         _curHealth = Mathf.Lerp(_curHealth, _targetHealth, 0.02f);
-        _healthProgressBar.Value = (float)_curHealth / _curHealthMax * 100;
+        _healthProgressBar.Value = _curHealth / _curHealthMax * 100;
         SetTintColor(_healthProgressBar);
         _healthText.Text = $"{_curHealth:0}/{_curHealthMax}";
                 
