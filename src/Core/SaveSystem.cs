@@ -1266,7 +1266,7 @@ public partial class SaveSystem : Node
                 var generationData = new GenerationData
                 {
                     no = curPos + 1,
-                    growUp = Instance.CurSave.CurrentPhase == 2,
+                    growUp = Instance.CurSave.CurrentPhase == (int)Player.PlayerPhase.Adult,
                     myEggoName = Instance.CurSave.Name,
                     myEggoGene = Instance.CurSave.Gene,
                     SkinDict = Instance.CurSave.SkinDict

@@ -65,7 +65,7 @@ public partial class SaveCell : Control
 
             //根据信息，加载对应命的的外观
             var saveJson = SaveSystem.Instance.SaveList[saveIndex];
-            if (saveJson.CurrentPhase == 2)
+            if (saveJson.CurrentPhase == (int)Player.PlayerPhase.Adult)
             {
                 eggoAdultSpine.Visible = true;
                 var skin = new PlayerAdultSkin();
@@ -75,21 +75,21 @@ public partial class SaveCell : Control
                 skin.SetGene(saveJson.Gene);
                 skin.ApplyToSpine(eggoAdultSpine);
             }
-            else if (saveJson.CurrentPhase == 4)
+            else if (saveJson.CurrentPhase == (int)Player.PlayerPhase.Youth)
             {
                 eggoYouthSpine.Visible = true;
                 var skin = new PlayerYouthSkin();
                 skin.SetGene(saveJson.Gene);
                 skin.ApplyToSpine(eggoYouthSpine);
             }
-            else if (saveJson.CurrentPhase == 1)
+            else if (saveJson.CurrentPhase == (int)Player.PlayerPhase.Baby)
             {
                 eggoBabySpine.Visible = true;
                 var skin = new PlayerBabySkin();
                 skin.SetGene(saveJson.Gene);
                 skin.ApplyToSpine(eggoBabySpine);
             }
-            else if (saveJson.CurrentPhase == 0)
+            else if (saveJson.CurrentPhase == (int)Player.PlayerPhase.Egg)
             {
                 eggoEggSpine.Visible = true;
                 eggoEggSpine.GetSkeleton().SetSkinByName("hong");

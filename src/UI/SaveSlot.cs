@@ -94,7 +94,7 @@ public partial class SaveSlot : Button
 
             // Phase numbers are not in growth order: 0 egg, 1 baby, 4 youth, 2 adult. Any other
             // value leaves every sprite hidden.
-            if (saveJsonFile.CurrentPhase == 2) // 成年阶段
+            if (saveJsonFile.CurrentPhase == (int)Player.PlayerPhase.Adult) // 成年阶段
             {
                 eggoAdultSpine.Visible = true;
                 var adultSkin = new PlayerAdultSkin();
@@ -102,20 +102,20 @@ public partial class SaveSlot : Button
                 adultSkin.SetGene(saveJsonFile.Gene);
                 adultSkin.ApplyToSpine(eggoAdultSpine);
             }
-            else if (saveJsonFile.CurrentPhase == 4) // 青年阶段
+            else if (saveJsonFile.CurrentPhase == (int)Player.PlayerPhase.Youth) // 青年阶段
             {
                 eggoYouthSpine.Visible = true;
                 var youthSkin = new PlayerYouthSkin();
                 youthSkin.SetGene(saveJsonFile.Gene);
                 youthSkin.ApplyToSpine(eggoYouthSpine);
             }
-            else if (saveJsonFile.CurrentPhase == 1) // 婴儿阶段
+            else if (saveJsonFile.CurrentPhase == (int)Player.PlayerPhase.Baby) // 婴儿阶段
             {
                 eggoBabySpine.Visible = true;
                 var babySkinName = GeneUtils.GeneToBabySkinName(saveJsonFile.Gene);
                 eggoBabySpine.GetSkeleton().SetSkinByName(babySkinName);
             }
-            else if (saveJsonFile.CurrentPhase == 0) // 蛋状态
+            else if (saveJsonFile.CurrentPhase == (int)Player.PlayerPhase.Egg) // 蛋状态
             {
                 eggoEggSpine.Visible = true;
                 eggoEggSpine.GetSkeleton().SetSkinByName("hong");

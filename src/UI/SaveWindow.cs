@@ -188,7 +188,7 @@ public partial class SaveWindow : WindowBase
         eggoEggSpine.Visible = false;
         // Only the adult form takes the saved skin dictionary; the youth and baby forms are built
         // from the gene alone.
-        if (saveInfo.CurrentPhase == 2)
+        if (saveInfo.CurrentPhase == (int)Player.PlayerPhase.Adult)
         // 成年
         {
             eggoAdultSpine.Visible = true;
@@ -198,7 +198,7 @@ public partial class SaveWindow : WindowBase
             skinResult.SetGene(saveInfo.Gene);
             skinResult.ApplyToSpine(eggoAdultSpine);
         }
-        else if (saveInfo.CurrentPhase == 4)
+        else if (saveInfo.CurrentPhase == (int)Player.PlayerPhase.Youth)
         // 亲子
         {
             eggoYouthSpine.Visible = true;
@@ -206,7 +206,7 @@ public partial class SaveWindow : WindowBase
             skinResult.SetGene(saveInfo.Gene);
             skinResult.ApplyToSpine(eggoYouthSpine);
         }
-        else if (saveInfo.CurrentPhase == 1)
+        else if (saveInfo.CurrentPhase == (int)Player.PlayerPhase.Baby)
         // 幼年
         {
             eggoBabySpine.Visible = true;
@@ -214,7 +214,7 @@ public partial class SaveWindow : WindowBase
             skinResult.SetGene(saveInfo.Gene);
             skinResult.ApplyToSpine(eggoBabySpine);
         }
-        else if (saveInfo.CurrentPhase == 0)
+        else if (saveInfo.CurrentPhase == (int)Player.PlayerPhase.Egg)
         // 蛋
         {
             eggoEggSpine.Visible = true;
