@@ -135,7 +135,7 @@ namespace SELVILOR.Core
             Sprite2D sprite = GetNode<Sprite2D>("Sprite2D");
 
             // 数值为999的奖励作为金币处理
-            if (item.id == 999)
+            if (item.id == GameItem.CoinId)
             {
                 // Coin amounts below 10 keep the sprite's default texture; 10 and 100 switch to
                 // larger coin icons drawn above smaller ones.
@@ -210,7 +210,7 @@ namespace SELVILOR.Core
         {
             PlayPickUpSound();
             Vector2 point = new(761, 1167);
-            if (item.id != 999)
+            if (item.id != GameItem.CoinId)
             {
                 point = new(1055, 662);
             }
@@ -232,7 +232,7 @@ namespace SELVILOR.Core
         {
             // QueueFree defers removal to the end of the frame, so the crediting below still runs.
             QueueFree();
-            if (item.id == 999)
+            if (item.id == GameItem.CoinId)
             {
                 SaveSystem.Instance.Money += count;
             }

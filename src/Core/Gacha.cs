@@ -194,7 +194,7 @@ public class MarriageGacha
                 Log.Debug("[MarriageGacha] ConvertResult sameTypeNotOwned is empty");
                 return new GachaResult()
                 {
-                    itemId = 999, itemCount = 50, rare = origin.rare, itemConverted = true,
+                    itemId = GameItem.CoinId, itemCount = 50, rare = origin.rare, itemConverted = true,
                     originalGeneId = origin.itemId
                 };
             }
@@ -215,7 +215,7 @@ public class MarriageGacha
             Log.Debug($"[MarriageGacha] ConvertResult already owned: {origin.itemId}. Convert to money");
             return new GachaResult()
             {
-                itemId = 999, itemCount = 50, rare = origin.rare, itemConverted = true, originalGeneId = origin.itemId
+                itemId = GameItem.CoinId, itemCount = 50, rare = origin.rare, itemConverted = true, originalGeneId = origin.itemId
             };
         }
     }
@@ -225,7 +225,7 @@ public class MarriageGacha
     {
         // Item 999 is the coin reward; coins are credited and go neither into the profile nor
         // into owned.
-        if (result.itemId == 999)
+        if (result.itemId == GameItem.CoinId)
         {
             SaveSystem.Instance.Money += result.itemCount;
             return;

@@ -213,7 +213,7 @@ namespace SELVILOR.Core
 		}
 		private void GenerateDropCoin(int money)
 		{
-			GameData.Instance.TryGetGameItem(999, out var itemData);
+			GameData.Instance.TryGetGameItem(GameItem.CoinId, out var itemData);
 			var drop = DropCoinPrefab.Instantiate<DropCoin>();
 			drop.GlobalPosition = _coinDropPivot.GlobalPosition;
 			drop.SetData(itemData, money);
@@ -588,7 +588,7 @@ namespace SELVILOR.Core
 			EggoDemand demand = new EggoDemand();
 			demand.type = EggoDemondType.Eat;
 			GameData.Instance.TryRandomSelectGameItem(RandomFoodSelectFilter, out demand.demondItem);
-			demand.endTime = Time.GetUnixTimeFromSystem() + 300;
+			demand.endTime = Time.GetUnixTimeFromSystem() + DemandExistDuration;
 			DemandAppear(demand);
 		}
 		private void RandomDemandHealAppear()
@@ -596,7 +596,7 @@ namespace SELVILOR.Core
 			EggoDemand demand = new EggoDemand();
 			demand.type = EggoDemondType.Heal;
 			GameData.Instance.TryRandomSelectGameItem(item => item.category == "heal", out demand.demondItem);
-			demand.endTime = Time.GetUnixTimeFromSystem() + 300;
+			demand.endTime = Time.GetUnixTimeFromSystem() + DemandExistDuration;
 			DemandAppear(demand);
 		}
 		/// <summary>
@@ -661,7 +661,7 @@ namespace SELVILOR.Core
 
 						break;
 				}
-				demand.endTime = Time.GetUnixTimeFromSystem() + 300;
+				demand.endTime = Time.GetUnixTimeFromSystem() + DemandExistDuration;
 				DemandAppear(demand);
 				break;
 			}

@@ -75,7 +75,7 @@ public partial class SpeedUpViaInput : Node
                 // Each new press restarts the 0.5 second window, so holding input down or typing
                 // keeps the speed at 2 until input stops.
                 _isSpeedUp = true;
-                Speed = 2.0f;
+                Speed = MaxSpeed;
                 _speedUpStartTime = Time.GetUnixTimeFromSystem();
                 SpeedUp();
             }
@@ -85,7 +85,7 @@ public partial class SpeedUpViaInput : Node
             if (mouseEvent.Pressed)
             {
                 _isSpeedUp = true;
-                Speed = 2.0f;
+                Speed = MaxSpeed;
                 _speedUpStartTime = Time.GetUnixTimeFromSystem();
                 SpeedUp();
             }

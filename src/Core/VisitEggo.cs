@@ -439,7 +439,7 @@ public partial class VisitEggo : Node2D
     /// 在掉落点生成金币
     private void GenerateDropCoin(int money)
     {
-        GameData.Instance.TryGetGameItem(999, out GameItem gameItem);
+        GameData.Instance.TryGetGameItem(GameItem.CoinId, out GameItem gameItem);
 
         // 获取预制件
         DropCoin dropCoin = DropCoinPrefab.Instantiate<DropCoin>();

@@ -1386,7 +1386,7 @@ public partial class World : Node2D
     /// </summary>
     private async void OnAchievementGetReward(int num)
     {
-        GameData.Instance.TryGetGameItem(999, out var coinItem);
+        GameData.Instance.TryGetGameItem(GameItem.CoinId, out var coinItem);
         var posNode = GetNode<Control>("ActionQueue");
         var prefab = ResourceLoader.Load<PackedScene>("res://scenes/drop_coin.tscn");
         for (int i = 0; i < num; ++i)

@@ -39,12 +39,12 @@ namespace SELVILOR.Effect
             tween.SetParallel(false);
             // The target is the position captured now, so the label moves from FadeInHeight pixels
             // below it back up to it.
-            tween.TweenProperty(this, "global_position", GlobalPosition, 1.5f)
+            tween.TweenProperty(this, "global_position", GlobalPosition, FadeInDuration)
                 .From(GlobalPosition + new Vector2(0, FadeInHeight))
                 .SetEase(Tween.EaseType.Out)
                 .SetTrans(Tween.TransitionType.Expo);
             
-            tween.Parallel().TweenProperty(this, "modulate:a", 1f, 1.5f)
+            tween.Parallel().TweenProperty(this, "modulate:a", 1f, FadeInDuration)
                 .From(0f)
                 .SetEase(Tween.EaseType.Out)
                 .SetTrans(Tween.TransitionType.Expo);

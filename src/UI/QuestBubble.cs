@@ -85,7 +85,7 @@ namespace SELVILOR.UI
             SetRewardVisible(false);
             // Id 999 is the same item GenerateDropCoin looks up, so coin rewards go through the
             // denomination paths. Any other item drops one node per unit.
-            if (this.rewardItem.id == 999)
+            if (this.rewardItem.id == GameItem.CoinId)
             {
                 // Totals of 200 or more are split into denominations to limit node count. Smaller
                 // totals drop one coin per unit, 50 ms apart.
@@ -156,7 +156,7 @@ namespace SELVILOR.UI
 
         private void GenerateDropCoin(int money)
         {
-            GameData.Instance.TryGetGameItem(999, out GameItem item);
+            GameData.Instance.TryGetGameItem(GameItem.CoinId, out GameItem item);
             DropCoin dropCoin = dropCoinPrefab.Instantiate<DropCoin>();
             // Spawns at the centre of the award box, with size scaled to match the visual size.
             dropCoin.GlobalPosition = questAward.GlobalPosition + questAward.Size * questAward.Scale * 0.5f;

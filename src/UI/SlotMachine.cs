@@ -279,7 +279,7 @@ public partial class SlotMachine : Node2D
         // 根据奖励等级、物品数量，添加具体的奖励物品
         var rewardPoolIndexesByPattern = new List<int>();
         // Stays 999 (coins) if the pattern matches no case.
-        int rewardItemId = 999; // 999代表金币
+        int rewardItemId = GameItem.CoinId; // 999代表金币
         int rewardCount = 1;
         int popupQuality = 0;
 
@@ -296,7 +296,7 @@ public partial class SlotMachine : Node2D
                 var toffeePool = rewardPoolIndexesByPattern.Where(idx => !SaveSystem.Instance.CurProfile.Unlocked.ContainsKey(idx)).ToArray();
                 if (toffeePool.Length == 0)
                 {
-                    rewardItemId = 999;
+                    rewardItemId = GameItem.CoinId;
                     rewardCount = 5000;
                 }
                 else
@@ -313,7 +313,7 @@ public partial class SlotMachine : Node2D
                 var petPool = rewardPoolIndexesByPattern.Where(idx => !SaveSystem.Instance.CurProfile.Unlocked.ContainsKey(idx)).ToArray();
                 if (petPool.Length == 0)
                 {
-                    rewardItemId = 999;
+                    rewardItemId = GameItem.CoinId;
                     rewardCount = 3000;
                 }
                 else
@@ -325,7 +325,7 @@ public partial class SlotMachine : Node2D
                 break;
             case 2:
                 // Money
-                rewardItemId = 999;
+                rewardItemId = GameItem.CoinId;
                 rewardCount = 2000;
                 popupQuality = 2;
                 break;
@@ -368,7 +368,7 @@ public partial class SlotMachine : Node2D
                 var campingPool = rewardPoolIndexesByPattern.Where(idx => !SaveSystem.Instance.CurProfile.Unlocked.ContainsKey(idx)).ToArray();
                 if (campingPool.Length == 0)
                 {
-                    rewardItemId = 999;
+                    rewardItemId = GameItem.CoinId;
                     rewardCount = 200;
                 }
                 else
@@ -379,12 +379,12 @@ public partial class SlotMachine : Node2D
                 popupQuality = 2;
                 break;
             case 10:
-                rewardItemId = 999;
+                rewardItemId = GameItem.CoinId;
                 rewardCount = 20;
                 popupQuality = 1;
                 break;
             case 11:
-                rewardItemId = 999;
+                rewardItemId = GameItem.CoinId;
                 rewardCount = 10;
                 popupQuality = 1;
                 break;
@@ -394,7 +394,7 @@ public partial class SlotMachine : Node2D
         // hold up the rest of EndRoll.
         PopupReward(rewardItemId, rewardCount, popupQuality);
 
-		if (rewardItemId == 999) // 金币
+		if (rewardItemId == GameItem.CoinId) // 金币
 		{
 			SaveSystem.Instance.Money += rewardCount;
 		}

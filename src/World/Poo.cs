@@ -89,7 +89,7 @@ public partial class Poo : Area2D
     //生成金币
     void GenerateDropCoin(int money)
     {
-        GameData.Instance.TryGetGameItem(999, out GameItem item);
+        GameData.Instance.TryGetGameItem(GameItem.CoinId, out GameItem item);
         
         //这个有lifetime,自己会销毁
         var coin = DropCoinPrefab.Instantiate<DropCoin>();

@@ -188,10 +188,10 @@ public partial class Toilet : Area2D
     {
         if (brush)
         {
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, 10);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Brush);
         } else
         {
-            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, 0);
+            GlobalSignals.Instance.EmitSignal(GlobalSignals.SignalName.SetCursorType, (int)ECursorType.Arrow);
         }
     }
 
