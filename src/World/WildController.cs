@@ -334,10 +334,8 @@ public partial class WildController : Node2D
         _player.WildSignStateStarted -= OnWildSignStateStarted;
         PauseRolling();
         var curPhaseIdx = _curBgIdx % WildPhaseCnt;
-        // Jumps the bar straight to the last stage slot of the current phase; this uses
-        // WildPhaseCnt where the other calls use WildStageCnt, which only matches because both are
-        // 3.
-        _wildProgressBar.StartBar(curPhaseIdx * WildPhaseCnt + 2);
+        // Jumps the bar straight to the last stage slot of the current phase.
+        _wildProgressBar.StartBar(curPhaseIdx * WildStageCnt + 2);
         
         var isRewarded =
             Mathf.FloorToInt(_player.Strength + 0.01f) >= _requiredAttributes[0] &&
