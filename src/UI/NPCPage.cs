@@ -72,19 +72,19 @@ public partial class NPCPage : Control
 
     /// <summary>
     /// Groups consecutive tiers that share an ItemId into one reward spanning startIndex..endIndex.
-    /// Example: item ids [4,4,7,9] give rewards 4 at 0..1 and 7 at 2..2.
+    /// Example: item ids [4,4,7,9] give rewards 4 at 0..1, 7 at 2..2 and 9 at 3..3.
     /// </summary>
     void FillRewards(Event evt, CollectionNPC.NPCData data)
     {
         data.rewards = new List<CollectionNPC.NPCReward>();
         int minIndex = 0;
         int endIndex = 0;
-        // Stops one short so i + 1 stays in range. The last tier's group is added after the loop.
-        for (int i = 0; i < evt.rewardTierDataList.Count - 1; i++)
+        // The last tier always closes its group, so i + 1 is only read while it is in range.
+        for (int i = 0; i < evt.rewardTierDataList.Count; i++)
         {
             int curId = evt.rewardTierDataList[i].ItemId;
-            int nextId = evt.rewardTierDataList[i + 1].ItemId;
-            if (curId != nextId)
+            bool isLastTier = i == evt.rewardTierDataList.Count - 1;
+            if (isLastTier || curId != evt.rewardTierDataList[i + 1].ItemId)
             {
                 CollectionNPC.NPCReward reward = new CollectionNPC.NPCReward();
                 reward.itemId = curId;
@@ -102,16 +102,6 @@ public partial class NPCPage : Control
                 endIndex = i + 1;
             }
         }
-        int lastIndex = evt.rewardTierDataList.Count - 1;
-        if (lastIndex >= 0)
-        {
-            CollectionNPC.NPCReward lastReward = new CollectionNPC.NPCReward();
-            lastReward.itemId = evt.rewardTierDataList[lastIndex].ItemId;
-            lastReward.startIndex = minIndex;
-            lastReward.endIndex = endIndex;
-            lastReward.isSpecial = evt.rewardTierDataList[lastIndex].IsSpecial;
-            data.rewards.Add(lastReward);
-        }
     }
 
     /// <summary>
@@ -122,11 +112,11 @@ public partial class NPCPage : Control
         data.rewards = new List<CollectionNPC.NPCReward>();
         int minIndex = 0;
         int endIndex = 0;
-        for (int i = 0; i < evt.junkTierDataList.Count - 1; i++)
+        for (int i = 0; i < evt.junkTierDataList.Count; i++)
         {
             int curId = evt.junkTierDataList[i].ItemId;
-            int nextId = evt.junkTierDataList[i + 1].ItemId;
-            if (curId != nextId)
+            bool isLastTier = i == evt.junkTierDataList.Count - 1;
+            if (isLastTier || curId != evt.junkTierDataList[i + 1].ItemId)
             {
                 CollectionNPC.NPCReward reward = new CollectionNPC.NPCReward();
                 reward.itemId = curId;
@@ -141,16 +131,6 @@ public partial class NPCPage : Control
             {
                 endIndex = i + 1;
             }
-        }
-        int lastIndex = evt.junkTierDataList.Count - 1;
-        if (lastIndex >= 0)
-        {
-            CollectionNPC.NPCReward lastReward = new CollectionNPC.NPCReward();
-            lastReward.itemId = evt.junkTierDataList[lastIndex].ItemId;
-            lastReward.startIndex = minIndex;
-            lastReward.endIndex = endIndex;
-            lastReward.isSpecial = evt.junkTierDataList[lastIndex].IsSpecial;
-            data.rewards.Add(lastReward);
         }
     }
 
