@@ -545,7 +545,7 @@ public class HomeTests
 		Click(shop, 108);
 		Assert.Equal(2, host.Steam.getStatInt("FEED"));
 		Assert.Equal(stores + 1, host.Steam.StoreStatsCount);          // stored at the first feed
-		Assert.True(RedPointSystem.Instance.GetRedPoint("root/collection/achievement/FEED_1").number > 0);
+		Assert.Equal(1, RedPointSystem.Instance.GetRedPoint("root/collection/achievement/FEED_1").number);   // one badge, not one per feed
 		Assert.False(AchievementSystem.Instance.CheckAchievementIsFinish("BUY_FURNITURE_10"));
 
 		Click(shop, 9101);

@@ -254,8 +254,7 @@ public partial class AchievementSystem : Node
     }
 
     /// <summary>
-    /// Re-adds badges for every finished, unclaimed id; each call uses AddRedPointNumber, so
-    /// calling it repeatedly without clearing first increases the counts again.
+    /// Adds a badge for every finished, unclaimed id that has none yet.
     /// </summary>
     public void UpdateAllRedPoint()
     {
@@ -289,10 +288,11 @@ public partial class AchievementSystem : Node
             for (int i = 0; i < list.Count; i++)
             {
                 var str = list[i];
-                // A badge is shown only for ids that are both completed and not yet claimed.
-                if (CheckAchievementIsFinish(str) && CheckCanGetReward(str))
+                string path = $"root/collection/achievement/{str}";
+                // A badge is shown only for ids that are both completed and not yet claimed, once
+                // per id.
+                if (CheckAchievementIsFinish(str) && CheckCanGetReward(str) && RedPointSystem.Instance.GetRedPoint(path).number == 0)
                 {
-                    string path = $"root/collection/achievement/{str}";
                     RedPointSystem.Instance.AddRedPointNumber(path);
                     GD.Print($"ShowRedPoint Achievement{str}");
                     RedPointSystem.RedPointNode redPoint = RedPointSystem.Instance.GetRedPoint(path);
