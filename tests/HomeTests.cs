@@ -263,6 +263,13 @@ public class HomeTests
 		Assert.Equal(1, SaveSystem.Instance.CurProfile.Consumables[120]);
 		Assert.Empty(SaveSystem.Instance.Bag);
 		Assert.Equal(2, drawings);
+
+		Collect(1200);                      // an egg can't use a coupon: nothing is granted and it stays
+		Player.Instance.CurPhase = Player.PlayerPhase.Egg;
+		Click(bag, 1200);
+		confirm.GetNode<TextureButton>("confirmButton").Click();
+		Assert.Equal(1, SaveSystem.Instance.CurProfile.Consumables[120]);
+		Assert.Equal(new[] { 1200 }, SaveSystem.Instance.Bag.Keys);
 		Assert.Empty(host.Tree.Errors);
 	}
 

@@ -567,17 +567,17 @@ public partial class BagWindow : WindowBase
             return;
         }
 
+        // While the pet is an egg, nothing below runs: the coupon grant, the coin charge, the
+        // collect, removal from the bag and the UI cleanup.
+        if (Player.Instance.CurPhase == Player.PlayerPhase.Egg)
+        {
+            return;
+        }
+
         if (item.item.category == "coupon")
         {
             SaveSystem.Instance.CurProfile.Unlocked.TryAdd(item.item.id / 10, true);
             SaveSystem.Instance.AddConsumable(item.item.id / 10, 1);
-        }
-
-        // While the pet is an egg, nothing below runs: the coin charge, the collect, removal from
-        // the bag and the UI cleanup. Only the coupon grant above has already happened.
-        if (Player.Instance.CurPhase == Player.PlayerPhase.Egg)
-        {
-            return;
         }
 
         if (!GameData.Instance.TryGetGameItem(item.item.id / 10, out var gameItem1))
