@@ -341,6 +341,8 @@ public class HomeTests
 		Assert.Equal(new[] { 6009, 6012 }, All<ShopItem>(decorationBag).Select(i => i.item.id).Order());
 		Click(decorationBag, 6009);         // a second sofa follows the mouse until dropped
 		Assert.False(HUD.Instance.IsOpen("decoration_bag_window"));
+		Assert.False(window.GetNode<TextureButton>("deleteButton").Visible);   // the dropped sofa is no longer selected
+		Assert.False(items[0].GridBg.Visible);
 		MoveMouseTo(new Vector2(-200, 30));
 		ClickItem(All<DecorationItem>(window).Last());
 		Assert.Equal(2, layout.Count);

@@ -261,7 +261,10 @@ namespace SELVILOR.UI
             _decorationItems.Add(decItem);
 
             // A created item starts out already being dragged and is saved only when it is first
-            // dropped.
+            // dropped. The item selected before it loses its outline and delete button.
+            if (_hoveredItem != null)
+                _hoveredItem.GridBg.Visible = false;
+            _deleteButton.Visible = false;
             _hoveredItem = decItem as DecorationItem;
             _hoveredItem.GridBg.Visible = true;
             _isDragging = true;
