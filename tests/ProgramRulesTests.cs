@@ -53,6 +53,34 @@ public class ProgramRulesTests
 	}
 
 	[Fact]
+	public void P2_AMissingSaveFileDropsItsEntryAndTheOtherSavesKeepTheirFiles()
+	{
+		var host = ProgramTests.BootToMenu();
+		SaveSystem.Instance.CreateNewSave();
+		SaveSystem.Instance.CreateNewSave();
+		SaveSystem.Instance.CurSave.Name = "Third";
+		host.Close();
+		var saves = Path.Combine(host.UserDir, "saves/1.0");
+		File.Delete(Path.Combine(saves, "save_0"));
+
+		using (var next = ProgramTests.BootToMenu(host.UserDir))
+		{
+			Assert.Equal("Third", SaveSystem.Instance.CurSave.Name);
+			Assert.Equal(new[] { 1, 2 }, SaveSystem.Instance.CurProfile.SaveInfos.Select(i => i.SaveNameId));
+			next.Run(11);
+			Assert.False(File.Exists(Path.Combine(saves, "save_0")));
+			Assert.Empty(next.Tree.Errors);
+		}
+
+		foreach (var file in Directory.GetFiles(saves, "save_*"))   // none left: a new save starts
+			File.Delete(file);
+		using var last = ProgramTests.BootToMenu(host.UserDir);
+		Assert.Single(SaveSystem.Instance.CurProfile.SaveInfos);
+		last.Run(11);
+		Assert.Empty(last.Tree.Errors);
+	}
+
+	[Fact]
 	public void P4_KoreanSetsTheLocaleAndItsFontTheme()
 	{
 		using var host = ProgramTests.BootToMenu();

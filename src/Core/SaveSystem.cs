@@ -389,10 +389,10 @@ public partial class SaveSystem : Node
 
             SaveList = new List<SaveJsonFile>();
 
-            foreach (var saveInfo in CurProfile.SaveInfos)
+            foreach (var saveInfo in CurProfile.SaveInfos.ToList())
             {
-                // A missing file is skipped. SaveList can then be shorter than SaveInfos, and
-                // index-based code such as SaveCurSave assumes the two lists line up.
+                // A missing file's entry is dropped as DeleteSave drops one, so SaveList and
+                // SaveInfos keep lining up for index-based code such as SaveCurSave.
                 if (FileAccess.FileExists(_saveFilePath + saveInfo.SaveNameId.ToString()))
                 {
                     var save = ReadJson<SaveJsonFile>(_saveFilePath + saveInfo.SaveNameId.ToString(),
@@ -402,6 +402,9 @@ public partial class SaveSystem : Node
                 else
                 {
                     GD.PushError("SaveFile not found: " + _saveFilePath + saveInfo.SaveNameId);
+                    if (CurProfile.RecentSaveIdx > SaveList.Count)
+                        CurProfile.RecentSaveIdx--;
+                    CurProfile.SaveInfos.Remove(saveInfo);
                 }
             }
             
@@ -1355,7 +1358,7 @@ public partial class SaveSystem : Node
             SaveDataCompatibility();
 
             SaveList = new List<SaveJsonFile>();
-            foreach (var saveInfo in CurProfile.SaveInfos)
+            foreach (var saveInfo in CurProfile.SaveInfos.ToList())
             {
                 var path = _saveFilePath + saveInfo.SaveNameId.ToString();
                 if (FileAccess.FileExists(path))
@@ -1369,6 +1372,7 @@ public partial class SaveSystem : Node
                 else
                 {
                     GD.PushWarning("SaveFile not found: " + path);
+                    CurProfile.SaveInfos.Remove(saveInfo);
                 }
             }
 
