@@ -306,7 +306,8 @@ public class PetTests
 		GlobalSignals.Instance.CleanPoo += () => cleaned++;
 
 		p.PooPoint = p.PooPointMax;
-		Assert.True(host.RunUntil(() => pooed == 1, 3));
+		// The poos are laid 50 ms of real time apart, so the frames here give the clock time to pass.
+		Assert.True(host.RunUntil(() => { System.Threading.Thread.Sleep(5); return pooed == 1; }, 3));
 		Assert.True(p.PooPoint < 1);
 		var poos = All<SELVILOR.World.Poo>(host.Main.World).ToList();
 		Assert.NotEmpty(poos);
